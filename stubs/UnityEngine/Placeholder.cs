@@ -1,0 +1,2 @@
+// Stand-in for the Unity engine (UnityEngine): filled in by the stand-in work.
+namespace UnityEngine { internal static class StandInAssembly { } }
