@@ -1,0 +1,86 @@
+// Stand-in for the Unity engine (UnityEngine): immediate-mode GUI that records what was drawn for the host.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class GUIStyleState { public Color textColor = Color.white; }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+        }
+        public int fontSize { get; set; }
+        public TextAnchor alignment { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public bool wordWrap { get; set; }
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+    }
+
+    public static class GUI
+    {
+        public sealed class Drawn // host: one recorded GUI call
+        {
+            public string Kind, Text;
+            public Rect Rect;
+            public Color Color;
+            public GUIStyle Style;
+            public override string ToString() => $"{Kind} {Rect} \"{Text}\" {Color}";
+        }
+
+        static List<Drawn> current = new List<Drawn>();
+        static Vector2? click, frameClick;
+
+        public static IReadOnlyList<Drawn> LastFrame { get; private set; } = new List<Drawn>(); // host: what OnGUI drew in the last frame
+        public static void Click(Vector2 point) => click = point; // host: a click at a GUI point (origin top left) for the next frame
+
+        public static Color color { get; set; } = Color.white;
+        public static GUISkin skin { get; private set; } = new GUISkin();
+
+        public static void Box(Rect position, string text) => Record("Box", position, text, skin.box);
+        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, style);
+        public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, style);
+        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
+
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            Record("Button", position, text, style);
+            if (frameClick is Vector2 p && position.Contains(p)) { frameClick = null; return true; }
+            return false;
+        }
+
+        static void Record(string kind, Rect rect, string text, GUIStyle style) =>
+            current.Add(new Drawn { Kind = kind, Rect = rect, Text = text, Color = color, Style = style });
+
+        internal static void BeginFrame()
+        {
+            current = new List<Drawn>();
+            frameClick = click;
+            click = null;
+            color = Color.white;
+        }
+
+        internal static void EndFrame() { LastFrame = current; frameClick = null; }
+
+        internal static void Reset()
+        {
+            current = new List<Drawn>(); LastFrame = current;
+            click = frameClick = null; color = Color.white; skin = new GUISkin();
+        }
+    }
+}
