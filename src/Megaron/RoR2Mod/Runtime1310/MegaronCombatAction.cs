@@ -1,0 +1,7 @@
+namespace Megaron.RoR2Mod.Runtime1310
+{
+    internal enum MegaronCombatAction
+    {
+        None, Single, Triple, Storm, Laser
+    }
+}
