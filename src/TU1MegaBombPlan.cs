@@ -76,7 +76,8 @@ public static class TU1MegaBombPlan
         f.ColumnRadius = 2.5f + 5.5f * Smooth(0f, 6f, time);
         f.LowerAlpha = Window(time, 0f, .6f, 20f, 25.5f);
         f.UpperAlpha = .9f * Window(time, 1.5f, 4f, 20.5f, 26f);
-        f.CoreAlpha = Window(time, 0f, .3f, 21f, 26.5f);
+        // The core shows from the first frame, so the lights are on for the flash.
+        f.CoreAlpha = 1f - Smooth(21f, 26.5f, time);
         f.CapRadius = f.UpperRadius * 1.3f + 6f;
         f.CapHeight = f.UpperRadius * .45f + 2f;
         f.CapY = f.UpperY + f.UpperRadius * .35f;
