@@ -15,7 +15,7 @@ namespace UnityEngine
         {
             m_Name = name;
             World.GameObjects.Add(this);
-            m_Transform = (Transform)AddComponent(typeof(Transform));
+            AddComponent(typeof(Transform));
         }
 
         internal GameObject(bool clone) { }
@@ -44,6 +44,7 @@ namespace UnityEngine
             try { c = (Component)Activator.CreateInstance(type, true); }
             finally { World.Constructing = null; }
             c.m_GameObject = this;
+            if (c is Transform t && m_Transform is null) m_Transform = t;
             m_Components.Add(c);
             World.Register(c);
             if (activeInHierarchy) World.Sync(c);

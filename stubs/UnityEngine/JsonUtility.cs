@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new FieldResolver() };
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new FieldResolver(), DateParseHandling = DateParseHandling.None };
 
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
 
