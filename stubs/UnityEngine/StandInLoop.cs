@@ -134,7 +134,7 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 var all = go.GetComponentsInChildren<Component>(true);
-                foreach (var c in all) c.m_Dying = true;
+                foreach (var c in all) c.m_Dying = c.m_GameObject.m_Dying = true;
                 foreach (var c in all) if (c.m_Enabled) { c.m_Enabled = false; StandInLoop.Call(c.m_Info.OnDisable, c); }
                 foreach (var c in all) if (c.m_Awoken) StandInLoop.Call(c.m_Info.OnDestroy, c);
                 go.m_Transform.Detach();
