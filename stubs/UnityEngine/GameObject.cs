@@ -22,6 +22,8 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
         public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform.m_Parent is null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
 
