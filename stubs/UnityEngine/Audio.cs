@@ -54,9 +54,10 @@ namespace UnityEngine
         public float time { get => m_Time; set => m_Time = clip ? Mathf.Clamp(value, 0f, clip.length) : 0f; }
         public bool isPlaying => m_Playing;
 
+        // A disabled or inactive source does not play.
         public void Play()
         {
-            if (!clip) return;
+            if (!clip || !isActiveAndEnabled) return;
             if (m_Time >= clip.length) m_Time = 0f;
             m_Playing = true;
         }

@@ -106,7 +106,7 @@ namespace UnityEngine
         static readonly Dictionary<string, (int queue, string properties)> Known = new Dictionary<string, (int, string)>
         {
             ["Hopoo Games/FX/Cloud Remap"] = (3000, "_TintColor _MainTex _SrcBlend _DstBlend _ZWrite _Cull _ZTest _InvFade _Boost _AlphaBoost _AlphaBias _ExternalAlpha _DisableRemapOn _VertexColorOn _VertexAlphaOn _CloudsOn _FadeCloseOn"),
-            ["Hopoo Games/Deferred/Standard"] = (2000, "_Color _MainTex _EmColor _EmTex _EmPower _Smoothness"),
+            ["Game/Standard"] = (2000, "_Color _MainTex _EmColor _EmTex _EmPower _Smoothness"),
             ["Legacy Shaders/Particles/Alpha Blended"] = (3000, "_TintColor _MainTex _InvFade"),
             ["Sprites/Default"] = (3000, "_Color _MainTex"),
             ["Standard"] = (2000, "_Color _MainTex _EmissionColor _EmissionMap"),
@@ -245,7 +245,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
 
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
