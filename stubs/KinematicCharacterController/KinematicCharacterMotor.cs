@@ -58,7 +58,11 @@ namespace KinematicCharacterController
 
         bool Blocks(Collider c) => !c.isTrigger && c != Capsule && !Physics.Ignored(Capsule, c) && CharacterController.IsColliderValidForCollisions(c);
 
-        static float Angle(Vector3 a, Vector3 b) => Mathf.Acos(Mathf.Clamp(Vector3.Dot(a.normalized, b.normalized), -1f, 1f)) * Mathf.Rad2Deg;
+        static bool Touches(Bounds a, Bounds b)
+        {
+            var d = Physics.Abs(a.center - b.center) - a.extents - b.extents;
+            return d.x <= 0f && d.y <= 0f && d.z <= 0f;
+        }
 
         void FixedUpdate()
         {
@@ -89,14 +93,14 @@ namespace KinematicCharacterController
                 float len = move.magnitude, allowed = len; var dir = move / len; RaycastHit hit = default;
                 var centre = pos + up * CapsuleYOffset;
                 foreach (var from in new[] { centre - up * axis, centre, centre + up * axis })
-                    if (Physics.Nearest(from, dir, len + r, Blocks, out var h))
+                    if (Physics.Nearest(from, dir, len + 4f * r, Blocks, out var h))
                     {
                         float reach = h.distance - r / Mathf.Max(-Vector3.Dot(dir, h.normal), 1e-4f) - Skin;
                         if (reach < allowed) { allowed = Mathf.Max(reach, 0f); hit = h; }
                     }
                 if (hit.collider is null) { pos += move; break; }
                 pos += dir * allowed;
-                var report = new HitStabilityReport { IsStable = Angle(hit.normal, up) <= MaxStableSlopeAngle };
+                var report = new HitStabilityReport { IsStable = Vector3.Angle(hit.normal, up) <= MaxStableSlopeAngle };
                 cc.OnMovementHit(hit.collider, hit.normal, hit.point, ref report);
                 move = dir * (len - allowed);
                 move -= hit.normal * Vector3.Dot(move, hit.normal);
@@ -104,16 +108,31 @@ namespace KinematicCharacterController
                 if (into < 0f) vel -= hit.normal * into;
             }
 
+            // Walls the rays missed (a glancing approach): push the capsule out of what it overlaps, unless that
+            // contact is ground, which the probe below handles.
+            Vector3 low = pos + up * (CapsuleYOffset - axis), high = pos + up * (CapsuleYOffset + axis);
+            var box = new Bounds((low + high) * 0.5f, Physics.Abs(high - low) + Vector3.one * 2f * r);
+            foreach (var c in World.All<Collider>(true))
+            {
+                if (c.isTrigger || !Touches(box, c.bounds) || !Blocks(c)) continue;
+                var d = -c.Nearest(low, high, out var onAxis) + onAxis;
+                float dist = d.magnitude;
+                if (dist >= r || dist < 1e-6f || Vector3.Angle(d, up) <= MaxStableSlopeAngle) continue;
+                var n = d / dist;
+                pos += n * (r - dist); low += n * (r - dist); high += n * (r - dist);
+                float into = Vector3.Dot(vel, n);
+                if (into < 0f) vel -= n * into;
+            }
+
             // Ground: a ray down from the lower sphere's centre. Standing puts the capsule's bottom exactly on the
             // hit point. While airborne, ground counts once the sphere rests on a stable slope.
-            var bottom = pos + up * (CapsuleYOffset - axis);
             float snap = stay ? GroundSnap : r * (1f / Mathf.Cos(Mathf.Min(MaxStableSlopeAngle, 80f) * Mathf.Deg2Rad) - 1f) + 0.02f;
             ground = default;
-            if ((stay || Vector3.Dot(vel, up) <= 1e-4f) && Physics.Nearest(bottom, -up, r + snap, Blocks, out var g))
+            if ((stay || Vector3.Dot(vel, up) <= 1e-4f) && Physics.Nearest(low, -up, r + snap, Blocks, out var g))
             {
                 ground = new CharacterGroundingReport
                 {
-                    FoundAnyGround = true, IsStableOnGround = Angle(g.normal, up) <= MaxStableSlopeAngle,
+                    FoundAnyGround = true, IsStableOnGround = Vector3.Angle(g.normal, up) <= MaxStableSlopeAngle,
                     GroundNormal = g.normal, GroundPoint = g.point, GroundCollider = g.collider,
                 };
                 var report = new HitStabilityReport { IsStable = ground.IsStableOnGround };

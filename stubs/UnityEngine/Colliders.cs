@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine): the collider shapes that physics queries test exactly.
-using System.Linq;
 using static UnityEngine.Physics;
 
 namespace UnityEngine
@@ -10,12 +9,16 @@ namespace UnityEngine
         public bool isTrigger;
         internal override bool IsOn => enabled;
 
-        public Bounds bounds { get { Extent(out var min, out var max); return new Bounds((min + max) * 0.5f, max - min); } }
+        public Bounds bounds => Extent();
 
         // World-space shape tests. Ray takes a unit direction; a ray starting inside a solid does not hit it.
         internal abstract bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n);
-        internal abstract bool Overlaps(Vector3 a, Vector3 b, float r);
-        internal abstract void Extent(out Vector3 min, out Vector3 max);
+        internal abstract Vector3 Closest(Vector3 p); // the solid's point nearest to p (p itself inside)
+        internal abstract Bounds Extent();
+
+        // The collider's point nearest to the segment a-b, and the segment's point nearest to it.
+        internal virtual Vector3 Nearest(Vector3 a, Vector3 b, out Vector3 onSegment) { onSegment = SegmentPoint(a, b, Closest); return Closest(onSegment); }
+        internal bool Overlaps(Vector3 a, Vector3 b, float r) => (Nearest(a, b, out var s) - s).magnitude < r;
     }
 
     public class BoxCollider : Collider
@@ -49,22 +52,17 @@ namespace UnityEngine
             return true;
         }
 
-        internal override bool Overlaps(Vector3 a, Vector3 b, float r)
+        internal override Vector3 Closest(Vector3 p)
         {
             Frame(out var c, out var q, out var e);
-            var inv = Quaternion.Inverse(q);
-            return SegmentDistance(a, b, p =>
-            {
-                var l = inv * (p - c);
-                return c + q * new Vector3(Mathf.Clamp(l.x, -e.x, e.x), Mathf.Clamp(l.y, -e.y, e.y), Mathf.Clamp(l.z, -e.z, e.z));
-            }) < r;
+            var l = Quaternion.Inverse(q) * (p - c);
+            return c + q * new Vector3(Mathf.Clamp(l.x, -e.x, e.x), Mathf.Clamp(l.y, -e.y, e.y), Mathf.Clamp(l.z, -e.z, e.z));
         }
 
-        internal override void Extent(out Vector3 min, out Vector3 max)
+        internal override Bounds Extent()
         {
             Frame(out var c, out var q, out var e);
-            var r = Abs(q * new Vector3(e.x, 0, 0)) + Abs(q * new Vector3(0, e.y, 0)) + Abs(q * new Vector3(0, 0, e.z));
-            min = c - r; max = c + r;
+            return new Bounds(c, 2f * (Abs(q * new Vector3(e.x, 0, 0)) + Abs(q * new Vector3(0, e.y, 0)) + Abs(q * new Vector3(0, 0, e.z))));
         }
     }
 
@@ -87,17 +85,13 @@ namespace UnityEngine
             return hit;
         }
 
-        internal override bool Overlaps(Vector3 a, Vector3 b, float r)
-        {
-            Frame(out var c, out var cr);
-            return (OnSegment(c, a, b) - c).magnitude < r + cr;
-        }
-
-        internal override void Extent(out Vector3 min, out Vector3 max)
+        internal override Vector3 Closest(Vector3 p)
         {
             Frame(out var c, out var r);
-            min = c - Vector3.one * r; max = c + Vector3.one * r;
+            return (p - c).magnitude <= r ? p : c + (p - c).normalized * r;
         }
+
+        internal override Bounds Extent() { Frame(out var c, out var r); return new Bounds(c, Vector3.one * 2f * r); }
     }
 
     public class CapsuleCollider : Collider
@@ -136,86 +130,19 @@ namespace UnityEngine
                     if (tc >= 0f && s >= 0f && s <= len && tc < t) t = tc;
                 }
             }
-            if (t > max) return false;
+            if (t > max || float.IsPositiveInfinity(t)) return false;
             var p = o + d * t;
             n = (p - OnSegment(p, a, b)).normalized;
             return true;
         }
 
-        internal override bool Overlaps(Vector3 a, Vector3 b, float r)
-        {
-            Frame(out var p, out var q, out var cr);
-            return SegmentDistance(a, b, x => OnSegment(x, p, q)) < r + cr;
-        }
-
-        internal override void Extent(out Vector3 min, out Vector3 max)
+        internal override Vector3 Closest(Vector3 p)
         {
             Frame(out var a, out var b, out var r);
-            min = Vector3.Min(a, b) - Vector3.one * r; max = Vector3.Max(a, b) + Vector3.one * r;
-        }
-    }
-
-    // Tested triangle by triangle. A concave mesh is hit only on its front faces (clockwise winding, as
-    // Unity's queries do not hit back faces); a convex one is a solid that a ray from inside does not hit.
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-
-        Vector3[] Vertices() { var m = transform.localToWorldMatrix; return sharedMesh.vertices.Select(v => m.MultiplyPoint3x4(v)).ToArray(); }
-
-        bool Inside(Vector3 p, Vector3[] v, int[] tri)
-        {
-            var mid = Vector3.zero;
-            foreach (var x in v) mid += x;
-            mid /= v.Length;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-            {
-                Vector3 a = v[tri[i]], n = Vector3.Cross(v[tri[i + 1]] - a, v[tri[i + 2]] - a);
-                if (Vector3.Dot(p - a, n) * Vector3.Dot(mid - a, n) < 0f) return false;
-            }
-            return true;
+            var s = OnSegment(p, a, b);
+            return (p - s).magnitude <= r ? p : s + (p - s).normalized * r;
         }
 
-        internal override bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
-        {
-            t = max; n = default;
-            if (!sharedMesh) return false;
-            Vector3[] v = Vertices(); int[] tri = sharedMesh.triangles; bool hit = false;
-            if (convex && Inside(o, v, tri)) return false;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-            {
-                Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a, f = Vector3.Cross(e1, e2);
-                float facing = Vector3.Dot(d, f);
-                if (!convex && facing >= 0f) continue;
-                Vector3 p = Vector3.Cross(d, e2), s = o - a, q = Vector3.Cross(s, e1);
-                float det = Vector3.Dot(e1, p);
-                if (Mathf.Abs(det) < 1e-12f) continue;
-                float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(d, q) / det, tt = Vector3.Dot(e2, q) / det;
-                if (u < 0f || w < 0f || u + w > 1f || tt < 0f || tt > t) continue;
-                t = tt; n = (facing < 0f ? f : -f).normalized; hit = true;
-            }
-            return hit;
-        }
-
-        internal override bool Overlaps(Vector3 a, Vector3 b, float r)
-        {
-            if (!sharedMesh) return false;
-            Vector3[] v = Vertices(); int[] tri = sharedMesh.triangles;
-            if (convex && Inside(a, v, tri)) return true;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-            {
-                Vector3 p = v[tri[i]], q = v[tri[i + 1]], s = v[tri[i + 2]];
-                if (SegmentDistance(a, b, x => OnTriangle(x, p, q, s)) < r) return true;
-            }
-            return false;
-        }
-
-        internal override void Extent(out Vector3 min, out Vector3 max)
-        {
-            var v = sharedMesh ? Vertices() : new[] { transform.position };
-            min = max = v[0];
-            foreach (var x in v) { min = Vector3.Min(min, x); max = Vector3.Max(max, x); }
-        }
+        internal override Bounds Extent() { Frame(out var a, out var b, out var r); return new Bounds((a + b) * 0.5f, Abs(b - a) + Vector3.one * 2f * r); }
     }
 }
