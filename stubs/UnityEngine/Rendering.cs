@@ -315,6 +315,7 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Sphere();
             go.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
+            go.AddComponent<SphereCollider>();
             return go;
         }
 
