@@ -1,0 +1,194 @@
+// Stand-in for the game (RoR2): the run and its stage, masters, local players and their input, chat, and the host's calls to drive them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
+
+namespace RoR2
+{
+    public class Run : MonoBehaviour
+    {
+        public static Run instance { get; private set; }
+        public static event Action<Run> onRunDestroyGlobal;
+        static Run() => StandInLoop.Resetting += () => onRunDestroyGlobal = null;
+
+        public ulong seed;
+        public int stageClearCount;
+
+        void Awake() => instance = this;
+
+        void OnDestroy()
+        {
+            onRunDestroyGlobal?.Invoke(this);
+            if (instance == this) instance = null;
+        }
+    }
+
+    public class SceneDef : ScriptableObject
+    {
+        public string cachedName;
+    }
+
+    public class SceneInfo : MonoBehaviour
+    {
+        public static SceneInfo instance { get; private set; }
+        public SceneDef sceneDef;
+        void Awake() => instance = this;
+        void OnDestroy() { if (instance == this) instance = null; }
+    }
+
+    public class CharacterMaster : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.Player;
+        public bool preventGameOver;
+        GameObject bodyInstanceObject;
+        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
+        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
+        public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
+
+        internal void Adopt(CharacterBody body) { bodyInstanceObject = body.gameObject; body.master = this; }
+    }
+
+    public class NetworkUser : MonoBehaviour
+    {
+        public NetworkConnection connectionToClient;
+    }
+
+    public class LocalUser
+    {
+        public CharacterMaster cachedMaster;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+    }
+
+    public static class LocalUserManager
+    {
+        internal static readonly List<LocalUser> localUsers = new List<LocalUser>();
+        public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => localUsers;
+        static LocalUserManager() => StandInLoop.Resetting += localUsers.Clear;
+    }
+
+    // Pushes the player's input into its body's input bank at the start of each fixed step.
+    [DefaultExecutionOrder(-1000)]
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        public static readonly string[] buttonNames = { "skill1", "skill2", "skill3", "skill4", "interact", "jump", "sprint" };
+        public NetworkUser networkUser;
+        public Vector3 moveInput, aimInput = Vector3.forward; // host: the move vector and aim direction (world space)
+        bool[] held, pressed;
+        internal LocalUser localUser;
+
+        void Awake() { held = new bool[buttonNames.Length]; pressed = new bool[buttonNames.Length]; }
+
+        // host: holds or releases a button (one of buttonNames); a press always reaches at least one fixed step
+        public void SetButton(string button, bool down)
+        {
+            int i = Array.IndexOf(buttonNames, button);
+            if (i < 0) throw new ArgumentException("Unknown button " + button);
+            held[i] = down;
+            pressed[i] |= down;
+        }
+
+        void FixedUpdate()
+        {
+            var master = GetComponent<CharacterMaster>();
+            var bank = master && master.GetBody() ? master.GetBody().inputBank : null;
+            if (!bank) return;
+            bank.moveVector = moveInput;
+            bank.aimDirection = aimInput;
+            for (int i = 0; i < held.Length; i++) { Button(bank, i).PushState(held[i] || pressed[i]); pressed[i] = false; }
+        }
+
+        static ref InputBankTest.ButtonState Button(InputBankTest bank, int i)
+        {
+            switch (i)
+            {
+                case 0: return ref bank.skill1;
+                case 1: return ref bank.skill2;
+                case 2: return ref bank.skill3;
+                case 3: return ref bank.skill4;
+                case 4: return ref bank.interact;
+                case 5: return ref bank.jump;
+                default: return ref bank.sprint;
+            }
+        }
+
+        void OnDestroy() => LocalUserManager.localUsers.Remove(localUser);
+    }
+
+    public static class Chat
+    {
+        public static void AddMessage(string message) => Console.WriteLine("[Chat] " + message);
+    }
+
+    // The host's part of the game: runs, stages and spawning.
+    public static class StandInGame
+    {
+        // host: hosts a run (NetworkServer.active) on the stage sceneName: loads that scene, then makes Run.instance
+        // (ending any earlier run) with the seed, GlobalEventManager.instance and SceneInfo.instance for the stage
+        public static Run StartRun(string sceneName, ulong seed = 1)
+        {
+            EndRun();
+            NetworkServer.active = true;
+            SceneManager.LoadScene(sceneName);
+            var runObject = new GameObject("Run");
+            UnityEngine.Object.DontDestroyOnLoad(runObject);
+            runObject.AddComponent<NetworkIdentity>();
+            runObject.AddComponent<GlobalEventManager>();
+            var run = runObject.AddComponent<Run>();
+            run.seed = seed;
+            NetworkServer.Spawn(runObject);
+            var scene = ScriptableObject.CreateInstance<SceneDef>();
+            scene.name = scene.cachedName = sceneName;
+            new GameObject("SceneInfo").AddComponent<SceneInfo>().sceneDef = scene;
+            return run;
+        }
+
+        // host: ends the run at once, which raises Run.onRunDestroyGlobal
+        public static void EndRun()
+        {
+            if (Run.instance) UnityEngine.Object.DestroyImmediate(Run.instance.gameObject);
+        }
+
+        // host: a local player: a master on the player team with a network user and its own connection, registered as a
+        // local user, and its body from bodyPrefab standing at footPosition
+        public static CharacterMaster SpawnPlayer(GameObject bodyPrefab, Vector3 footPosition)
+        {
+            var connection = new NetworkConnection { connectionId = LocalUserManager.localUsers.Count + 1 };
+            var masterObject = new GameObject("PlayerMaster");
+            masterObject.AddComponent<NetworkIdentity>();
+            var master = masterObject.AddComponent<CharacterMaster>();
+            var user = masterObject.AddComponent<NetworkUser>();
+            user.connectionToClient = connection;
+            var controller = masterObject.AddComponent<PlayerCharacterMasterController>();
+            controller.networkUser = user;
+            controller.localUser = new LocalUser { cachedMaster = master };
+            LocalUserManager.localUsers.Add(controller.localUser);
+            NetworkServer.SpawnWithClientAuthority(masterObject, connection);
+            master.Adopt(Spawn(bodyPrefab, footPosition, TeamIndex.Player, connection));
+            return master;
+        }
+
+        // host: a body from bodyPrefab on the team, standing at footPosition (a body without a motor, like a flyer, hovers there)
+        public static CharacterBody SpawnBody(GameObject bodyPrefab, Vector3 footPosition, TeamIndex team) => Spawn(bodyPrefab, footPosition, team, null);
+
+        // host: a networked object (a chest) at the position
+        public static GameObject SpawnObject(GameObject prefab, Vector3 position)
+        {
+            var go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+            NetworkServer.Spawn(go);
+            return go;
+        }
+
+        static CharacterBody Spawn(GameObject bodyPrefab, Vector3 footPosition, TeamIndex team, NetworkConnection owner)
+        {
+            var capsule = bodyPrefab.GetComponent<CharacterMotor>() ? bodyPrefab.GetComponent<CapsuleCollider>() : null;
+            var centre = footPosition + (capsule ? Vector3.up * (capsule.height * 0.5f - capsule.center.y) : Vector3.zero);
+            var go = UnityEngine.Object.Instantiate(bodyPrefab, centre, Quaternion.identity);
+            var body = go.GetComponent<CharacterBody>();
+            if (body.teamComponent) body.teamComponent.teamIndex = team;
+            NetworkServer.SpawnWithClientAuthority(go, owner);
+            return body;
+        }
+    }
+}
