@@ -137,11 +137,13 @@ namespace RoR2
             defs.Clear();
             immuneDef = ScriptableObject.CreateInstance<BuffDef>();
             immuneDef.name = "bdImmune";
-            Register(new[] { immuneDef });
+            immuneDef.buffIndex = 0;
+            defs.Add(immuneDef);
         }
 
         internal static void Register(IEnumerable<BuffDef> buffDefs)
         {
+            Init();
             foreach (var def in buffDefs) { def.buffIndex = (BuffIndex)defs.Count; defs.Add(def); }
         }
 
