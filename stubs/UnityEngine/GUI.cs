@@ -55,6 +55,7 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, style);
         public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, style);
+        public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, image ? image.name : "", null);
         public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 
         public static bool Button(Rect position, string text, GUIStyle style)
