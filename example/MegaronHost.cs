@@ -1,0 +1,185 @@
+// The host's part: what the mod loader and the game do around the plug-in, driven by the example's commands and the tests.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RiskOfOptions;
+using RiskOfOptions.OptionConfigs;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+
+namespace Megaron.Example
+{
+    public sealed class MegaronHost : IDisposable
+    {
+        public const string PluginGuid = "com.cysalia.tankuniversal.megaron", SurvivorName = "TankUniversalMegaron";
+        static readonly string[] Buttons = { "M1", "M2", "Shift", "R", "E" }, ButtonNames = { "skill1", "skill2", "skill3", "skill4", "interact" };
+        readonly string configFolder;
+        readonly bool ownConfig;
+        HashSet<string> guiShown = new HashSet<string>();
+
+        public PluginInfo Plugin { get; }
+        public CharacterMaster Player { get; }
+        public CharacterMaster Rider { get; private set; }
+        public CharacterBody Body => Player ? Player.GetBody() : null;
+
+        // Start as design §4 says. pluginFolder holds Megaron.dll and its data files; configFolder holds the .cfg
+        // files (a fresh temporary folder, removed on Dispose, when not given).
+        public MegaronHost(string pluginFolder = null, string configFolder = null)
+        {
+            pluginFolder ??= AppContext.BaseDirectory;
+            ownConfig = configFolder == null;
+            this.configFolder = configFolder ?? Path.Combine(Path.GetTempPath(), "megaron-config-" + Guid.NewGuid().ToString("N"));
+            StandInLoop.Reset();
+            Chainloader.ConfigPath = this.configFolder;
+            Plugin = Chainloader.LoadPlugin(Path.Combine(pluginFolder, "Megaron.dll")) ?? throw new InvalidOperationException("The plug-in did not load.");
+            ContentManager.LoadContent();
+            StandInGame.StartRun("teststage");
+            var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+            var box = ground.AddComponent<BoxCollider>();
+            box.size = new Vector3(4000f, 1f, 4000f);
+            box.center = new Vector3(0f, -0.5f, 0f);
+            var survivor = SurvivorCatalog.FindSurvivorDef(SurvivorName) ?? throw new InvalidOperationException("The survivor is not in the catalog.");
+            Player = StandInGame.SpawnPlayer(survivor.bodyPrefab, Vector3.zero);
+            Frames(1);
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                StandInLoop.Frame(1f / 60f);
+                ReportGui();
+            }
+        }
+
+        // M1 M2 Shift R E are the player's buttons; any other name is a KeyCode (keys and mouse buttons).
+        public void Press(string key, bool rider = false) { Hold(key, rider); Frames(1); Release(key, rider); }
+        public void Hold(string key, bool rider = false) => Key(key, true, rider);
+        public void Release(string key, bool rider = false) => Key(key, false, rider);
+
+        void Key(string key, bool down, bool rider)
+        {
+            int button = Array.FindIndex(Buttons, b => b.Equals(key, StringComparison.OrdinalIgnoreCase));
+            if (button >= 0) Controller(rider).SetButton(ButtonNames[button], down);
+            else Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), key, true), down);
+        }
+
+        PlayerCharacterMasterController Controller(bool rider) =>
+            (rider ? Rider ?? throw new InvalidOperationException("No rider: spawn one first.") : Player).playerCharacterMasterController;
+
+        public void Move(float x, float z, bool rider = false) => Controller(rider).moveInput = new Vector3(x, 0f, z);
+        public void Aim(Vector3 direction, bool rider = false) => Controller(rider).aimInput = direction.normalized;
+        public void Mouse(float x, float y) => Input.SetMousePosition(new Vector2(x, y));
+        public void Scroll(float delta) => Input.Scroll(delta);
+
+        // monster, flyer, chest, goldchest or rider at the position (a body stands with its feet there); the new object.
+        public GameObject Spawn(string kind, Vector3 position)
+        {
+            switch (kind.ToLowerInvariant())
+            {
+                case "monster": return StandInGame.SpawnBody(Prefab("CharacterBodies/LemurianBody"), position, TeamIndex.Monster).gameObject;
+                case "flyer": return StandInGame.SpawnBody(Prefab("CharacterBodies/WispBody"), position, TeamIndex.Monster).gameObject;
+                case "chest": return StandInGame.SpawnObject(Prefab("NetworkedObjects/Chest1"), position);
+                case "goldchest": return StandInGame.SpawnObject(Prefab("NetworkedObjects/GoldChest"), position);
+                case "rider": Rider = StandInGame.SpawnPlayer(Prefab("CharacterBodies/CommandoBody"), position); return Rider.GetBodyObject();
+                default: throw new ArgumentException("Unknown kind " + kind);
+            }
+        }
+
+        static GameObject Prefab(string path) => LegacyResourcesAPI.Load<GameObject>("Prefabs/" + path);
+
+        // A world-layer slab, 80 m square and 1 m thick, its top face through the position, tilted by angle degrees about X.
+        public GameObject SpawnRamp(Vector3 position, float angle)
+        {
+            var ramp = new GameObject("Ramp") { layer = LayerIndex.world.intVal };
+            ramp.transform.position = position;
+            ramp.transform.rotation = Quaternion.Euler(angle, 0f, 0f);
+            var box = ramp.AddComponent<BoxCollider>();
+            box.size = new Vector3(80f, 1f, 80f);
+            box.center = new Vector3(0f, -0.5f, 0f);
+            return ramp;
+        }
+
+        // Brings the Megaron to fraction of its full health: a monster's hit (through armor) lowers it, healing raises it.
+        public void Health(float fraction)
+        {
+            var health = Body ? Body.healthComponent : throw new InvalidOperationException("The Megaron body is gone.");
+            float target = Mathf.Clamp01(fraction) * health.fullHealth, armor = Body.armor;
+            if (target > health.health) { health.Heal(target - health.health); return; }
+            float factor = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+            var monster = CharacterBody.readOnlyInstancesList.FirstOrDefault(b => b && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive);
+            float damage = target <= 0f ? health.fullHealth * 1000f / factor : (health.health - target) / factor;
+            if (damage > 0f) health.TakeDamage(new DamageInfo { attacker = monster ? monster.gameObject : null, damage = damage, position = Body.corePosition });
+        }
+
+        // Changes the plug-in's config entry SECTION/KEY while running, as the options page does (SettingChanged fires).
+        public string Set(string sectionAndKey, string value)
+        {
+            int slash = sectionAndKey.IndexOf('/');
+            var entry = slash < 0 ? null : ((BaseUnityPlugin)Plugin.Instance).Config[sectionAndKey.Substring(0, slash), sectionAndKey.Substring(slash + 1)];
+            if (entry == null) throw new ArgumentException("No setting " + sectionAndKey);
+            entry.SetSerializedValue(value);
+            return $"{sectionAndKey} = {entry.GetSerializedValue()}";
+        }
+
+        public string Options()
+        {
+            var text = new StringBuilder();
+            foreach (var page in ModSettingsManager.Pages.Values)
+            {
+                var icon = page.Icon ? $"{page.Icon.texture.name} {page.Icon.rect.width}x{page.Icon.rect.height}" : "none";
+                text.AppendLine($"Options page {page.Name} ({page.Guid}): {page.Description}").AppendLine($"  icon: {icon}");
+                foreach (var option in page.Options)
+                {
+                    var d = option.Entry.Definition;
+                    var range = option.Config is SliderConfig s ? $" [{s.min}..{s.max} \"{string.Format(CultureInfo.InvariantCulture, s.FormatString, option.Entry.BoxedValue)}\"]"
+                        : option.Config is IntSliderConfig i ? $" [{i.min}..{i.max}]" : "";
+                    text.AppendLine($"  {option.GetType().Name} {d.Section}/{d.Key} = {option.Entry.GetSerializedValue()}{range}{(option.Config.restartRequired ? " (restart required)" : "")}");
+                }
+            }
+            return text.ToString();
+        }
+
+        public string Status()
+        {
+            var text = new StringBuilder($"Status at {Time.time:F2} s (frame {Time.frameCount})\n");
+            foreach (var b in CharacterBody.readOnlyInstancesList.Where(b => b))
+            {
+                var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => (def: BuffCatalog.GetBuffDef((BuffIndex)i), n: b.GetBuffCount((BuffIndex)i)))
+                    .Where(x => x.n > 0).Select(x => $"{x.def.name} x{x.n}");
+                text.AppendLine($"  body {b.name} team {(b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None)} at {b.transform.position}" +
+                    $"{(b.characterMotor ? b.characterMotor.isGrounded ? " grounded" : " airborne" : "")} rotation {b.transform.eulerAngles} level {b.level} " +
+                    $"health {b.healthComponent.health:F1}/{b.healthComponent.fullHealth:F1} buffs [{string.Join(", ", buffs)}]");
+            }
+            foreach (var c in UnityEngine.Object.FindObjectsOfType<ChestBehavior>())
+                text.AppendLine($"  chest {c.name} at {c.transform.position} {(c.isChestOpened ? "opened" : "closed")}");
+            var camera = Body ? Body.GetComponent<CameraTargetParams>() : null;
+            if (camera && camera.cameraParams) text.AppendLine($"  camera {camera.cameraParams.name} ideal position {camera.cameraParams.data.idealLocalCameraPos.value}");
+            foreach (var s in AudioSource.Playing) text.AppendLine($"  sound {(s.clip ? s.clip.name : "?")} on {s.name} volume {s.volume:F3} heard {s.HeardVolume:F3}{(s.loop ? " loop" : "")}");
+            foreach (var g in GUI.LastFrame) text.AppendLine("  gui " + g);
+            return text.ToString();
+        }
+
+        // Prints the texts the GUI starts or stops drawing.
+        void ReportGui()
+        {
+            var shown = new HashSet<string>(GUI.LastFrame.Where(g => !string.IsNullOrEmpty(g.Text)).Select(g => $"{g.Kind} \"{g.Text}\""));
+            foreach (var s in shown.Except(guiShown)) Console.WriteLine("[GUI+] " + s);
+            foreach (var s in guiShown.Except(shown)) Console.WriteLine("[GUI-] " + s);
+            guiShown = shown;
+        }
+
+        // The game closes: every object is destroyed (the plug-in's OnDestroy runs).
+        public void Dispose()
+        {
+            StandInLoop.Reset();
+            if (ownConfig && Directory.Exists(configFolder)) Directory.Delete(configFolder, true);
+        }
+    }
+}
