@@ -149,8 +149,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                 (bool)MegaronApi.Get(master,"preventGameOver");
             value=new Hold { Master=master, Original=original, Count=1 };
             holds.Add(master,value);
-            if(!MegaronApi.TrySet(master,"preventGameOver",true) &&
-                !MegaronApi.Set(master,"preventGameOver",true))
+            if(!MegaronApi.TrySet(master,"preventGameOver",true))
                 MegaronPlugin.Log.LogWarning(
                     "Megaron could not hold the run open: CharacterMaster.preventGameOver unavailable.");
         }

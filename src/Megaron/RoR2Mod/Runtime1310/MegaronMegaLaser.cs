@@ -45,9 +45,9 @@ namespace Megaron.RoR2Mod.Runtime1310 {
                 attackerFiltering = AttackerFiltering.NeverHitSelf
             }.Fire();
             // Both effects are broadcast only after the damage has been applied.
-            MegaronFxMessage.Broadcast(MegaronFxKind.LaserFire, owner, rayOrigin, impact, 0.4f, 0f);
+            MegaronFxMessage.Broadcast(MegaronFxKind.LaserFire, owner, rayOrigin, impact, 0.4f, 0f, 0);
             MegaronFxMessage.Broadcast(MegaronFxKind.MegaLaserDetonate, owner, impact,
-                Vector3.zero, 0f, Radius);
+                Vector3.zero, 0f, Radius, 0);
         }
     }
 }

@@ -1,0 +1,36 @@
+using RoR2;
+using UnityEngine;
+
+namespace Megaron.RoR2Mod.Runtime1310
+{
+    /// <summary>
+    /// Per-body motor setup on the live body: the capsule, and a filter so that none of this
+    /// Megaron's own colliders ever blocks its motor.
+    /// </summary>
+    public sealed class MegaronRuntimeSetup : MonoBehaviour
+    {
+        private void Start()
+        {
+            var body = GetComponent<CharacterBody>();
+            MegaronApi.ConfigureCapsule(body);
+            var motor = body.characterMotor.Motor;
+            if (motor.CharacterController is MegaronMotorCollisionFilter) return;
+            // before, drive and after are the passenger carrier's deck step, the driver's tank
+            // steering and its hull pose update.
+            motor.CharacterController = new MegaronMotorCollisionFilter(motor.CharacterController, Owns);
+        }
+
+        /// <summary>
+        /// The body capsule, footprint and model (with its hurtboxes) sit under this object; the
+        /// deck roots are unparented, but their colliders and the hurtboxes name this body through
+        /// their EntityLocator.
+        /// </summary>
+        private bool Owns(Collider collider)
+        {
+            if (!collider) return false;
+            if (collider.transform.IsChildOf(transform)) return true;
+            var locator = collider.GetComponent<EntityLocator>();
+            return locator && locator.entity == gameObject;
+        }
+    }
+}
