@@ -17,7 +17,9 @@ namespace Megaron.RoR2Mod.Runtime1310
         private void Update()
         {
             active = MegaronConfig.RadarEnabled.Value && Run.instance && LivingMegaron();
-            if (!active || Time.time < nextRefresh) return;
+            // Off, the next activation refreshes at once instead of showing old contacts.
+            if (!active) { nextRefresh = 0f; return; }
+            if (Time.time < nextRefresh) return;
             nextRefresh = Time.time + 1f;
             MegaronChestRadar.Refresh();
         }

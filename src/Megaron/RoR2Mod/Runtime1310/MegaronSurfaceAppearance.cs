@@ -9,7 +9,10 @@ namespace Megaron.RoR2Mod.Runtime1310
     /// </summary>
     public sealed class MegaronSurfaceAppearance : MonoBehaviour
     {
-        private MeshRenderer visible, underlay;
+        /// <summary>
+        /// Public, so that instantiating the model template carries the pair over to the copy.
+        /// </summary>
+        public MeshRenderer visible, underlay;
 
         internal void Bind(MeshRenderer visible, MeshRenderer underlay)
         {
