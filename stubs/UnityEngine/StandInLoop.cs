@@ -11,6 +11,7 @@ namespace UnityEngine
         public static event Action Resetting; // host/stand-ins: clear static state when the world is reset
         public static List<Exception> Errors { get; } = new List<Exception>(); // host: exceptions thrown by engine messages
 
+        // Pending Starts also run before each fixed step, so that no FixedUpdate comes before a behaviour's Start.
         public static void Frame(float deltaTime) // host: one frame
         {
             Time.BeginFrame(deltaTime);
