@@ -67,7 +67,13 @@ namespace Megaron.Example
         {
             int button = Array.FindIndex(Buttons, b => b.Equals(key, StringComparison.OrdinalIgnoreCase));
             if (button >= 0) Controller(rider).SetButton(ButtonNames[button], down);
-            else Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), key, true), down);
+            else
+            {
+                var code = (KeyCode)Enum.Parse(typeof(KeyCode), key, true);
+                Input.SetKey(code, down);
+                // A left click also reaches the GUI at the cursor (GUI points start at the top left).
+                if (code == KeyCode.Mouse0 && down) GUI.Click(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y));
+            }
         }
 
         PlayerCharacterMasterController Controller(bool rider) =>
@@ -154,7 +160,7 @@ namespace Megaron.Example
                 var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => (def: BuffCatalog.GetBuffDef((BuffIndex)i), n: b.GetBuffCount((BuffIndex)i)))
                     .Where(x => x.n > 0).Select(x => $"{x.def.name} x{x.n}");
                 text.AppendLine($"  body {b.name} team {(b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None)} at {b.transform.position}" +
-                    $"{(b.characterMotor ? b.characterMotor.isGrounded ? " grounded" : " airborne" : "")} rotation {b.transform.eulerAngles} level {b.level} " +
+                    $"{(b.characterMotor ? (b.characterMotor.isGrounded ? " grounded" : " airborne") + $" feet at {Feet(b)}" : "")} rotation {b.transform.eulerAngles} level {b.level} " +
                     $"health {b.healthComponent.health:F1}/{b.healthComponent.fullHealth:F1} buffs [{string.Join(", ", buffs)}]");
             }
             foreach (var c in UnityEngine.Object.FindObjectsOfType<ChestBehavior>())
@@ -164,6 +170,12 @@ namespace Megaron.Example
             foreach (var s in AudioSource.Playing) text.AppendLine($"  sound {(s.clip ? s.clip.name : "?")} on {s.name} volume {s.volume:F3} heard {s.HeardVolume:F3}{(s.loop ? " loop" : "")}");
             foreach (var g in GUI.LastFrame) text.AppendLine("  gui " + g);
             return text.ToString();
+        }
+
+        static Vector3 Feet(CharacterBody b)
+        {
+            var capsule = b.GetComponent<CapsuleCollider>();
+            return b.transform.TransformPoint(capsule.center - Vector3.up * (capsule.height * 0.5f));
         }
 
         // Prints the texts the GUI starts or stops drawing.
