@@ -18,6 +18,27 @@ namespace Megaron.RoR2Mod.Runtime1310
             return found;
         }
 
+        /// <summary>
+        /// The ground is looked for from half a body height above the destination down to three
+        /// body heights below it. The capsule is lifted off that ground by what its lower sphere
+        /// needs to clear the slope, plus 5 cm, so standing on a ramp is not read as blocked.
+        /// </summary>
+        internal static MegaronPlacement Evaluate(CharacterBody body, Vector3 destination)
+        {
+            if (!body || !MegaronRules.Finite(destination.x) || !MegaronRules.Finite(destination.y) || !MegaronRules.Finite(destination.z))
+                return new MegaronPlacement { Code = MegaronPlacementCode.InvalidPoint };
+            if ((destination - body.transform.position).magnitude > MegaronConfig.TeleportRange.Value)
+                return new MegaronPlacement { Code = MegaronPlacementCode.OutOfRange };
+            float height = MegaronConfig.Height, radius = MegaronConfig.MotorRadius;
+            int world = (int)LayerIndex.world.mask;
+            if (!Physics.Raycast(destination + Vector3.up * (height * .5f), Vector3.down, out RaycastHit ground, height * 3.5f, world, QueryTriggerInteraction.Ignore))
+                return new MegaronPlacement { Code = MegaronPlacementCode.NoGround };
+            float lift = radius * (1f / Mathf.Max(ground.normal.y, .2f) - 1f) + .05f;
+            if (Physics.CheckCapsule(ground.point + Vector3.up * (radius + lift), ground.point + Vector3.up * (height - radius + lift), radius, world, QueryTriggerInteraction.Ignore))
+                return new MegaronPlacement { Code = MegaronPlacementCode.Blocked };
+            return new MegaronPlacement { Code = MegaronPlacementCode.Fits, Position = ground.point + Vector3.up * (height * .5f) };
+        }
+
         private static bool Owned(CharacterBody owner, Collider collider)
         {
             if (!owner || !collider) return false;
