@@ -165,14 +165,14 @@ namespace Megaron.RoR2Mod.Runtime1310
         }
 
         /// <summary>
-        /// Brings the tank (when it is not there yet) and its riders to the new position. With
-        /// teleport the deck roots jump to the hull instead of moving there.
+        /// Brings the tank and its riders to the new position. The server has already moved the
+        /// tank itself. With teleport the deck roots jump to the hull instead of moving there.
         /// </summary>
         internal static void Place(CharacterBody body, Vector3 position, bool teleport)
         {
             MegaronPassengerCarrier carrier = body ? body.GetComponent<MegaronPassengerCarrier>() : null;
             if (!carrier) return;
-            if ((body.transform.position - position).sqrMagnitude > .0001f) Move(body, position);
+            if (!NetworkServer.active) Move(body, position);
             foreach (MegaronDeckSurface deck in carrier.decks)
             {
                 if (!deck) continue;

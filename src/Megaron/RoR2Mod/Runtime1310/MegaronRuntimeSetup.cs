@@ -17,7 +17,9 @@ namespace Megaron.RoR2Mod.Runtime1310
             if (motor.CharacterController is MegaronMotorCollisionFilter) return;
             // before, drive and after are the passenger carrier's deck step, the driver's tank
             // steering and its hull pose update.
-            motor.CharacterController = new MegaronMotorCollisionFilter(motor.CharacterController, Owns);
+            var carrier = GetComponent<MegaronPassengerCarrier>();
+            var driver = GetComponent<MegaronBodyDriver>();
+            motor.CharacterController = new MegaronMotorCollisionFilter(motor.CharacterController, Owns, carrier.Step, driver.Drive, driver.Pose);
         }
 
         /// <summary>

@@ -51,11 +51,7 @@ namespace Megaron.RoR2Mod.Runtime1310
 
         private void Awake() { body = GetComponent<CharacterBody>(); }
 
-        internal void BeginTargeting()
-        {
-            if (open) return;
-            targeting = true; gate.Open();
-        }
+        internal void BeginTargeting() { targeting = true; gate.Open(); }
 
         /// <summary>
         /// The map's confirmed point comes first; otherwise the targeting circle's point, which
