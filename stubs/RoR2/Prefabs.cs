@@ -1,4 +1,4 @@
-// Stand-in for the game (RoR2): LegacyResourcesAPI and the prefabs it serves (the donor survivor body, monsters, chests).
+// Stand-in for the game (RoR2): LegacyResourcesAPI and the prefabs it serves (the donor survivor body, monsters, chests) and the void hunters' spawn cards.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -19,6 +19,9 @@ namespace RoR2
             ["Prefabs/CharacterBodies/CommandoBody"] = Commando,
             ["Prefabs/CharacterBodies/LemurianBody"] = () => Body("LemurianBody", "LEMURIAN_BODY_NAME", TeamIndex.Monster, 80f, 12f, 7f, true, 1f, 2.5f),
             ["Prefabs/CharacterBodies/WispBody"] = () => Body("WispBody", "WISP_BODY_NAME", TeamIndex.Monster, 35f, 3.5f, 6f, false, 0.6f, 1.2f),
+            ["Prefabs/CharacterBodies/VoidReaverBody"] = () => Body("VoidReaverBody", "VOIDREAVER_BODY_NAME", TeamIndex.Void, 400f, 18f, 6f, true, 1.5f, 5f),
+            ["Prefabs/CharacterBodies/VoidJailerBody"] = () => Body("VoidJailerBody", "VOIDJAILER_BODY_NAME", TeamIndex.Void, 450f, 16f, 7f, true, 1.2f, 4f),
+            ["Prefabs/CharacterBodies/VoidDevastatorBody"] = () => Body("VoidDevastatorBody", "VOIDDEVASTATOR_BODY_NAME", TeamIndex.Void, 1600f, 30f, 5f, true, 3f, 9f),
             ["Prefabs/NetworkedObjects/Chest1"] = () => Chest("Chest1", "CHEST1_NAME", new BasicPickupDropTable { tier1Weight = 0.8f, tier2Weight = 0.2f, tier3Weight = 0.01f }),
             ["Prefabs/NetworkedObjects/GoldChest"] = () => Chest("GoldChest", "GOLDCHEST_NAME", new BasicPickupDropTable { tier3Weight = 1f }),
         };
@@ -156,6 +159,31 @@ namespace RoR2
             dropTable.name = "dt" + name;
             go.AddComponent<ChestBehavior>().dropTable = dropTable;
             return go;
+        }
+    }
+
+    // Places its prefab's body on the team, standing at the position.
+    public class SpawnCard : ScriptableObject
+    {
+        public GameObject prefab;
+        public CharacterBody Spawn(Vector3 footPosition, TeamIndex team) => StandInGame.SpawnBody(prefab, footPosition, team);
+    }
+
+    // The void hunters' spawn cards, each made on first use from its body prefab.
+    public static class VoidSpawnCards
+    {
+        static readonly Dictionary<string, SpawnCard> cards = new Dictionary<string, SpawnCard>();
+        public static SpawnCard Reaver => Card("VoidReaverBody");
+        public static SpawnCard Jailer => Card("VoidJailerBody");
+        public static SpawnCard Devastator => Card("VoidDevastatorBody");
+
+        static SpawnCard Card(string body)
+        {
+            if (cards.TryGetValue(body, out var card) && card) return card;
+            card = ScriptableObject.CreateInstance<SpawnCard>();
+            card.name = "csc" + body.Replace("Body", "");
+            card.prefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/" + body);
+            return cards[body] = card;
         }
     }
 

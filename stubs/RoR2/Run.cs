@@ -25,9 +25,12 @@ namespace RoR2
         }
     }
 
+    public enum SceneType { Invalid, Stage }
+
     public class SceneDef : ScriptableObject
     {
         public string cachedName;
+        public SceneType sceneType;
     }
 
     public class SceneInfo : MonoBehaviour
@@ -125,7 +128,7 @@ namespace RoR2
     public static class StandInGame
     {
         // host: hosts a run (NetworkServer.active) on the stage sceneName: loads that scene, then makes Run.instance
-        // (ending any earlier run) with the seed, GlobalEventManager.instance and SceneInfo.instance for the stage
+        // (ending any earlier run) with the seed, GlobalEventManager.instance and SceneInfo.instance for the stage (a combat stage)
         public static Run StartRun(string sceneName, ulong seed = 1)
         {
             EndRun();
@@ -140,6 +143,7 @@ namespace RoR2
             NetworkServer.Spawn(runObject);
             var scene = ScriptableObject.CreateInstance<SceneDef>();
             scene.name = scene.cachedName = sceneName;
+            scene.sceneType = SceneType.Stage;
             new GameObject("SceneInfo").AddComponent<SceneInfo>().sceneDef = scene;
             return run;
         }

@@ -40,6 +40,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             gameObject.AddComponent<MegaronEliteGrowth>();
             gameObject.AddComponent<MegaronHealthClientMonitor>();
             gameObject.AddComponent<MegaronRadarHud>();
+            gameObject.AddComponent<MegaronVoidPursuit>();
             Run.onRunDestroyGlobal += OnRunDestroyed;
         }
 
