@@ -84,18 +84,26 @@ namespace Megaron.Example
         public void Mouse(float x, float y) => Input.SetMousePosition(new Vector2(x, y));
         public void Scroll(float delta) => Input.Scroll(delta);
 
-        // monster, flyer, chest, goldchest or rider at the position (a body stands with its feet there); the new object.
-        public GameObject Spawn(string kind, Vector3 position)
+        // monster, flyer (at the level), chest, goldchest or rider at the position (a body stands with its feet there); the new object.
+        public GameObject Spawn(string kind, Vector3 position, float level = 1f)
         {
             switch (kind.ToLowerInvariant())
             {
-                case "monster": return StandInGame.SpawnBody(Prefab("CharacterBodies/LemurianBody"), position, TeamIndex.Monster).gameObject;
-                case "flyer": return StandInGame.SpawnBody(Prefab("CharacterBodies/WispBody"), position, TeamIndex.Monster).gameObject;
+                case "monster": return Monster("CharacterBodies/LemurianBody", position, level);
+                case "flyer": return Monster("CharacterBodies/WispBody", position, level);
                 case "chest": return StandInGame.SpawnObject(Prefab("NetworkedObjects/Chest1"), position);
                 case "goldchest": return StandInGame.SpawnObject(Prefab("NetworkedObjects/GoldChest"), position);
                 case "rider": Rider = StandInGame.SpawnPlayer(Prefab("CharacterBodies/CommandoBody"), position); return Rider.GetBodyObject();
                 default: throw new ArgumentException("Unknown kind " + kind);
             }
+        }
+
+        static GameObject Monster(string path, Vector3 position, float level)
+        {
+            var body = StandInGame.SpawnBody(Prefab(path), position, TeamIndex.Monster);
+            body.level = level;
+            body.RecalculateStats();
+            return body.gameObject;
         }
 
         static GameObject Prefab(string path) => LegacyResourcesAPI.Load<GameObject>("Prefabs/" + path);
@@ -155,22 +163,46 @@ namespace Megaron.Example
         public string Status()
         {
             var text = new StringBuilder($"Status at {Time.time:F2} s (frame {Time.frameCount})\n");
+            var run = Run.instance;
+            text.AppendLine($"  run {(run ? (run.isGameOver ? "over (game over)" : "on") : "none")}" +
+                $"{(UnityEngine.Object.FindObjectsOfType<CharacterMaster>().Any(m => m.preventGameOver) ? ", held open" : "")}");
             foreach (var b in CharacterBody.readOnlyInstancesList.Where(b => b))
             {
                 var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => (def: BuffCatalog.GetBuffDef((BuffIndex)i), n: b.GetBuffCount((BuffIndex)i)))
                     .Where(x => x.n > 0).Select(x => $"{x.def.name} x{x.n}");
                 text.AppendLine($"  body {b.name} team {(b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None)} at {b.transform.position}" +
                     $"{(b.characterMotor ? (b.characterMotor.isGrounded ? " grounded" : " airborne") + $" feet at {Feet(b)}" : "")} rotation {b.transform.eulerAngles} level {b.level} " +
-                    $"health {b.healthComponent.health:F1}/{b.healthComponent.fullHealth:F1} buffs [{string.Join(", ", buffs)}]");
+                    $"health {b.healthComponent.health:F1}/{b.healthComponent.fullHealth:F1} damage {b.damage:F2} speed {b.moveSpeed:F4} crit {b.crit:F1} buffs [{string.Join(", ", buffs)}]");
             }
             foreach (var c in UnityEngine.Object.FindObjectsOfType<ChestBehavior>())
                 text.AppendLine($"  chest {c.name} at {c.transform.position} {(c.isChestOpened ? "opened" : "closed")}");
             var camera = Body ? Body.GetComponent<CameraTargetParams>() : null;
             if (camera && camera.cameraParams) text.AppendLine($"  camera {camera.cameraParams.name} ideal position {camera.cameraParams.data.idealLocalCameraPos.value}");
+            foreach (var fx in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(IsEffect))
+            {
+                var visuals = new List<Component>();
+                Visuals(fx.transform, visuals);
+                var shown = visuals.Where(c => c is ParticleSystem p ? p.particleCount > 0 : c is Renderer r ? r.enabled : ((Light)c).enabled).ToList();
+                var parts = new[] { shown.OfType<ParticleSystem>().Any() ? "particles " + string.Join("+", shown.OfType<ParticleSystem>().Select(p => p.particleCount)) : null,
+                    Count<LineRenderer>(shown, "lines"), Count<MeshRenderer>(shown, "meshes"), Count<Light>(shown, "lights") }.Where(p => p != null);
+                if (visuals.Count > 0) text.AppendLine($"  effect {fx.name} at {fx.transform.position}: {(shown.Count > 0 ? string.Join(", ", parts) : "nothing shown")}");
+            }
             foreach (var s in AudioSource.Playing) text.AppendLine($"  sound {(s.clip ? s.clip.name : "?")} on {s.name} volume {s.volume:F3} heard {s.HeardVolume:F3}{(s.loop ? " loop" : "")}");
             foreach (var g in GUI.LastFrame) text.AppendLine("  gui " + g);
             return text.ToString();
         }
+
+        // An effect: an object outside the bodies that carries a behaviour of the plug-in and has particles, lines, meshes or lights.
+        bool IsEffect(GameObject g) => !g.GetComponentInParent<CharacterBody>() && g.GetComponents<MonoBehaviour>().Any(m => m.GetType().Assembly == Plugin.Instance.GetType().Assembly);
+
+        // The particle systems, renderers and lights under t, leaving out inactive objects and effects nested in it.
+        void Visuals(Transform t, List<Component> visuals)
+        {
+            visuals.AddRange(t.GetComponents<Component>().Where(c => c is ParticleSystem || c is Renderer && !(c is ParticleSystemRenderer) || c is Light));
+            foreach (Transform child in t) if (child.gameObject.activeSelf && !IsEffect(child.gameObject)) Visuals(child, visuals);
+        }
+
+        static string Count<T>(List<Component> shown, string kind) => shown.OfType<T>().Any() ? $"{kind} {shown.OfType<T>().Count()}" : null;
 
         static Vector3 Feet(CharacterBody b)
         {

@@ -28,7 +28,7 @@ for (string line; (line = Console.ReadLine()) != null;)
             case "mouse": host.Mouse(F(1), F(2)); break;
             case "scroll": host.Scroll(F(1)); break;
             case "spawn" when words[1] == "ramp": host.SpawnRamp(new Vector3(F(2), F(3), F(4)), F(5)); break;
-            case "spawn": host.Spawn(words[1], new Vector3(F(2), F(3), F(4))); break;
+            case "spawn": host.Spawn(words[1], new Vector3(F(2), F(3), F(4)), words.Length > 5 ? F(5) : 1f); break;
             case "health": host.Health(F(1)); break;
             case "set": Console.WriteLine(host.Set(string.Join(" ", words[1..^1]), words[^1])); break;
             case "options": Console.Write(host.Options()); break;

@@ -1,6 +1,7 @@
 // Stand-in for the game (RoR2): the run and its stage, masters, local players and their input, chat, and the host's calls to drive them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -15,8 +16,16 @@ namespace RoR2
 
         public ulong seed;
         public int stageClearCount;
+        public bool isGameOver { get; private set; } // host: set once no player's body lives and no master holds preventGameOver
 
         void Awake() => instance = this;
+
+        void FixedUpdate()
+        {
+            var masters = FindObjectsOfType<CharacterMaster>();
+            if (!isGameOver && masters.Any(m => m.playerCharacterMasterController) && !masters.Any(m => m.preventGameOver ||
+                m.playerCharacterMasterController && m.GetBody() && m.GetBody().healthComponent.alive)) isGameOver = true;
+        }
 
         void OnDestroy()
         {

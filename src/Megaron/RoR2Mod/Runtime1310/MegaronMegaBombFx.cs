@@ -100,13 +100,14 @@ namespace Megaron.RoR2Mod.Runtime1310 {
         void OnDisable() { if (nuke) nuke.Release(); if (wall) wall.Release(); }
     }
     public sealed class MegaronRecordedMegaBombAudio : MonoBehaviour {
-        MegaronAudioVoice nuke, wall; float t;
+        MegaronAudioVoice nuke, wall; float t; bool wallPlayed;
         void Start() { nuke = MegaronAudio.Play("CoreMegaBomb", transform.position, false, null, 1f, true, 1f, 0f); }
         /// <summary>
-        /// Checks wall rather than a flag, so if Play gives no voice it is tried again next frame.
+        /// If Play gives no voice it is tried again next frame; a wall voice that has ended is not
+        /// played again.
         /// </summary>
-        void Update() { t += Time.deltaTime; if (!wall && t >= 0.07f)
-                wall = MegaronAudio.Play("CoreMegaBombWall", transform.position, false, null, 1f, true, 1f, 0f); }
+        void Update() { t += Time.deltaTime; if (!wallPlayed && t >= 0.07f)
+                wallPlayed = wall = MegaronAudio.Play("CoreMegaBombWall", transform.position, false, null, 1f, true, 1f, 0f); }
         void OnDisable() { if (nuke) nuke.Release(); if (wall) wall.Release(); }
     }
 }
