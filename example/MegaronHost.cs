@@ -36,6 +36,8 @@ namespace Megaron.Example
             ownConfig = configFolder == null;
             this.configFolder = configFolder ?? Path.Combine(Path.GetTempPath(), "megaron-config-" + Guid.NewGuid().ToString("N"));
             StandInLoop.Reset();
+            GlobalEventManager.onServerDamageDealt += r => Console.WriteLine($"[Damage] {r.victim.name} took {r.damageDealt:F1}" +
+                $"{(r.damageInfo.crit ? " (crit)" : "")}{(r.attacker ? " from " + r.attacker.name : "")}, health {r.victim.health:F1}/{r.victim.fullHealth:F1}");
             Chainloader.ConfigPath = this.configFolder;
             Plugin = Chainloader.LoadPlugin(Path.Combine(pluginFolder, "Megaron.dll")) ?? throw new InvalidOperationException("The plug-in did not load.");
             ContentManager.LoadContent();
