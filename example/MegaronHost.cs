@@ -110,12 +110,12 @@ namespace Megaron.Example
 
         static GameObject Prefab(string path) => LegacyResourcesAPI.Load<GameObject>("Prefabs/" + path);
 
-        // A world-layer slab, 80 m square and 1 m thick, its top face through the position, tilted by angle degrees about X.
+        // A world-layer slab, 80 m square and 1 m thick, its top face through the position, rising toward +Z by angle degrees.
         public GameObject SpawnRamp(Vector3 position, float angle)
         {
             var ramp = new GameObject("Ramp") { layer = LayerIndex.world.intVal };
             ramp.transform.position = position;
-            ramp.transform.rotation = Quaternion.Euler(angle, 0f, 0f);
+            ramp.transform.rotation = Quaternion.Euler(-angle, 0f, 0f);
             var box = ramp.AddComponent<BoxCollider>();
             box.size = new Vector3(80f, 1f, 80f);
             box.center = new Vector3(0f, -0.5f, 0f);
@@ -164,7 +164,7 @@ namespace Megaron.Example
 
         public string Status()
         {
-            var text = new StringBuilder($"Status at {Time.time:F2} s (frame {Time.frameCount})\n");
+            var text = new StringBuilder($"Status at {Time.time:F2} s (frame {Time.frameCount}){(Cursor.visible ? ", cursor shown" : "")}\n");
             var run = Run.instance;
             text.AppendLine($"  run {(run ? (run.isGameOver ? "over (game over)" : "on") : "none")}" +
                 $"{(UnityEngine.Object.FindObjectsOfType<CharacterMaster>().Any(m => m.preventGameOver) ? ", held open" : "")}");
@@ -173,8 +173,15 @@ namespace Megaron.Example
                 var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => (def: BuffCatalog.GetBuffDef((BuffIndex)i), n: b.GetBuffCount((BuffIndex)i)))
                     .Where(x => x.n > 0).Select(x => $"{x.def.name} x{x.n}");
                 text.AppendLine($"  body {b.name} team {(b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None)} at {b.transform.position}" +
-                    $"{(b.characterMotor ? (b.characterMotor.isGrounded ? " grounded" : " airborne") + $" feet at {Feet(b)}" : "")} rotation {b.transform.eulerAngles} level {b.level} " +
+                    $"{(b.characterMotor ? (!b.characterMotor.Motor.enabled ? " motor held" : b.characterMotor.isGrounded ? " grounded" : " airborne") + $" feet at {Feet(b)}" : "")} " +
+                    $"rotation {(b.modelLocator && b.modelLocator.modelBaseTransform ? b.modelLocator.modelBaseTransform : b.transform).eulerAngles} level {b.level} " +
                     $"health {b.healthComponent.health:F1}/{b.healthComponent.fullHealth:F1} damage {b.damage:F2} speed {b.moveSpeed:F4} crit {b.crit:F1} buffs [{string.Join(", ", buffs)}]");
+            }
+            if (Body)
+            {
+                var turret = Body.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "TurretYaw");
+                text.AppendLine($"  skills [{string.Join(", ", Body.GetComponents<GenericSkill>().Where(s => s.skillDef).Select(s => $"{s.skillDef.skillName} {s.stock}/{s.maxStock}"))}]" +
+                    (turret ? $" turret facing {turret.forward}" : ""));
             }
             foreach (var c in UnityEngine.Object.FindObjectsOfType<ChestBehavior>())
                 text.AppendLine($"  chest {c.name} at {c.transform.position} {(c.isChestOpened ? "opened" : "closed")}");
@@ -186,7 +193,7 @@ namespace Megaron.Example
                 Visuals(fx.transform, visuals);
                 var shown = visuals.Where(c => c is ParticleSystem p ? p.particleCount > 0 : c is Renderer r ? r.enabled : ((Light)c).enabled).ToList();
                 var parts = new[] { shown.OfType<ParticleSystem>().Any() ? "particles " + string.Join("+", shown.OfType<ParticleSystem>().Select(p => p.particleCount)) : null,
-                    Count<LineRenderer>(shown, "lines"), Count<MeshRenderer>(shown, "meshes"), Count<Light>(shown, "lights") }.Where(p => p != null);
+                    shown.OfType<LineRenderer>().FirstOrDefault() is LineRenderer l ? $"{Count<LineRenderer>(shown, "lines")} (first {l.startColor} around {Centre(l)})" : null, Count<MeshRenderer>(shown, "meshes"), Count<Light>(shown, "lights") }.Where(p => p != null);
                 if (visuals.Count > 0) text.AppendLine($"  effect {fx.name} at {fx.transform.position}: {(shown.Count > 0 ? string.Join(", ", parts) : "nothing shown")}");
             }
             foreach (var s in AudioSource.Playing) text.AppendLine($"  sound {(s.clip ? s.clip.name : "?")} on {s.name} volume {s.volume:F3} heard {s.HeardVolume:F3}{(s.loop ? " loop" : "")}");
@@ -194,8 +201,11 @@ namespace Megaron.Example
             return text.ToString();
         }
 
-        // An effect: an object outside the bodies that carries a behaviour of the plug-in and has particles, lines, meshes or lights.
-        bool IsEffect(GameObject g) => !g.GetComponentInParent<CharacterBody>() && g.GetComponents<MonoBehaviour>().Any(m => m.GetType().Assembly == Plugin.Instance.GetType().Assembly);
+        // An effect: an object outside the bodies that carries a behaviour of the plug-in, or a root holding lines, and has particles, lines, meshes or lights.
+        bool IsEffect(GameObject g) => !g.GetComponentInParent<CharacterBody>() && (g.GetComponents<MonoBehaviour>().Any(m => m.GetType().Assembly == Plugin.Instance.GetType().Assembly) ||
+            !g.transform.parent && g.GetComponentInChildren<LineRenderer>(true));
+
+        static Vector3 Centre(LineRenderer l) => Enumerable.Range(0, l.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + l.GetPosition(i)) / Mathf.Max(1, l.positionCount);
 
         // The particle systems, renderers and lights under t, leaving out inactive objects and effects nested in it.
         void Visuals(Transform t, List<Component> visuals)

@@ -68,7 +68,7 @@ namespace UnityEngine
 
         // Live components of type T (on active GameObjects and enabled, when activeOnly).
         internal static IEnumerable<T> All<T>(bool activeOnly) where T : class =>
-            Components.ToArray().Where(c => c && (!activeOnly || c.m_GameObject.activeInHierarchy && c.IsOn)).OfType<T>();
+            Components.Where(c => c is T).ToArray().Where(c => c && (!activeOnly || c.m_GameObject.activeInHierarchy && c.IsOn)).OfType<T>();
 
         internal static void Register(Component c)
         {
