@@ -186,7 +186,8 @@ namespace Megaron.Example
             foreach (var c in UnityEngine.Object.FindObjectsOfType<ChestBehavior>())
                 text.AppendLine($"  chest {c.name} at {c.transform.position} {(c.isChestOpened ? "opened" : "closed")}");
             var camera = Body ? Body.GetComponent<CameraTargetParams>() : null;
-            if (camera && camera.cameraParams) text.AppendLine($"  camera {camera.cameraParams.name} ideal position {camera.cameraParams.data.idealLocalCameraPos.value}");
+            if (camera && camera.cameraParams) text.AppendLine($"  camera {camera.cameraParams.name} ideal position {camera.cameraParams.data.idealLocalCameraPos.value}" +
+                (Camera.main ? $" view at {Camera.main.transform.position}" : ""));
             foreach (var fx in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(IsEffect))
             {
                 var visuals = new List<Component>();

@@ -128,6 +128,27 @@ namespace RoR2
         void OnDestroy() => LocalUserManager.localUsers.Remove(localUser);
     }
 
+    // The first local player's view camera, placed before the other LateUpdates read it: at the body's camera pivot (else its
+    // core) raised by the pivot offset, plus the ideal local camera position turned by the aim's yaw, looking along the aim.
+    [DefaultExecutionOrder(-1000)]
+    class StandInCamera : MonoBehaviour
+    {
+        internal PlayerCharacterMasterController player;
+
+        void LateUpdate()
+        {
+            if (!player) { Destroy(gameObject); return; }
+            var body = player.GetComponent<CharacterMaster>().GetBody();
+            if (!body) return;
+            var target = body.GetComponent<CameraTargetParams>();
+            var data = target && target.cameraParams ? target.cameraParams.data : default;
+            var pivot = target && target.cameraPivotTransform ? target.cameraPivotTransform.position : body.corePosition;
+            var aim = player.aimInput;
+            transform.SetPositionAndRotation(pivot + Vector3.up * data.pivotVerticalOffset.value +
+                Quaternion.Euler(0f, Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg, 0f) * data.idealLocalCameraPos.value, Quaternion.LookRotation(aim));
+        }
+    }
+
     public static class Chat
     {
         public static void AddMessage(string message) => Console.WriteLine("[Chat] " + message);
@@ -164,7 +185,7 @@ namespace RoR2
         }
 
         // host: a local player: a master on the player team with a network user and its own connection, registered as a
-        // local user, and its body from bodyPrefab standing at footPosition
+        // local user, and its body from bodyPrefab standing at footPosition; the first local user gets the main camera
         public static CharacterMaster SpawnPlayer(GameObject bodyPrefab, Vector3 footPosition)
         {
             var connection = new NetworkConnection { connectionId = LocalUserManager.localUsers.Count + 1 };
@@ -176,6 +197,13 @@ namespace RoR2
             var controller = masterObject.AddComponent<PlayerCharacterMasterController>();
             controller.networkUser = user;
             controller.localUser = new LocalUser { cachedMaster = master };
+            if (LocalUserManager.localUsers.Count == 0)
+            {
+                var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+                camera.transform.SetParent(Run.instance ? Run.instance.transform : null, false); // goes with the run
+                camera.AddComponent<Camera>();
+                camera.AddComponent<StandInCamera>().player = controller;
+            }
             LocalUserManager.localUsers.Add(controller.localUser);
             NetworkServer.SpawnWithClientAuthority(masterObject, connection);
             master.Adopt(Spawn(bodyPrefab, footPosition, TeamIndex.Player, connection));

@@ -115,6 +115,7 @@ namespace Megaron.Tests
             host.Frames(2);
             float metres = 800f / 720f;
             Near(new Vector3(-100f * metres, 0f, -240f * metres), Flat(body.transform.position));
+            Assert.InRange(AudioSource.Playing.Single(s => s.clip.name == "Megaron_EngineIdle").HeardVolume, 0.2f, 1f);
             Assert.Equal(0, Stock(host, "MegaronTeleport"));
             Assert.DoesNotContain("Megaron teleport map", Hud());
         }
