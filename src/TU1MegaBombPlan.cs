@@ -273,9 +273,10 @@ public static class TU1MegaBombPlan
     }
 
     /// <summary>
-    /// Integer mixing only, so every machine draws the same particles.
+    /// Integer mixing only, so every machine draws the same particles. The top 24 bits fill a
+    /// float mantissa exactly, which keeps the result in [0, 1).
     /// </summary>
-    private static float Hash(uint a, uint b)
+    internal static float Hash(uint a, uint b)
     {
         unchecked
         {

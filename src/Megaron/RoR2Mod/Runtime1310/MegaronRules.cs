@@ -8,23 +8,12 @@ namespace Megaron.RoR2Mod.Runtime1310
         }
 
         /// <summary>
-        /// Integer-only mixing, so every machine gets the same value for a seed and index. The top
-        /// 24 bits fill a float mantissa exactly, which keeps the result in [0, 1).
+        /// The Mega Bomb plan's integer hash, so every machine gets the same value for a seed and
+        /// index.
         /// </summary>
         internal static float LightningHash(uint seed, int index)
         {
-            uint h = Mix(seed ^ Mix(unchecked((uint)index + 0x9E3779B9u)));
-            return (h >> 8) * (1f / 16777216f);
-        }
-
-        private static uint Mix(uint x)
-        {
-            unchecked
-            {
-                x ^= x >> 16; x *= 0x7FEB352Du;
-                x ^= x >> 15; x *= 0x846CA68Bu;
-                return x ^ (x >> 16);
-            }
+            return TU1MegaBombPlan.Hash(seed, unchecked((uint)index));
         }
 
         /// <summary>

@@ -19,20 +19,8 @@ namespace Megaron.RoR2Mod.Runtime1310
             // steering and its hull pose update.
             var carrier = GetComponent<MegaronPassengerCarrier>();
             var driver = GetComponent<MegaronBodyDriver>();
-            motor.CharacterController = new MegaronMotorCollisionFilter(motor.CharacterController, Owns, carrier.Step, driver.Drive, driver.Pose);
-        }
-
-        /// <summary>
-        /// The body capsule, footprint and model (with its hurtboxes) sit under this object; the
-        /// deck roots are unparented, but their colliders and the hurtboxes name this body through
-        /// their EntityLocator.
-        /// </summary>
-        private bool Owns(Collider collider)
-        {
-            if (!collider) return false;
-            if (collider.transform.IsChildOf(transform)) return true;
-            var locator = collider.GetComponent<EntityLocator>();
-            return locator && locator.entity == gameObject;
+            motor.CharacterController = new MegaronMotorCollisionFilter(motor.CharacterController,
+                collider => MegaronTeleportPlacement.Owned(body, collider), carrier.Step, driver.Drive, driver.Pose);
         }
     }
 }

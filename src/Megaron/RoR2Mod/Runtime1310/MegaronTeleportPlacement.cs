@@ -39,7 +39,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             return new MegaronPlacement { Code = MegaronPlacementCode.Fits, Position = ground.point + Vector3.up * (height * .5f) };
         }
 
-        private static bool Owned(CharacterBody owner, Collider collider)
+        internal static bool Owned(CharacterBody owner, Collider collider)
         {
             if (!owner || !collider) return false;
             Transform t = collider.transform;

@@ -14,7 +14,6 @@ namespace Megaron.RoR2Mod.Runtime1310
         /// GunRecoil kick in model units, and the time it takes to ease home.
         /// </summary>
         private const float RecoilDistance = 1.5f, RecoilSeconds = .4f;
-        private const float Degrees = 180f / Mathf.PI;
 
         internal Transform turretYaw, gunPitch, barrelFace, muzzle;
         private Transform gunRecoil;
@@ -58,7 +57,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                 {
                     Vector3 local = turretYaw.parent.InverseTransformDirection(aim);
                     if (local.x * local.x + local.z * local.z > 1e-8f)
-                        turretYaw.localRotation = Quaternion.Euler(0f, Mathf.Atan2(local.x, local.z) * Degrees, 0f);
+                        turretYaw.localRotation = Quaternion.Euler(0f, Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, 0f);
                 }
                 if (gunPitch && gunPitch.parent)
                 {
@@ -66,7 +65,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                     // X angle lowers the gun.
                     Vector3 local = gunPitch.parent.InverseTransformDirection(aim);
                     float flat = Mathf.Sqrt(local.x * local.x + local.z * local.z);
-                    gunPitch.localRotation = Quaternion.Euler(-Mathf.Atan2(local.y, flat) * Degrees, 0f, 0f);
+                    gunPitch.localRotation = Quaternion.Euler(-Mathf.Atan2(local.y, flat) * Mathf.Rad2Deg, 0f, 0f);
                 }
             }
             if (gunRecoil && recoilAge < RecoilSeconds)
