@@ -12,7 +12,6 @@ namespace Megaron.RoR2Mod.Runtime1310 {
 /// megaron_core.json; otherwise MegaronMegaBombFx uses the bundle effect.
 /// </summary>
 internal static class MegaronRecordedMegaBomb {
-    internal const string FileName = "megaron_megabomb.bin";
     // Pieces whose mesh TU1MegaBombEffect builds in Awake; they only need a filter and a renderer.
     private static readonly string[] Generated = {
         "Subtype5_A/BLAST_WALL_Outer", "Subtype2/Reconstructed_FlameColumn", "Four_Rotating_Rays",
@@ -38,7 +37,7 @@ internal static class MegaronRecordedMegaBomb {
     internal static void Initialize(string pluginFolder) {
         Release();
         try {
-            byte[] data = File.ReadAllBytes(Path.Combine(pluginFolder, FileName));
+            byte[] data = File.ReadAllBytes(Path.Combine(pluginFolder, "megaron_megabomb.bin"));
             string hash;
             using (SHA256 sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
             MegaronCoreData core = MegaronCorePlan.Data;
