@@ -82,7 +82,7 @@ public static class TU1MegaBombPlan
         f.CapHeight = f.UpperRadius * .45f + 2f;
         f.CapY = f.UpperY + f.UpperRadius * .35f;
         f.CapAlpha = Window(time, 7f, 10f, 21f, 26f);
-        // The rays fade in over 0.3 s and out over the second half of their lifetime.
+        // The rays fade in over 0.3 s and out from 45% of their lifetime to its end.
         float life = Mathf.Max(.1f, rayLifetime);
         f.RayAlpha = .55f * Window(time, 0f, .3f, life * .45f, life);
         f.RayAngle = rayRotationDegreesPerSecond * time;

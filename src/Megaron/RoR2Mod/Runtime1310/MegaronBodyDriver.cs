@@ -11,7 +11,8 @@ namespace Megaron.RoR2Mod.Runtime1310
     public sealed class MegaronBodyDriver : MonoBehaviour
     {
         /// <summary>
-        /// Share of the way the cached corner heights move toward a new sample each second.
+        /// Easing rate (per second) of the cached corner heights: each step moves them TiltEase ×
+        /// deltaTime of the way toward the new sample.
         /// </summary>
         private const float TiltEase = 8f;
         private CharacterBody body;
