@@ -12,7 +12,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         private MeshRenderer flash, dust;
         private Light glow;
         private Color tint;
-        private float age, life, size, spin, brightness;
+        private float age, life, size, spin;
         private bool muzzle;
 
         internal void Begin(Vector3 point, Vector3 direction, float size, bool characterHit, uint id, bool muzzleFlash)
@@ -39,7 +39,6 @@ namespace Megaron.RoR2Mod.Runtime1310
             glow.type = LightType.Point; glow.shadows = LightShadows.None;
             glow.color = characterHit ? new Color(1f, .35f, .2f) : new Color(1f, .6f, .3f);
             glow.range = size * (muzzleFlash ? 2.5f : 4f);
-            brightness = muzzleFlash ? 6f : 12f;
             Draw();
         }
 
@@ -58,7 +57,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             flash.transform.localScale = Vector3.one * size * (muzzle ? 1.4f : 2.2f) * (.5f + .5f * Mathf.Clamp01(phase * 5f));
             MegaronFxSprites.Face(flash, spin + age * 90f);
             Color c = tint * fade; c.a = fade * fade; MegaronFx.Tint(flash, c);
-            glow.intensity = brightness * fade * fade;
+            glow.intensity = (muzzle ? 6f : 12f) * fade * fade;
             if (!dust) return;
             dust.transform.localScale = Vector3.one * size * (1f + phase * 1.5f);
             // The dust rises slowly from just off the surface.
