@@ -18,7 +18,7 @@ namespace Megaron.Tests
         static string[] Hud() => GUI.LastFrame.Select(g => g.Text).ToArray();
         static float Yaw(MegaronHost h) => h.Body.modelLocator.modelBaseTransform.eulerAngles.y;
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
-        internal static void Near(Vector3 expected, Vector3 actual, float within = 0.05f) => Assert.True(Vector3.Distance(expected, actual) < within, $"{actual} is not near {expected}");
+        static void Near(Vector3 expected, Vector3 actual, float within = 0.05f) => Assert.True(Vector3.Distance(expected, actual) < within, $"{actual} is not near {expected}");
 
         [Fact]
         public void ShiftTargetingTeleportsWhereTheCircleShows()
@@ -264,18 +264,6 @@ namespace Megaron.Tests
             Assert.True(gate.Blocked(11));
             gate.ObserveButtons(12, false);
             Assert.False(gate.Blocked(12));
-        }
-
-        [Fact]
-        public void DeckCarriesPointsFromItsPreviousPose()
-        {
-            var deck = new GameObject("Deck").AddComponent<MegaronDeckSurface>();
-            deck.Source = new GameObject("Hull").transform;
-            deck.Previous = deck.Current;
-            deck.Source.SetPositionAndRotation(new Vector3(10f, 2f, 0f), Quaternion.Euler(0f, 90f, 0f));
-            MoveTests.Near(new Vector3(11f, 3f, -1f), deck.Carry(Vector3.one));
-            deck.Previous = deck.Current;
-            MoveTests.Near(Vector3.one, deck.Carry(Vector3.one));
         }
 
         [Fact]

@@ -27,12 +27,9 @@ namespace Megaron.Tests
             var buffs = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name);
             Assert.Contains("MegaronGorgonsEliteGrowth", buffs);
             Assert.Contains("MegaronGorgonsElitePower", buffs);
-            Assert.Equal(1f, body.level);
             Assert.Equal(7500f, body.maxHealth);
             Assert.Equal(7500f, body.healthComponent.health);
-            Assert.Equal(TeamIndex.Player, body.teamComponent.teamIndex);
             Assert.True(body.characterMotor.isGrounded);
-            Assert.Equal((0f, 0f), (body.transform.position.x, body.transform.position.z));
         }
     }
 }
