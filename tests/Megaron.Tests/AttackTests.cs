@@ -10,6 +10,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Megaron.Tests.Seen;
 
 namespace Megaron.Tests
 {
@@ -25,8 +26,6 @@ namespace Megaron.Tests
 
         float[] Taken(GameObject victim) => hits.Where(h => h.victim == victim).Select(h => h.damage).ToArray();
         static Transform[] Effects(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && t.name == name).ToArray();
-        static bool Playing(string cue) => AudioSource.Playing.Any(s => s.clip && s.clip.name.StartsWith("Megaron_" + cue));
-        static bool Shown(string text) => GUI.LastFrame.Any(g => g.Text == text);
 
         [Fact]
         public void HeavyCannonHitsEachEnemyInTheBlastOnceButNotBehindCover()
@@ -40,7 +39,7 @@ namespace Megaron.Tests
             host.Press("M1"); // still cooling down
             host.Frames(30);
             Assert.Single(Effects("Megaron Shell Visual"));
-            Assert.True(Playing("TankFire") && Playing("Explosion")); // Explosion1-3 by the shell's effect id
+            Assert.True(Playing("TankFire") && new[] { "Explosion1", "Explosion2", "Explosion3" }.Any(Playing)); // by the shell's effect id
             Assert.Equal(new[] { 750f }, Taken(target));
             Assert.Equal(new[] { 750f }, Taken(beside));
             Assert.Empty(Taken(covered));
@@ -93,7 +92,7 @@ namespace Megaron.Tests
         public void MegaLaserChargesFiresFromTheBarrelAndRecharges()
         {
             const string ready = "V  •  MEGA LASER  •  READY", charging = "V  •  MEGA LASER  •  CHARGING / RECHARGING";
-            Assert.True(Shown(ready));
+            Assert.Contains(ready, Hud());
             var target = host.Spawn("monster", new Vector3(0, 0, 120));
             var beyond = host.Spawn("monster", new Vector3(0, 0, 400));
             host.Aim(new Vector3(0, -0.06f, 1));
@@ -108,12 +107,12 @@ namespace Megaron.Tests
             var beam = Effects("Megaron Mega Bomb laser").Single().GetComponentInChildren<LineRenderer>();
             Assert.InRange(Vector3.Distance(beam.GetPosition(0), host.Body.GetComponent<MegaronBodyDriver>().Rig.barrelFace.position), 0f, 1.5f); // the gun recoils as it fires
             Assert.Single(Effects("Megaron Recorded Mega Bomb"));
-            Assert.True(Shown(charging));
+            Assert.Contains(charging, Hud());
             MegaronLaserInput.FindSlot(host.Body).rechargeStopwatch = 89.8f; // skips to near the end of the 90 s cooldown
             host.Frames(6);
-            Assert.True(Shown(charging));
+            Assert.Contains(charging, Hud());
             host.Frames(12);
-            Assert.True(Shown(ready));
+            Assert.Contains(ready, Hud());
             host.Press("T");
             host.Press("V");
             host.Frames(5);

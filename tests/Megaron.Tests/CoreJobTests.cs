@@ -8,13 +8,13 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Megaron.Tests.Seen;
 
 namespace Megaron.Tests;
 
 // Health warnings, meltdown, growth, radar, sound levels and the Mega Bomb, driven as the example drives them.
 public class CoreJobTests
 {
-    static AudioSource[] Sounds(string cue) => AudioSource.Playing.Where(s => s.clip.name == "Megaron_" + cue).ToArray();
     static T[] All<T>() where T : Object => Object.FindObjectsOfType<T>();
     static CharacterBody Body(GameObject go) => go.GetComponent<CharacterBody>();
 
@@ -55,7 +55,7 @@ public class CoreJobTests
             host.Health(0f);
             host.Frames(60);
             Assert.Contains("Megaron meltdown 1: 50 s countdown, voice 4 s, blast damage=375000, radius=250 m.", log.ToString());
-            var hud = GUI.LastFrame.Select(g => g.Text).ToArray();
+            var hud = Hud();
             Assert.Contains("CORE MELTDOWN — 49 s  |  250 m BLAST  |  FRIENDLY FIRE", hud);
             Assert.Contains(hud, t => t.EndsWith("EVACUATE — 230 m TO SAFETY  |  FOLLOW GREEN BEAM"));
             Assert.Equal(10, All<MegaronCoreDangerZone>().Single().GetComponentsInChildren<LineRenderer>().Count(l => l.enabled));

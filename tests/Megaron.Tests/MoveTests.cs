@@ -7,6 +7,7 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Megaron.Tests.Seen;
 
 namespace Megaron.Tests
 {
@@ -14,8 +15,6 @@ namespace Megaron.Tests
     public class MoveTests
     {
         static int Stock(MegaronHost h, string skill) => h.Body.GetComponents<GenericSkill>().Single(s => s.skillDef.skillName == skill).stock;
-        static bool Playing(string cue) => AudioSource.Playing.Any(s => s.clip.name == "Megaron_" + cue);
-        static string[] Hud() => GUI.LastFrame.Select(g => g.Text).ToArray();
         static float Yaw(MegaronHost h) => h.Body.modelLocator.modelBaseTransform.eulerAngles.y;
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
         static void Near(Vector3 expected, Vector3 actual, float within = 0.05f) => Assert.True(Vector3.Distance(expected, actual) < within, $"{actual} is not near {expected}");
@@ -115,7 +114,7 @@ namespace Megaron.Tests
             host.Frames(2);
             float metres = 800f / 720f;
             Near(new Vector3(-100f * metres, 0f, -240f * metres), Flat(body.transform.position));
-            Assert.InRange(AudioSource.Playing.Single(s => s.clip.name == "Megaron_EngineIdle").HeardVolume, 0.2f, 1f);
+            Assert.InRange(Sounds("EngineIdle").Single().HeardVolume, 0.2f, 1f);
             Assert.Equal(0, Stock(host, "MegaronTeleport"));
             Assert.DoesNotContain("Megaron teleport map", Hud());
         }
