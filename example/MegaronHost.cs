@@ -17,8 +17,9 @@ namespace Megaron.Example
 {
     public sealed class MegaronHost : IDisposable
     {
-        public const string PluginGuid = "com.cysalia.tankuniversal.megaron", SurvivorName = "TankUniversalMegaron";
-        static readonly string[] Buttons = { "M1", "M2", "Shift", "R", "E" }, ButtonNames = { "skill1", "skill2", "skill3", "skill4", "interact" };
+        public const string SurvivorName = "TankUniversalMegaron";
+        static readonly Dictionary<string, string> Buttons = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            { ["M1"] = "skill1", ["M2"] = "skill2", ["Shift"] = "skill3", ["R"] = "skill4", ["E"] = "interact" };
         readonly string configFolder;
         readonly bool ownConfig;
         HashSet<string> guiShown = new HashSet<string>();
@@ -67,8 +68,7 @@ namespace Megaron.Example
 
         void Key(string key, bool down, bool rider)
         {
-            int button = Array.FindIndex(Buttons, b => b.Equals(key, StringComparison.OrdinalIgnoreCase));
-            if (button >= 0) Controller(rider).SetButton(ButtonNames[button], down);
+            if (Buttons.TryGetValue(key, out var button)) Controller(rider).SetButton(button, down);
             else
             {
                 var code = (KeyCode)Enum.Parse(typeof(KeyCode), key, true);
@@ -122,13 +122,12 @@ namespace Megaron.Example
             return ramp;
         }
 
-        // Brings the Megaron to fraction of its full health: a monster's hit (through armor) lowers it, healing raises it.
+        // Brings the Megaron to fraction of its full health: a monster's hit (through its armor, never negative) lowers it, healing raises it.
         public void Health(float fraction)
         {
             var health = Body ? Body.healthComponent : throw new InvalidOperationException("The Megaron body is gone.");
-            float target = Mathf.Clamp01(fraction) * health.fullHealth, armor = Body.armor;
+            float target = Mathf.Clamp01(fraction) * health.fullHealth, factor = 100f / (100f + Body.armor);
             if (target > health.health) { health.Heal(target - health.health); return; }
-            float factor = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             var monster = CharacterBody.readOnlyInstancesList.FirstOrDefault(b => b && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive);
             float damage = target <= 0f ? health.fullHealth * 1000f / factor : (health.health - target) / factor;
             if (damage > 0f) health.TakeDamage(new DamageInfo { attacker = monster ? monster.gameObject : null, damage = damage, position = Body.corePosition });
@@ -206,7 +205,7 @@ namespace Megaron.Example
         bool IsEffect(GameObject g) => !g.GetComponentInParent<CharacterBody>() && (g.GetComponents<MonoBehaviour>().Any(m => m.GetType().Assembly == Plugin.Instance.GetType().Assembly) ||
             !g.transform.parent && g.GetComponentInChildren<LineRenderer>(true));
 
-        static Vector3 Centre(LineRenderer l) => Enumerable.Range(0, l.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + l.GetPosition(i)) / Mathf.Max(1, l.positionCount);
+        public static Vector3 Centre(LineRenderer l) => Enumerable.Range(0, l.positionCount).Aggregate(Vector3.zero, (sum, i) => sum + l.GetPosition(i)) / Mathf.Max(1, l.positionCount);
 
         // The particle systems, renderers and lights under t, leaving out inactive objects and effects nested in it.
         void Visuals(Transform t, List<Component> visuals)

@@ -53,7 +53,7 @@ namespace Megaron.Tests
             var ground = ray.origin + ray.direction * (ray.origin.y / -ray.direction.y);
             Assert.True(circle.enabled);
             Assert.Equal(Color.green, circle.startColor);
-            Near(ground + Vector3.up * 0.3f, Enumerable.Range(0, circle.positionCount).Aggregate(Vector3.zero, (s, i) => s + circle.GetPosition(i)) / circle.positionCount);
+            Near(ground + Vector3.up * 0.3f, MegaronHost.Centre(circle));
             host.Press("M1");
             host.Frames(5);
             Assert.Empty(Object.FindObjectsOfType<MegaronShell>());

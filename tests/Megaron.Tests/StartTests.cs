@@ -14,7 +14,7 @@ namespace Megaron.Tests
         public void StartAndSurvivorContent()
         {
             using var host = new MegaronHost();
-            Assert.Equal(MegaronHost.PluginGuid, host.Plugin.Metadata.GUID);
+            Assert.Equal("com.cysalia.tankuniversal.megaron", host.Plugin.Metadata.GUID);
             var survivor = SurvivorCatalog.FindSurvivorDef(MegaronHost.SurvivorName);
             Assert.Same(survivor.bodyPrefab, BodyCatalog.FindBodyPrefab(survivor.bodyPrefab.name));
             host.Frames(10);
