@@ -104,13 +104,12 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
-        { ConfigFile = file; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = description; }
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, ConfigDescription description)
+        { ConfigFile = file; Definition = definition; SettingType = settingType; Description = description; }
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => BoxedValue is bool b ? (b ? "true" : "false") : BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue.ToString();
         public void SetSerializedValue(string value) => BoxedValue = Parse(value, SettingType); // host: `set SECTION/KEY VALUE`
@@ -123,7 +122,7 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description) { value = Clamp(defaultValue); }
+            : base(file, definition, typeof(T), description) { value = Clamp(defaultValue); }
 
         public event EventHandler SettingChanged;
 

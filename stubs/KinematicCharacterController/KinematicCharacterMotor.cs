@@ -3,12 +3,12 @@ using UnityEngine;
 
 namespace KinematicCharacterController
 {
-    public struct HitStabilityReport { public bool IsStable; }
+    public struct HitStabilityReport { }
 
     public struct CharacterGroundingReport
     {
-        public bool FoundAnyGround, IsStableOnGround;
-        public Vector3 GroundNormal, GroundPoint;
+        public bool IsStableOnGround;
+        public Vector3 GroundNormal;
         public Collider GroundCollider;
     }
 
@@ -100,7 +100,7 @@ namespace KinematicCharacterController
                     }
                 if (hit.collider is null) { pos += move; break; }
                 pos += dir * allowed;
-                var report = new HitStabilityReport { IsStable = Vector3.Angle(hit.normal, up) <= MaxStableSlopeAngle };
+                var report = new HitStabilityReport();
                 cc.OnMovementHit(hit.collider, hit.normal, hit.point, ref report);
                 move = dir * (len - allowed);
                 move -= hit.normal * Vector3.Dot(move, hit.normal);
@@ -132,10 +132,9 @@ namespace KinematicCharacterController
             {
                 ground = new CharacterGroundingReport
                 {
-                    FoundAnyGround = true, IsStableOnGround = Vector3.Angle(g.normal, up) <= MaxStableSlopeAngle,
-                    GroundNormal = g.normal, GroundPoint = g.point, GroundCollider = g.collider,
+                    IsStableOnGround = Vector3.Angle(g.normal, up) <= MaxStableSlopeAngle, GroundNormal = g.normal, GroundCollider = g.collider,
                 };
-                var report = new HitStabilityReport { IsStable = ground.IsStableOnGround };
+                var report = new HitStabilityReport();
                 cc.OnGroundHit(g.collider, g.normal, g.point, ref report);
                 if (ground.IsStableOnGround)
                 {

@@ -326,7 +326,6 @@ namespace RoR2
             public bool down;
             bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
     }

@@ -31,7 +31,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> assets = new List<T>();
-        public int Count => assets.Count;
         public void Add(T[] newAssets) => assets.AddRange(newAssets ?? throw new ArgumentNullException(nameof(newAssets)));
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -162,7 +161,6 @@ namespace RoR2
         internal static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
         static SurvivorCatalog() => StandInLoop.Resetting += survivors.Clear;
         public static SurvivorDef FindSurvivorDef(string cachedName) => survivors.FirstOrDefault(s => s && s.cachedName == cachedName); // host
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => survivors.FirstOrDefault(s => s && s.bodyPrefab == bodyPrefab); // host
     }
 
     public class SurvivorDef : ScriptableObject

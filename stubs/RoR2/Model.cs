@@ -180,7 +180,6 @@ namespace RoR2
     public class ChildLocator : MonoBehaviour
     {
         public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
-        public Transform FindChild(string childName) => transformPairs.FirstOrDefault(p => p.name == childName).transform;
 
         public struct NameTransformPair
         {

@@ -52,7 +52,6 @@ namespace RoR2
 
     public class CharacterMaster : MonoBehaviour
     {
-        public TeamIndex teamIndex = TeamIndex.Player;
         public bool preventGameOver;
         GameObject bodyInstanceObject;
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
@@ -188,7 +187,7 @@ namespace RoR2
         // local user, and its body from bodyPrefab standing at footPosition; the first local user gets the main camera
         public static CharacterMaster SpawnPlayer(GameObject bodyPrefab, Vector3 footPosition)
         {
-            var connection = new NetworkConnection { connectionId = LocalUserManager.localUsers.Count + 1 };
+            var connection = new NetworkConnection();
             var masterObject = new GameObject("PlayerMaster");
             masterObject.AddComponent<NetworkIdentity>();
             var master = masterObject.AddComponent<CharacterMaster>();

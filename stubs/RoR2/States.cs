@@ -24,7 +24,6 @@ namespace EntityStates
         public GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected CharacterBody characterBody => outer.characterBody;
-        protected HealthComponent healthComponent => characterBody ? characterBody.healthComponent : null;
         protected InputBankTest inputBank => characterBody ? characterBody.inputBank : null;
         protected CharacterMotor characterMotor => characterBody ? characterBody.characterMotor : null;
         protected SkillLocator skillLocator => characterBody ? characterBody.skillLocator : null;

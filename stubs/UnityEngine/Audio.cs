@@ -52,7 +52,6 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         // The play position in seconds; set before Play to start part-way.
         public float time { get => m_Time; set => m_Time = clip ? Mathf.Clamp(value, 0f, clip.length) : 0f; }
-        public bool isPlaying => m_Playing;
 
         // A disabled or inactive source does not play.
         public void Play()

@@ -14,7 +14,7 @@ namespace UnityEngine
     internal static class Cloner
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        static readonly HashSet<string> bookkeeping = new HashSet<string> { "m_Destroyed", "m_Dying", "m_Info", "m_Awoken", "m_Enabled", "m_Started", "m_Seq", "m_Persistent" };
+        static readonly HashSet<string> bookkeeping = new HashSet<string> { "m_Destroyed", "m_Dying", "m_Info", "m_Awoken", "m_Enabled", "m_Started", "m_Persistent" };
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
         static readonly Dictionary<Type, bool> plainCache = new Dictionary<Type, bool>();
 

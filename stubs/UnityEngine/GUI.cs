@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter }
 
     public class GUIStyleState { public Color textColor = Color.white; }
 
@@ -54,7 +54,6 @@ namespace UnityEngine
         public static void Box(Rect position, string text) => Record("Box", position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, style);
         public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
-        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, style);
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, image ? image.name : "", null);
         public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 

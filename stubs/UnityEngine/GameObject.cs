@@ -85,7 +85,6 @@ namespace UnityEngine
         internal GameObject m_GameObject;
         internal Messages.Info m_Info;
         internal bool m_Awoken, m_Enabled, m_Started;
-        internal long m_Seq;
 
         public Component() { m_GameObject = World.Constructing; }
 
@@ -94,7 +93,6 @@ namespace UnityEngine
         internal virtual bool IsOn => true;
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);

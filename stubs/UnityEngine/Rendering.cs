@@ -32,7 +32,6 @@ namespace UnityEngine
         public Vector2[] uv { get => Copy(m_Uv); set => m_Uv = Attribute(value); }
         public Vector2[] uv2 { get => Copy(m_Uv2); set => m_Uv2 = Attribute(value); }
         public Color[] colors { get => Copy(m_Colors); set => m_Colors = Attribute(value); }
-        public Vector4[] tangents => Copy(m_Tangents);
         public int[] triangles { get => Copy(m_Triangles); set => SetTriangles(value, 0, true); }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
@@ -145,22 +144,16 @@ namespace UnityEngine
         // -1 (the default) means the shader's own queue.
         public int renderQueue { get => m_Queue >= 0 ? m_Queue : shader ? shader.m_Queue : 2000; set => m_Queue = value; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(string name) => shader && Array.IndexOf(shader.m_Properties, name) >= 0;
         // Values for names the shader lacks are kept but have no effect, as in the engine.
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public float GetFloat(string name) => Values.Get<float>(m_Values, name);
-        public Color GetColor(string name) => Values.Get<Color>(m_Values, name);
-        public Vector4 GetVector(string name) => Values.Get<Vector4>(m_Values, name);
-        public Texture GetTexture(string name) => Values.Get<Texture>(m_Values, name);
+        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -168,20 +161,11 @@ namespace UnityEngine
         internal Dictionary<string, object> m_Values = new Dictionary<string, object>();
         public void SetColor(string name, Color value) => m_Values[name] = value;
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public Color GetColor(string name) => Values.Get<Color>(m_Values, name);
-        public Vector4 GetVector(string name) => Values.Get<Vector4>(m_Values, name);
         public void Clear() => m_Values.Clear();
-    }
-
-    internal static class Values
-    {
-        internal static T Get<T>(Dictionary<string, object> values, string name) => values.TryGetValue(name, out var v) && v is T t ? t : default;
     }
 
     public class Renderer : Component
     {
-        Material[] m_Materials = new Material[0];
-        readonly List<Material> m_Instances = new List<Material>();
         Dictionary<string, object> m_Block = new Dictionary<string, object>();
 
         public bool enabled { get; set; } = true;
@@ -190,50 +174,17 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
-        public Material sharedMaterial
-        {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
-        }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        // Reading material(s) first gives this renderer its own copies of the shared materials.
-        public Material material { get => sharedMaterial = Own(sharedMaterial); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) m_Materials[i] = Own(m_Materials[i]); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-
-        Material Own(Material m)
-        {
-            if (!m || m_Instances.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            m_Instances.Add(copy);
-            return copy;
-        }
+        public Material sharedMaterial { get; set; }
 
         // The block is copied at the call, so one block can serve several renderers.
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = new Dictionary<string, object>(properties?.m_Values ?? new Dictionary<string, object>());
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.m_Values = new Dictionary<string, object>(m_Block);
     }
 
     public class MeshRenderer : Renderer { }
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-        bool m_Own;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Own = false; } }
-        // Reading mesh first gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh && !m_Own) { var copy = Instantiate(m_Mesh); copy.name = m_Mesh.name + " Instance"; m_Mesh = copy; m_Own = true; }
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public sealed class LineRenderer : Renderer
@@ -285,7 +236,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float depth { get; set; }
-        public float fieldOfView { get; set; } = 60f;
         public RenderTexture targetTexture { get; set; }
 
         static IEnumerable<Camera> Enabled => World.All<Camera>(true);

@@ -37,7 +37,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
-    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
+    public enum RenderQueue { Transparent = 3000 }
     public enum ShadowCastingMode { Off, On }
 }
 
@@ -49,8 +49,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected; // host: the UI element being typed in
+        public GameObject currentSelectedGameObject { get; }
     }
 }
 

@@ -64,7 +64,6 @@ namespace UnityEngine
         internal static readonly List<(Object obj, double due)> Pending = new List<(Object, double)>();
         internal static GameObject Constructing;
         static Component[] sorted;
-        static long seq;
 
         // Live components of type T (on active GameObjects and enabled, when activeOnly).
         internal static IEnumerable<T> All<T>(bool activeOnly) where T : class =>
@@ -73,7 +72,6 @@ namespace UnityEngine
         internal static void Register(Component c)
         {
             c.m_Info = Messages.Of(c.GetType());
-            c.m_Seq = ++seq;
             Objects.Add(c);
             Components.Add(c);
             sorted = null;
@@ -222,7 +220,6 @@ namespace UnityEngine
         internal static double timeAsDouble => inFixed ? fixedNow : now;
         public static float deltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)fixedNow;
         public static float unscaledTime => (float)unscaled;
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }

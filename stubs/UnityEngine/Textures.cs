@@ -50,9 +50,6 @@ namespace UnityEngine
             if (colors.Length != Readable().Length) throw new ArgumentException($"Texture2D.SetPixels: {colors.Length} colours for {width}x{height} pixels");
             m_Pixels = (Color[])colors.Clone();
         }
-        // Coordinates outside the texture repeat (the one wrap mode).
-        public Color GetPixel(int x, int y) => Readable()[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => Readable()[Index(x, y)] = color;
 
         // Uploading is all Apply would do; a texture made non-readable refuses pixel access from then on.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -66,7 +63,6 @@ namespace UnityEngine
             width = w; height = h; format = TextureFormat.RGBA32; m_Pixels = pixels; m_Readable = !markNonReadable;
         }
 
-        int Index(int x, int y) => (y % height + height) % height * width + (x % width + width) % width;
         Color[] Readable() => m_Readable ? m_Pixels : throw new InvalidOperationException($"Texture '{name}' is not readable");
     }
 

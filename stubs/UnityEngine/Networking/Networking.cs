@@ -13,16 +13,11 @@ namespace UnityEngine.Networking
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
         public override int GetHashCode() => (int)Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 
     // A local player's connection; messages sent to it are delivered in this process.
-    public class NetworkConnection
-    {
-        public int connectionId;
-    }
+    public class NetworkConnection { }
 
     public class NetworkIdentity : MonoBehaviour
     {
@@ -80,9 +75,7 @@ namespace UnityEngine.Networking
         readonly BinaryWriter w;
         public NetworkWriter() { w = new BinaryWriter(stream); }
 
-        public int Position => (int)stream.Position;
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => stream.GetBuffer();
 
         public void Write(byte value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
@@ -104,8 +97,6 @@ namespace UnityEngine.Networking
     {
         readonly BinaryReader r;
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer, false)); }
-
-        public int Position => (int)r.BaseStream.Position;
 
         public byte ReadByte() => r.ReadByte();
         public bool ReadBoolean() => r.ReadBoolean();
