@@ -65,7 +65,7 @@ namespace UnityEngine
                 case "MeshFilter": go.AddComponent<MeshFilter>(); break;
                 case "MeshRenderer": go.AddComponent<MeshRenderer>().sharedMaterial = Primitives.DefaultMaterial; break;
                 // The bundle's particle systems are script-driven: no emission and no play on awake.
-                case "ParticleSystem": var ps = go.AddComponent<ParticleSystem>(); ps.m_PlayOnAwake = ps.m_EmissionOn = false; break;
+                case "ParticleSystem": var ps = go.AddComponent<ParticleSystem>(); ps.main.playOnAwake = ps.emission.enabled = false; break;
                 case "Light": go.AddComponent<Light>(); break;
                 case "AudioSource": go.AddComponent<AudioSource>(); break;
             }

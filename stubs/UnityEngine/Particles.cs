@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): particle systems; live particles are simulated as data (nothing is drawn).
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -15,26 +16,9 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
     }
 
-    // The modules are views: setting a member on a module copy changes the system.
+    // The modules hold the system's settings: a module read from the system is its own, so setting a member on it changes the system.
     public sealed class ParticleSystem : Component
     {
-        float m_Duration = 5f;
-        bool m_Loop = true;
-        internal bool m_PlayOnAwake = true, m_EmissionOn = true;
-        ParticleSystemSimulationSpace m_Space;
-        int m_MaxParticles = 1000;
-        ParticleSystemCullingMode m_Culling;
-        MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation = 0f;
-        MinMaxGradient m_StartColor = Color.white;
-        MinMaxCurve m_RateOverTime = 10f, m_RateOverDistance = 0f;
-        bool m_ShapeOn = true;
-        ParticleSystemShapeType m_ShapeType;
-        float m_Angle = 25f, m_Radius = 1f;
-        bool m_SizeOn, m_ColorOn, m_VelocityOn;
-        MinMaxCurve m_Size = 1f, m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f;
-        MinMaxGradient m_Color = Color.white;
-        ParticleSystemSimulationSpace m_VelocitySpace;
-
         List<Particle> m_Particles = new List<Particle>();
         bool m_Playing, m_Emitting, m_HasLast;
         float m_Time, m_TimeDue, m_DistanceDue;
@@ -47,16 +31,15 @@ namespace UnityEngine
         // The engine gives every particle system its renderer.
         public ParticleSystem() { gameObject.AddComponent<ParticleSystemRenderer>(); }
 
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ShapeModule shape => new ShapeModule(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ShapeModule shape { get; } = new ShapeModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
 
         public bool useAutoRandomSeed { get; set; } = true;
         public uint randomSeed { get; set; }
-        public bool isPlaying => m_Playing;
         public bool isEmitting => m_Emitting;
         public int particleCount => m_Particles.Count;
 
@@ -92,27 +75,28 @@ namespace UnityEngine
         }
 
         public void SetParticles(Particle[] particles, int size) =>
-            m_Particles = particles.Take(Mathf.Min(size, m_MaxParticles)).Where(p => p.remainingLifetime > 0f).ToList();
+            m_Particles = particles.Take(Mathf.Min(size, main.maxParticles)).Where(p => p.remainingLifetime > 0f).ToList();
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
-        void OnEnable() { if (m_PlayOnAwake) Play(false); }
+        void OnEnable() { if (main.playOnAwake) Play(false); }
 
         // Live particles age and move (velocity plus velocity over lifetime) and expire; while emitting, the system
         // emits at rateOverTime and per metre moved at rateOverDistance, and a non-looping one stops after its duration.
         void Update()
         {
             float dt = Time.deltaTime;
+            var vol = velocityOverLifetime;
             for (int i = 0; i < m_Particles.Count; i++)
             {
                 var p = m_Particles[i];
                 p.remainingLifetime -= dt;
                 var v = p.velocity;
-                if (m_VelocityOn)
+                if (vol.enabled)
                 {
                     float age = 1f - p.remainingLifetime / Mathf.Max(p.startLifetime, 1e-6f), r = Unit(p.randomSeed);
-                    var extra = new Vector3(m_VelocityX.Evaluate(age, r), m_VelocityY.Evaluate(age, r), m_VelocityZ.Evaluate(age, r));
-                    if (m_VelocitySpace != m_Space) extra = m_VelocitySpace == ParticleSystemSimulationSpace.Local ? transform.rotation * extra : Quaternion.Inverse(transform.rotation) * extra;
+                    var extra = new Vector3(vol.x.Evaluate(age, r), vol.y.Evaluate(age, r), vol.z.Evaluate(age, r));
+                    if (vol.space != main.simulationSpace) extra = vol.space == ParticleSystemSimulationSpace.Local ? transform.rotation * extra : Quaternion.Inverse(transform.rotation) * extra;
                     v += extra;
                 }
                 p.position += v * dt;
@@ -122,45 +106,45 @@ namespace UnityEngine
             if (m_Emitting)
             {
                 m_Time += dt;
-                float t = m_Loop ? m_Time % m_Duration / m_Duration : Mathf.Clamp01(m_Time / m_Duration);
+                float duration = main.duration, t = main.loop ? m_Time % duration / duration : Mathf.Clamp01(m_Time / duration);
                 var here = transform.position;
-                if (m_EmissionOn)
+                if (emission.enabled)
                 {
-                    m_TimeDue += m_RateOverTime.Evaluate(t, Random()) * dt;
-                    if (m_HasLast) m_DistanceDue += m_RateOverDistance.Evaluate(t, Random()) * Vector3.Distance(here, m_Last);
+                    m_TimeDue += emission.rateOverTime.Evaluate(t, Random()) * dt;
+                    if (m_HasLast) m_DistanceDue += emission.rateOverDistance.Evaluate(t, Random()) * Vector3.Distance(here, m_Last);
                     int n = (int)m_TimeDue + (int)m_DistanceDue;
                     m_TimeDue -= (int)m_TimeDue; m_DistanceDue -= (int)m_DistanceDue;
                     Emit(n);
                 }
                 m_Last = here; m_HasLast = true;
-                if (!m_Loop && m_Time >= m_Duration) m_Emitting = false;
+                if (!main.loop && m_Time >= duration) m_Emitting = false;
             }
             if (!m_Emitting && m_Particles.Count == 0) m_Playing = false;
         }
 
         void Spawn(EmitParams e)
         {
-            if (m_Particles.Count >= m_MaxParticles) return;
-            float t = Mathf.Clamp01(m_Time / m_Duration);
+            if (m_Particles.Count >= main.maxParticles) return;
+            float t = Mathf.Clamp01(m_Time / main.duration);
             Vector3 pos = Vector3.zero, dir = Vector3.forward;
-            if (m_ShapeOn && m_ShapeType == ParticleSystemShapeType.Sphere) { dir = Direction(); pos = dir * m_Radius * Random(); }
-            else if (m_ShapeOn)
+            if (shape.enabled && shape.shapeType == ParticleSystemShapeType.Sphere) { dir = Direction(); pos = dir * shape.radius * Random(); }
+            else if (shape.enabled)
             {
                 // A cone along +Z: from a disc of the radius, leaning outward up to the angle at the rim.
-                float around = Random() * 2f * Mathf.PI, reach = Mathf.Sqrt(Random()), lean = m_Angle * Mathf.Deg2Rad * reach;
+                float around = Random() * 2f * Mathf.PI, reach = Mathf.Sqrt(Random()), lean = shape.angle * Mathf.Deg2Rad * reach;
                 var d = new Vector3(Mathf.Cos(around), Mathf.Sin(around), 0f);
-                pos = d * m_Radius * reach;
+                pos = d * shape.radius * reach;
                 dir = d * Mathf.Sin(lean) + Vector3.forward * Mathf.Cos(lean);
             }
-            var v = dir * m_StartSpeed.Evaluate(t, Random());
-            if (m_Space == ParticleSystemSimulationSpace.World) { pos = transform.TransformPoint(pos); v = transform.rotation * v; }
-            float life = e.m_Lifetime ?? m_StartLifetime.Evaluate(t, Random());
+            var v = dir * main.startSpeed.Evaluate(t, Random());
+            if (main.simulationSpace == ParticleSystemSimulationSpace.World) { pos = transform.TransformPoint(pos); v = transform.rotation * v; }
+            float life = e.m_Lifetime ?? main.startLifetime.Evaluate(t, Random());
             var p = new Particle
             {
-                position = e.m_Position ?? pos, velocity = e.m_Velocity ?? v, startColor = e.m_Color ?? m_StartColor.Evaluate(Random()),
-                rotation = m_StartRotation.Evaluate(t, Random()) * Mathf.Rad2Deg, startLifetime = life, remainingLifetime = life, randomSeed = Next(),
+                position = e.m_Position ?? pos, velocity = e.m_Velocity ?? v, startColor = e.m_Color ?? main.startColor.Evaluate(Random()),
+                rotation = main.startRotation.Evaluate(t, Random()) * Mathf.Rad2Deg, startLifetime = life, remainingLifetime = life, randomSeed = Next(),
+                startSize3D = Vector3.one * (e.m_Size ?? main.startSize.Evaluate(t, Random())),
             };
-            p.startSize = e.m_Size ?? m_StartSize.Evaluate(t, Random());
             if (life > 0f) m_Particles.Add(p);
         }
 
@@ -179,7 +163,6 @@ namespace UnityEngine
             public Color startColor;
             public float rotation, startLifetime, remainingLifetime;
             public uint randomSeed;
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
         }
 
         // Each member that is set overrides the system's own value for the emitted particles.
@@ -217,67 +200,63 @@ namespace UnityEngine
             internal Color Evaluate(float time) => m_Gradient != null ? m_Gradient.Evaluate(time) : m_Color;
         }
 
-        public struct MainModule
+        [Serializable]
+        public sealed class MainModule
         {
-            readonly ParticleSystem s;
-            internal MainModule(ParticleSystem s) { this.s = s; }
-            public float duration { get => s.m_Duration; set => s.m_Duration = Mathf.Max(0.05f, value); }
-            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.m_Space; set => s.m_Space = value; }
-            public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = Mathf.Max(0, value); }
-            public ParticleSystemCullingMode cullingMode { get => s.m_Culling; set => s.m_Culling = value; }
-            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
-            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
-            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
+            float m_Duration = 5f;
+            int m_MaxParticles = 1000;
+            public float duration { get => m_Duration; set => m_Duration = Mathf.Max(0.05f, value); }
+            public bool loop { get; set; } = true;
+            public bool playOnAwake { get; set; } = true;
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public int maxParticles { get => m_MaxParticles; set => m_MaxParticles = Mathf.Max(0, value); }
+            public ParticleSystemCullingMode cullingMode { get; set; }
+            public MinMaxCurve startLifetime { get; set; } = 5f;
+            public MinMaxCurve startSpeed { get; set; } = 5f;
+            public MinMaxCurve startSize { get; set; } = 1f;
+            public MinMaxCurve startRotation { get; set; } = 0f;
+            public MinMaxGradient startColor { get; set; } = Color.white;
         }
 
-        public struct EmissionModule
+        [Serializable]
+        public sealed class EmissionModule
         {
-            readonly ParticleSystem s;
-            internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_EmissionOn; set => s.m_EmissionOn = value; }
-            public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => s.m_RateOverDistance; set => s.m_RateOverDistance = value; }
+            public bool enabled { get; set; } = true;
+            public MinMaxCurve rateOverTime { get; set; } = 10f;
+            public MinMaxCurve rateOverDistance { get; set; } = 0f;
         }
 
-        public struct ShapeModule
+        [Serializable]
+        public sealed class ShapeModule
         {
-            readonly ParticleSystem s;
-            internal ShapeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_ShapeOn; set => s.m_ShapeOn = value; }
-            public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
-            public float angle { get => s.m_Angle; set => s.m_Angle = value; }
-            public float radius { get => s.m_Radius; set => s.m_Radius = value; }
+            public bool enabled { get; set; } = true;
+            public ParticleSystemShapeType shapeType { get; set; }
+            public float angle { get; set; } = 25f;
+            public float radius { get; set; } = 1f;
         }
 
-        public struct SizeOverLifetimeModule
+        [Serializable]
+        public sealed class SizeOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_SizeOn; set => s.m_SizeOn = value; }
-            public MinMaxCurve size { get => s.m_Size; set => s.m_Size = value; }
+            public bool enabled { get; set; }
+            public MinMaxCurve size { get; set; } = 1f;
         }
 
-        public struct ColorOverLifetimeModule
+        [Serializable]
+        public sealed class ColorOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_ColorOn; set => s.m_ColorOn = value; }
-            public MinMaxGradient color { get => s.m_Color; set => s.m_Color = value; }
+            public bool enabled { get; set; }
+            public MinMaxGradient color { get; set; } = Color.white;
         }
 
-        public struct VelocityOverLifetimeModule
+        [Serializable]
+        public sealed class VelocityOverLifetimeModule
         {
-            readonly ParticleSystem s;
-            internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_VelocityOn; set => s.m_VelocityOn = value; }
-            public ParticleSystemSimulationSpace space { get => s.m_VelocitySpace; set => s.m_VelocitySpace = value; }
-            public MinMaxCurve x { get => s.m_VelocityX; set => s.m_VelocityX = value; }
-            public MinMaxCurve y { get => s.m_VelocityY; set => s.m_VelocityY = value; }
-            public MinMaxCurve z { get => s.m_VelocityZ; set => s.m_VelocityZ = value; }
+            public bool enabled { get; set; }
+            public ParticleSystemSimulationSpace space { get; set; }
+            public MinMaxCurve x { get; set; } = 0f;
+            public MinMaxCurve y { get; set; } = 0f;
+            public MinMaxCurve z { get; set; } = 0f;
         }
     }
 }
