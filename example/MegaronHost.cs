@@ -232,10 +232,13 @@ namespace Megaron.Example
         }
 
         // The game closes: every object is destroyed (the plug-in's OnDestroy runs).
+        // Quitting; what the mod's engine messages threw during the session (already printed) fails the end of it.
         public void Dispose()
         {
+            var errors = StandInLoop.Errors.ToList();
             StandInLoop.Reset();
             if (ownConfig && Directory.Exists(configFolder)) Directory.Delete(configFolder, true);
+            if (errors.Count > 0) throw new AggregateException("Engine messages threw during the session.", errors);
         }
     }
 }
