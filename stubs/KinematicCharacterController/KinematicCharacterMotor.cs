@@ -112,7 +112,7 @@ namespace KinematicCharacterController
             // contact is ground, which the probe below handles.
             Vector3 low = pos + up * (CapsuleYOffset - axis), high = pos + up * (CapsuleYOffset + axis);
             var box = new Bounds((low + high) * 0.5f, Physics.Abs(high - low) + Vector3.one * 2f * r);
-            foreach (var c in World.All<Collider>(true))
+            foreach (var c in World.All<Collider>())
             {
                 if (c.isTrigger || !Touches(box, c.bounds) || !Blocks(c)) continue;
                 var d = -c.Nearest(low, high, out var onAxis) + onAxis;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using R2API.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

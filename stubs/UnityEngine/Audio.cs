@@ -64,7 +64,7 @@ namespace UnityEngine
         public void Stop() { m_Playing = false; m_Time = 0f; }
 
         // host: the sources playing now.
-        public static AudioSource[] Playing => World.All<AudioSource>(true).Where(s => s.m_Playing).ToArray();
+        public static AudioSource[] Playing => World.All<AudioSource>().Where(s => s.m_Playing).ToArray();
 
         // host: the level heard at the (first enabled) AudioListener: volume, unless muted, with its 3D share (spatialBlend)
         // attenuated over distance by the rolloff; 0 when nothing plays or no listener is present.
@@ -72,7 +72,7 @@ namespace UnityEngine
         {
             get
             {
-                var listener = World.All<AudioListener>(true).FirstOrDefault();
+                var listener = World.All<AudioListener>().FirstOrDefault();
                 if (!m_Playing || mute || !listener) return 0f;
                 float d = Vector3.Distance(transform.position, listener.transform.position), near = Mathf.Max(minDistance, 1e-4f);
                 float fall = rolloffMode == AudioRolloffMode.Linear

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): the collider shapes that physics queries test exactly.
+using System;
 using static UnityEngine.Physics;
 
 namespace UnityEngine
@@ -13,11 +14,18 @@ namespace UnityEngine
 
         // World-space shape tests. Ray takes a unit direction; a ray starting inside a solid does not hit it.
         internal abstract bool Ray(Vector3 o, Vector3 d, float max, out float t, out Vector3 n);
-        internal abstract Vector3 Closest(Vector3 p); // the solid's point nearest to p (p itself inside)
+        // The solid's point nearest to a point (the point itself inside), for the collider where it is now.
+        internal abstract Func<Vector3, Vector3> Closest();
+        internal Vector3 Closest(Vector3 p) => Closest()(p);
         internal abstract Bounds Extent();
 
         // The collider's point nearest to the segment a-b, and the segment's point nearest to it.
-        internal virtual Vector3 Nearest(Vector3 a, Vector3 b, out Vector3 onSegment) { onSegment = SegmentPoint(a, b, Closest); return Closest(onSegment); }
+        internal virtual Vector3 Nearest(Vector3 a, Vector3 b, out Vector3 onSegment)
+        {
+            var closest = Closest();
+            onSegment = SegmentPoint(a, b, closest);
+            return closest(onSegment);
+        }
         internal bool Overlaps(Vector3 a, Vector3 b, float r) => (Nearest(a, b, out var s) - s).magnitude < r;
     }
 
@@ -52,11 +60,15 @@ namespace UnityEngine
             return true;
         }
 
-        internal override Vector3 Closest(Vector3 p)
+        internal override Func<Vector3, Vector3> Closest()
         {
             Frame(out var c, out var q, out var e);
-            var l = Quaternion.Inverse(q) * (p - c);
-            return c + q * new Vector3(Mathf.Clamp(l.x, -e.x, e.x), Mathf.Clamp(l.y, -e.y, e.y), Mathf.Clamp(l.z, -e.z, e.z));
+            var inv = Quaternion.Inverse(q);
+            return p =>
+            {
+                var l = inv * (p - c);
+                return c + q * new Vector3(Mathf.Clamp(l.x, -e.x, e.x), Mathf.Clamp(l.y, -e.y, e.y), Mathf.Clamp(l.z, -e.z, e.z));
+            };
         }
 
         internal override Bounds Extent()
@@ -85,10 +97,10 @@ namespace UnityEngine
             return hit;
         }
 
-        internal override Vector3 Closest(Vector3 p)
+        internal override Func<Vector3, Vector3> Closest()
         {
             Frame(out var c, out var r);
-            return (p - c).magnitude <= r ? p : c + (p - c).normalized * r;
+            return p => (p - c).magnitude <= r ? p : c + (p - c).normalized * r;
         }
 
         internal override Bounds Extent() { Frame(out var c, out var r); return new Bounds(c, Vector3.one * 2f * r); }
@@ -136,11 +148,14 @@ namespace UnityEngine
             return true;
         }
 
-        internal override Vector3 Closest(Vector3 p)
+        internal override Func<Vector3, Vector3> Closest()
         {
             Frame(out var a, out var b, out var r);
-            var s = OnSegment(p, a, b);
-            return (p - s).magnitude <= r ? p : s + (p - s).normalized * r;
+            return p =>
+            {
+                var s = OnSegment(p, a, b);
+                return (p - s).magnitude <= r ? p : s + (p - s).normalized * r;
+            };
         }
 
         internal override Bounds Extent() { Frame(out var a, out var b, out var r); return new Bounds((a + b) * 0.5f, Abs(b - a) + Vector3.one * 2f * r); }

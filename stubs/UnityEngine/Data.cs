@@ -47,12 +47,13 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
-        public void Encapsulate(Vector3 point)
+        // The smallest box holding the points; a box of no size at none when there are no points.
+        internal static Bounds Enclosing(Vector3[] points, Vector3 none)
         {
-            var lo = Min(min, point);
-            var hi = Max(max, point);
-            center = (lo + hi) * 0.5f;
-            extents = (hi - lo) * 0.5f;
+            if (points.Length == 0) return new Bounds(none, Vector3.zero);
+            Vector3 lo = points[0], hi = points[0];
+            foreach (var p in points) { lo = Min(lo, p); hi = Max(hi, p); }
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
         static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): the mesh collider, tested triangle by triangle.
-using System.Linq;
+using System;
 using static UnityEngine.Physics;
 
 namespace UnityEngine
@@ -11,7 +11,27 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public bool convex;
 
-        Vector3[] Vertices() { var m = transform.localToWorldMatrix; return sharedMesh.vertices.Select(v => m.MultiplyPoint3x4(v)).ToArray(); }
+        // The world-space vertices and their bounds, kept while the mesh's vertex array and the collider's pose stay the same.
+        Vector3[] m_Local, m_World;
+        Matrix4x4 m_Pose;
+        Bounds m_Bounds;
+
+        Vector3[] Vertices()
+        {
+            var m = transform.localToWorldMatrix;
+            if (m_Local != sharedMesh.m_Vertices || !Same(m, m_Pose))
+            {
+                m_Local = sharedMesh.m_Vertices; m_Pose = m;
+                m_World = Array.ConvertAll(m_Local, v => m.MultiplyPoint3x4(v));
+                m_Bounds = Bounds.Enclosing(m_World, transform.position);
+            }
+            return m_World;
+        }
+
+        // The rows that place a point (the last row of a pose is 0 0 0 1).
+        static bool Same(Matrix4x4 a, Matrix4x4 b) =>
+            a.m00 == b.m00 && a.m01 == b.m01 && a.m02 == b.m02 && a.m03 == b.m03 && a.m10 == b.m10 && a.m11 == b.m11 &&
+            a.m12 == b.m12 && a.m13 == b.m13 && a.m20 == b.m20 && a.m21 == b.m21 && a.m22 == b.m22 && a.m23 == b.m23;
 
         bool Inside(Vector3 p, Vector3[] v, int[] tri)
         {
@@ -34,7 +54,7 @@ namespace UnityEngine
         {
             t = max; n = default;
             if (!sharedMesh) return false;
-            Vector3[] v = Vertices(); int[] tri = sharedMesh.triangles; bool hit = false;
+            Vector3[] v = Vertices(); int[] tri = sharedMesh.m_Triangles; bool hit = false;
             if (convex && Inside(o, v, tri)) return false;
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
@@ -51,13 +71,13 @@ namespace UnityEngine
             return hit;
         }
 
-        internal override Vector3 Closest(Vector3 p) => Nearest(p, p, out _);
+        internal override Func<Vector3, Vector3> Closest() => p => Nearest(p, p, out _);
 
         internal override Vector3 Nearest(Vector3 a, Vector3 b, out Vector3 onSegment)
         {
             onSegment = a; var best = a + Vector3.one * 1e18f;
             if (!sharedMesh) return best;
-            Vector3[] v = Vertices(); int[] tri = sharedMesh.triangles;
+            Vector3[] v = Vertices(); int[] tri = sharedMesh.m_Triangles;
             if (convex && Inside(a, v, tri)) return onSegment = a;
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
@@ -69,10 +89,9 @@ namespace UnityEngine
 
         internal override Bounds Extent()
         {
-            var v = sharedMesh ? Vertices() : new Vector3[0];
-            var b = new Bounds(v.Length > 0 ? v[0] : transform.position, Vector3.zero);
-            foreach (var x in v) b.Encapsulate(x);
-            return b;
+            if (!sharedMesh) return new Bounds(transform.position, Vector3.zero);
+            Vertices();
+            return m_Bounds;
         }
     }
 }

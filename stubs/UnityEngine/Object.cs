@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Object lifetime, ScriptableObject and the script attributes.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
@@ -39,7 +38,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object =>
             typeof(GameObject).IsAssignableFrom(typeof(T))
                 ? World.GameObjects.Where(g => g && g.activeInHierarchy).OfType<T>().ToArray()
-                : World.Components.Where(c => c && c.m_GameObject.activeInHierarchy).OfType<T>().ToArray();
+                : World.OfType(typeof(T)).Where(c => c && c.m_GameObject.activeInHierarchy).OfType<T>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>

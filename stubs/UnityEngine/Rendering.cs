@@ -7,11 +7,13 @@ namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
+        // Replaced, never changed in place: the mesh collider knows a new vertex array by its reference.
+        internal Vector3[] m_Vertices = new Vector3[0];
+        internal int[] m_Triangles = new int[0];
+        Vector3[] m_Normals = new Vector3[0];
         Vector2[] m_Uv = new Vector2[0], m_Uv2 = new Vector2[0];
         Color[] m_Colors = new Color[0];
         Vector4[] m_Tangents = new Vector4[0];
-        int[] m_Triangles = new int[0];
         internal bool m_Dynamic;
 
         public Bounds bounds { get; set; }
@@ -23,7 +25,8 @@ namespace UnityEngine
             get => Copy(m_Vertices);
             set
             {
-                if (m_Triangles.Any(i => i >= value.Length)) throw new ArgumentException("Mesh.vertices: the triangles reference vertices beyond the new array");
+                // The triangles fit the current vertices, so only fewer vertices can leave one pointing past the end.
+                if (value.Length < m_Vertices.Length && m_Triangles.Any(i => i >= value.Length)) throw new ArgumentException("Mesh.vertices: the triangles reference vertices beyond the new array");
                 if (value.Length != m_Vertices.Length) { Fit(ref m_Normals, value.Length); Fit(ref m_Uv, value.Length); Fit(ref m_Uv2, value.Length); Fit(ref m_Colors, value.Length); Fit(ref m_Tangents, value.Length); }
                 m_Vertices = Copy(value);
             }
@@ -44,12 +47,7 @@ namespace UnityEngine
 
         public void MarkDynamic() => m_Dynamic = true;
 
-        public void RecalculateBounds()
-        {
-            var b = new Bounds(vertexCount > 0 ? m_Vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in m_Vertices) b.Encapsulate(v);
-            bounds = b;
-        }
+        public void RecalculateBounds() => bounds = Bounds.Enclosing(m_Vertices, Vector3.zero);
 
         // Each vertex gets the sum of the (area-weighted) normals of the triangles using it; front faces wind clockwise.
         public void RecalculateNormals()
@@ -61,7 +59,8 @@ namespace UnityEngine
                 var face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
                 n[a] += face; n[b] += face; n[c] += face;
             }
-            m_Normals = n.Select(v => v.normalized).ToArray();
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            m_Normals = n;
         }
 
         // Tangents follow the direction of increasing u, orthogonal to the normal; w = ±1 gives the bitangent's side.
@@ -238,7 +237,7 @@ namespace UnityEngine
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
-        static IEnumerable<Camera> Enabled => World.All<Camera>(true);
+        static IEnumerable<Camera> Enabled => World.All<Camera>();
         // The first enabled camera whose GameObject is tagged "MainCamera".
         public static Camera main => Enabled.FirstOrDefault(c => c.gameObject.tag == "MainCamera");
         public static int allCamerasCount => Enabled.Count();

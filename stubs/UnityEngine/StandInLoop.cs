@@ -63,18 +63,26 @@ namespace UnityEngine
         internal static readonly List<Component> Components = new List<Component>();
         internal static readonly List<(Object obj, double due)> Pending = new List<(Object, double)>();
         internal static GameObject Constructing;
+        // Kept until the components change: in frame order, and by type for the queries.
         static Component[] sorted;
+        static readonly Dictionary<Type, Component[]> ofType = new Dictionary<Type, Component[]>();
 
-        // Live components of type T (on active GameObjects and enabled, when activeOnly).
-        internal static IEnumerable<T> All<T>(bool activeOnly) where T : class =>
-            Components.Where(c => c is T).ToArray().Where(c => c && (!activeOnly || c.m_GameObject.activeInHierarchy && c.IsOn)).OfType<T>();
+        internal static Component[] OfType(Type type)
+        {
+            if (!ofType.TryGetValue(type, out var all)) ofType[type] = all = Components.Where(type.IsInstanceOfType).ToArray();
+            return all;
+        }
+
+        // The enabled live components of type T on active GameObjects.
+        internal static IEnumerable<T> All<T>() where T : class =>
+            OfType(typeof(T)).Where(c => c && c.m_GameObject.activeInHierarchy && c.IsOn).OfType<T>();
 
         internal static void Register(Component c)
         {
             c.m_Info = Messages.Of(c.GetType());
             Objects.Add(c);
             Components.Add(c);
-            sorted = null;
+            Changed();
         }
 
         // Brings one component's Awake/OnEnable/OnDisable state in line with its object's activity.
@@ -156,14 +164,16 @@ namespace UnityEngine
             c.m_Destroyed = true;
             Objects.Remove(c);
             Components.Remove(c);
-            sorted = null;
+            Changed();
         }
 
         internal static void Clear()
         {
             Objects.Clear(); GameObjects.Clear(); Components.Clear(); Pending.Clear();
-            sorted = null;
+            Changed();
         }
+
+        static void Changed() { sorted = null; ofType.Clear(); }
     }
 
     internal static class Messages
