@@ -37,7 +37,7 @@ namespace KinematicCharacterController
         public CapsuleCollider Capsule;
         public float CapsuleRadius = 0.5f, CapsuleHeight = 2f, CapsuleYOffset;
         public float MaxStableSlopeAngle = 60f;
-        public float SimulatedCharacterMass = 1f; // kept for the controller; no rigidbodies are pushed
+        public float SimulatedCharacterMass = 1f; // the mod sets it by name; nothing reads it, as no rigidbodies are pushed here
         public Vector3 BaseVelocity;
         public CharacterGroundingReport GroundingStatus;
 

@@ -23,7 +23,7 @@ namespace R2API
         // The clone sits under an inactive holder, so it never wakes; its own active state stays as the original's.
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
         {
-            if (!holder) { holder = new GameObject("PrefabAPI clones"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder); }
+            if (!holder) holder = World.InertHolder("PrefabAPI clones");
             var clone = UnityEngine.Object.Instantiate(g, holder.transform, false);
             clone.name = nameToSet;
             if (registerNetwork) NetworkPrefabs.Add(clone);

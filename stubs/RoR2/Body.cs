@@ -17,7 +17,7 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.None;
     }
 
-    // Stats are base + level × (level − 1), recalculated at the next fixed step after MarkAllStatsDirty (or a buff change).
+    // Each stat is its base value + its per-level value × (level − 1), recalculated at the next fixed step after MarkAllStatsDirty (or a buff change).
     public class CharacterBody : MonoBehaviour
     {
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
@@ -146,9 +146,7 @@ namespace RoR2
         CharacterBody owner;
         public CharacterBody body => owner ? owner : owner = GetComponent<CharacterBody>();
         public float fullHealth => body ? body.maxHealth : 0f;
-        public float combinedHealth => health;
-        public float fullCombinedHealth => fullHealth;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
+        public float combinedHealthFraction => fullHealth > 0f ? health / fullHealth : 0f;
         public bool alive => health > 0f;
 
         void FixedUpdate()
@@ -314,12 +312,11 @@ namespace RoR2
         public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint;
         public Vector3 moveVector, aimDirection = Vector3.forward;
 
-        public Vector3 aimOrigin
+        public Ray GetAimRay()
         {
-            get { var body = GetComponent<CharacterBody>(); return body && body.aimOriginTransform ? body.aimOriginTransform.position : transform.position; }
+            var body = GetComponent<CharacterBody>();
+            return new Ray(body && body.aimOriginTransform ? body.aimOriginTransform.position : transform.position, aimDirection);
         }
-
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
 
         public struct ButtonState
         {

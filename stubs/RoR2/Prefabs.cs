@@ -43,7 +43,7 @@ namespace RoR2
 
         static GameObject Root(string name)
         {
-            if (!holder) { holder = new GameObject("LegacyResources"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder); }
+            if (!holder) holder = World.InertHolder("LegacyResources");
             return Child(holder.transform, name, Vector3.zero).gameObject;
         }
 

@@ -20,7 +20,7 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float age, fixedAge;
+        public float fixedAge;
         public GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected CharacterBody characterBody => outer.characterBody;
@@ -33,7 +33,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
         // The base state carries no data of its own on the wire.
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
@@ -113,8 +112,6 @@ namespace RoR2
             if (nextState != null) SetState(nextState);
             state?.FixedUpdate();
         }
-
-        void Update() => state?.Update();
 
         void OnDestroy() { state?.OnExit(); state = null; }
 

@@ -10,7 +10,15 @@ namespace UnityEngine
     // that child (and any missing parts of its path) with those components. Blank lines are skipped.
     public sealed class AssetBundle : Object
     {
-        static readonly string[] Kinds = { "MeshFilter", "MeshRenderer", "ParticleSystem", "Light", "AudioSource" };
+        // The components a line can name. The bundle's particle systems are script-driven: no emission and no play on awake.
+        static readonly Dictionary<string, Action<GameObject>> Kinds = new Dictionary<string, Action<GameObject>>
+        {
+            ["MeshFilter"] = go => go.AddComponent<MeshFilter>(),
+            ["MeshRenderer"] = go => go.AddComponent<MeshRenderer>().sharedMaterial = Primitives.DefaultMaterial,
+            ["ParticleSystem"] = go => { var ps = go.AddComponent<ParticleSystem>(); ps.main.playOnAwake = ps.emission.enabled = false; },
+            ["Light"] = go => go.AddComponent<Light>(),
+            ["AudioSource"] = go => go.AddComponent<AudioSource>(),
+        };
         Dictionary<string, List<string[]>> m_Assets;
         readonly Dictionary<string, GameObject> m_Loaded = new Dictionary<string, GameObject>();
         GameObject m_Holder;
@@ -30,7 +38,7 @@ namespace UnityEngine
                 var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
                 if (words[0] == "asset" && words.Length == 2) assets[words[1]] = current = new List<string[]>();
-                else if (current != null && words.Skip(1).All(Kinds.Contains)) current.Add(words);
+                else if (current != null && words.Skip(1).All(Kinds.ContainsKey)) current.Add(words);
                 else return null;
             }
             return assets.Count == 0 ? null : new AssetBundle { m_Name = Path.GetFileName(path), m_Assets = assets };
@@ -41,7 +49,7 @@ namespace UnityEngine
         {
             if (m_Assets == null || !m_Assets.TryGetValue(name, out var nodes) || !typeof(T).IsAssignableFrom(typeof(GameObject))) return null;
             if (m_Loaded.TryGetValue(name, out var built) && built) return built as T;
-            if (!m_Holder) { m_Holder = new GameObject(m_Name + " (loaded assets)"); m_Holder.SetActive(false); DontDestroyOnLoad(m_Holder); }
+            if (!m_Holder) m_Holder = World.InertHolder(m_Name + " (loaded assets)");
             var root = new GameObject(Path.GetFileNameWithoutExtension(name));
             root.transform.SetParent(m_Holder.transform, false);
             foreach (var node in nodes)
@@ -53,22 +61,9 @@ namespace UnityEngine
                     if (!next) { next = new GameObject(part).transform; next.SetParent(t, false); }
                     t = next;
                 }
-                foreach (var kind in node.Skip(1)) Add(t.gameObject, kind);
+                foreach (var kind in node.Skip(1)) Kinds[kind](t.gameObject);
             }
             return (m_Loaded[name] = root) as T;
-        }
-
-        static void Add(GameObject go, string kind)
-        {
-            switch (kind)
-            {
-                case "MeshFilter": go.AddComponent<MeshFilter>(); break;
-                case "MeshRenderer": go.AddComponent<MeshRenderer>().sharedMaterial = Primitives.DefaultMaterial; break;
-                // The bundle's particle systems are script-driven: no emission and no play on awake.
-                case "ParticleSystem": var ps = go.AddComponent<ParticleSystem>(); ps.main.playOnAwake = ps.emission.enabled = false; break;
-                case "Light": go.AddComponent<Light>(); break;
-                case "AudioSource": go.AddComponent<AudioSource>(); break;
-            }
         }
 
         // true destroys the prefabs built from the bundle; false leaves them (and their instances) alive. The bundle is gone either way.

@@ -41,7 +41,6 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
@@ -85,12 +84,12 @@ namespace UnityEngine
         void OnEnable() { if (playOnAwake) Play(); }
         void OnDisable() => Stop();
 
-        // Audio runs in real time at the pitch; a non-looping source stops at the clip's end.
+        // Audio runs in real time; a non-looping source stops at the clip's end.
         void Update()
         {
             if (!m_Playing) return;
             if (!clip) { Stop(); return; }
-            m_Time += Time.unscaledDeltaTime * pitch;
+            m_Time += Time.unscaledDeltaTime;
             if (m_Time < clip.length) return;
             if (loop) m_Time %= clip.length;
             else Stop();

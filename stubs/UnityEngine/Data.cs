@@ -44,8 +44,6 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
 
         // The smallest box holding the points; a box of no size at none when there are no points.
         internal static Bounds Enclosing(Vector3[] points, Vector3 none)

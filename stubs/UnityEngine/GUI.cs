@@ -6,28 +6,23 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold }
     public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter }
 
-    public class GUIStyleState { public Color textColor = Color.white; }
-
     public class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap;
-            normal = new GUIStyleState { textColor = other.normal.textColor };
+            fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle;
         }
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
         public FontStyle fontStyle { get; set; }
-        public bool wordWrap { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
 
     public class GUISkin
     {
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
+        public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
@@ -55,11 +50,9 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, style);
         public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, image ? image.name : "", null);
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-
-        public static bool Button(Rect position, string text, GUIStyle style)
+        public static bool Button(Rect position, string text)
         {
-            Record("Button", position, text, style);
+            Record("Button", position, text, skin.button);
             if (frameClick is Vector2 p && position.Contains(p)) { frameClick = null; return true; }
             return false;
         }

@@ -13,7 +13,7 @@ namespace UnityEngine
         Mouse0, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 
-    // Key-down/up are the transitions between the host's held keys seen at the start of this frame and the last.
+    // A key is down in the frame at whose start the host holds it and at the last frame's start did not.
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
@@ -26,9 +26,8 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool GetKey(KeyCode key) => now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => now.Contains(key) && !before.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => now.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         internal static void BeginFrame()

@@ -142,14 +142,13 @@ namespace UnityEngine
         public Shader shader { get; set; }
         // -1 (the default) means the shader's own queue.
         public int renderQueue { get => m_Queue >= 0 ? m_Queue : shader ? shader.m_Queue : 2000; set => m_Queue = value; }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture { get => m_Values.TryGetValue("_MainTex", out var v) ? v as Texture : null; set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => shader && Array.IndexOf(shader.m_Properties, name) >= 0;
         // Values for names the shader lacks are kept but have no effect, as in the engine.
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetColor(string name, Color value) => m_Values[name] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out var v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);

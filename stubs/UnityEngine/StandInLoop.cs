@@ -85,6 +85,15 @@ namespace UnityEngine
             Changed();
         }
 
+        // A root that stays inactive and across scenes: prefabs kept under it never wake.
+        internal static GameObject InertHolder(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            Object.DontDestroyOnLoad(go);
+            return go;
+        }
+
         // Brings one component's Awake/OnEnable/OnDisable state in line with its object's activity.
         internal static void Sync(Component c)
         {

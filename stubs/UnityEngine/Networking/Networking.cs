@@ -47,7 +47,7 @@ namespace UnityEngine.Networking
             if (!active) throw new InvalidOperationException("NetworkServer is not active; cannot spawn " + obj);
             var identity = obj.GetComponent<NetworkIdentity>();
             if (!identity) throw new ArgumentException(obj + " has no NetworkIdentity");
-            if (spawned.TryGetValue(identity.netId.Value, out var known) && ReferenceEquals(known, identity)) return;
+            if (Known(identity)) return;
             identity.Spawned(++lastId, conn);
             spawned[lastId] = identity;
         }
@@ -57,10 +57,9 @@ namespace UnityEngine.Networking
         public static GameObject FindLocalObject(NetworkInstanceId netId) =>
             spawned.TryGetValue(netId.Value, out var identity) && identity ? identity.gameObject : null;
 
-        internal static void Forget(NetworkIdentity identity)
-        {
-            if (spawned.TryGetValue(identity.netId.Value, out var known) && ReferenceEquals(known, identity)) spawned.Remove(identity.netId.Value);
-        }
+        internal static void Forget(NetworkIdentity identity) { if (Known(identity)) spawned.Remove(identity.netId.Value); }
+
+        static bool Known(NetworkIdentity identity) => spawned.TryGetValue(identity.netId.Value, out var known) && ReferenceEquals(known, identity);
     }
 
     public static class ClientScene
