@@ -29,8 +29,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string location) { Metadata = metadata; Location = location; }
-        public BepInPlugin Metadata { get; }
+        internal PluginInfo(string location) { Location = location; }
         public string Location { get; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
@@ -41,7 +40,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) && info.Instance == null ? info : new PluginInfo(meta, GetType().Assembly.Location);
+            Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) && info.Instance == null ? info : new PluginInfo(GetType().Assembly.Location);
             Info.Instance = this;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Chainloader.ConfigPath, meta.GUID + ".cfg"));
@@ -67,8 +66,8 @@ namespace BepInEx.Bootstrap
         static void AddLibraries()
         {
             string stubs = typeof(Chainloader).Assembly.Location;
-            PluginInfos["com.rune580.riskofoptions"] = new PluginInfo(new BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "1.0.0"), stubs);
-            PluginInfos["com.bepis.r2api"] = new PluginInfo(new BepInPlugin("com.bepis.r2api", "R2API", "1.0.0"), stubs);
+            PluginInfos["com.rune580.riskofoptions"] = new PluginInfo(stubs);
+            PluginInfos["com.bepis.r2api"] = new PluginInfo(stubs);
         }
 
         // host: loads the [BepInPlugin] class of the DLL at path as the loader does; null when it cannot load.
@@ -83,10 +82,9 @@ namespace BepInEx.Bootstrap
             var missing = type.GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID).Where(g => !PluginInfos.ContainsKey(g)).ToArray();
             if (missing.Length > 0) { Log.LogError($"Could not load [{meta.Name} {meta.Version}] because it has missing dependencies: {string.Join(", ", missing)}"); return null; }
             if (!manager) { manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(manager); }
-            var info = PluginInfos[meta.GUID] = new PluginInfo(meta, path);
+            var info = PluginInfos[meta.GUID] = new PluginInfo(path);
             Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-            try { manager.AddComponent(type); }
-            catch (Exception e) { PluginInfos.Remove(meta.GUID); Log.LogError($"Error loading [{meta.Name} {meta.Version}]: {e}"); return null; }
+            manager.AddComponent(type);
             return info;
         }
     }

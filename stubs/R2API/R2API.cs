@@ -9,16 +9,12 @@ namespace R2API
 {
     public static class LanguageAPI
     {
-        public static Dictionary<string, string> Tokens { get; } = new Dictionary<string, string>(); // host: token → text
-        static LanguageAPI() { StandInLoop.Resetting += () => Tokens.Clear(); }
-        public static void Add(string key, string value) => Tokens[key] = value;
+        public static void Add(string key, string value) { } // the game's text table: nothing here shows a token's text
     }
 
     public static class PrefabAPI
     {
         static GameObject holder;
-        public static List<GameObject> NetworkPrefabs { get; } = new List<GameObject>(); // host: clones registered as network-spawnable
-        static PrefabAPI() { StandInLoop.Resetting += () => NetworkPrefabs.Clear(); }
 
         // The clone sits under an inactive holder, so it never wakes; its own active state stays as the original's.
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
@@ -26,7 +22,6 @@ namespace R2API
             if (!holder) holder = World.InertHolder("PrefabAPI clones");
             var clone = UnityEngine.Object.Instantiate(g, holder.transform, false);
             clone.name = nameToSet;
-            if (registerNetwork) NetworkPrefabs.Add(clone);
             return clone;
         }
     }

@@ -41,7 +41,6 @@ namespace RoR2
         public float regen { get; private set; }
         public float moveSpeed { get; private set; }
         public float damage { get; private set; }
-        public float attackSpeed { get; private set; }
         public float crit { get; private set; }
         public float armor { get; private set; }
         public CharacterMaster master { get; internal set; }
@@ -99,7 +98,6 @@ namespace RoR2
             regen = baseRegen + levelRegen * levels;
             moveSpeed = baseMoveSpeed + levelMoveSpeed * levels;
             damage = baseDamage + levelDamage * levels;
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
             crit = baseCrit + levelCrit * levels;
             armor = baseArmor;
             var hc = healthComponent;
@@ -221,15 +219,14 @@ namespace RoR2
     {
         public static GlobalEventManager instance { get; private set; }
         public static event Action<DamageReport> onServerDamageDealt, onCharacterDeathGlobal;
-        // host: there are no items here, so an on-hit proc is only reported to these (hits with a proc coefficient above 0)
-        public static event Action<DamageInfo, GameObject> onHitEnemyGlobal, onHitAllGlobal;
-        static GlobalEventManager() => StandInLoop.Resetting += () => { onServerDamageDealt = onCharacterDeathGlobal = null; onHitEnemyGlobal = onHitAllGlobal = null; };
+        static GlobalEventManager() => StandInLoop.Resetting += () => { onServerDamageDealt = onCharacterDeathGlobal = null; };
 
         void Awake() => instance = this;
         void OnDestroy() { if (instance == this) instance = null; }
 
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { if (damageInfo.procCoefficient > 0f) onHitEnemyGlobal?.Invoke(damageInfo, victim); }
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { if (damageInfo.procCoefficient > 0f) onHitAllGlobal?.Invoke(damageInfo, hitObject); }
+        // The game's item procs on a hit; there are no items here.
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
 
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void ServerCharacterDeath(DamageReport report) => onCharacterDeathGlobal?.Invoke(report);

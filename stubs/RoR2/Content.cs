@@ -60,8 +60,7 @@ namespace RoR2.ContentManagement
     public static class ContentManager
     {
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        public static List<ContentPack> loadedContentPacks { get; } = new List<ContentPack>(); // host: the packs loaded so far
-        static ContentManager() => StandInLoop.Resetting += () => { collectContentPackProviders = null; loadedContentPacks.Clear(); };
+        static ContentManager() => StandInLoop.Resetting += () => collectContentPackProviders = null;
 
         // host: collects the providers, runs each one's LoadStaticContent, then GenerateContentPack, then Finalize
         // (every coroutine to its end), and fills the catalogs. A provider whose step throws is dropped, as the game does.
@@ -92,9 +91,7 @@ namespace RoR2.ContentManagement
 
         static void Register(ContentPack pack)
         {
-            loadedContentPacks.Add(pack);
             BuffCatalog.Register(pack.buffDefs);
-            BodyCatalog.bodies.AddRange(pack.bodyPrefabs);
             SurvivorCatalog.survivors.AddRange(pack.survivorDefs);
         }
     }
@@ -148,13 +145,6 @@ namespace RoR2
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffCount ? defs[(int)buffIndex] : null; // host
     }
 
-    public static class BodyCatalog
-    {
-        internal static readonly List<GameObject> bodies = new List<GameObject>();
-        static BodyCatalog() => StandInLoop.Resetting += bodies.Clear;
-        public static GameObject FindBodyPrefab(string bodyName) => bodies.FirstOrDefault(b => b && b.name == bodyName); // host
-    }
-
     public static class SurvivorCatalog
     {
         internal static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
@@ -175,15 +165,8 @@ namespace RoR2
         public class Node
         {
             public readonly string name;
-            public readonly bool isFolder;
-            public readonly Node parent;
-            public readonly List<Node> children = new List<Node>();
 
-            public Node(string name, bool isFolder, Node parent = null)
-            {
-                this.name = name; this.isFolder = isFolder; this.parent = parent;
-                parent?.children.Add(this);
-            }
+            public Node(string name, bool isFolder, Node parent = null) { this.name = name; }
         }
     }
 

@@ -33,7 +33,6 @@ namespace UnityEngine
             public string Kind, Text;
             public Rect Rect;
             public Color Color;
-            public GUIStyle Style;
             public override string ToString() => $"{Kind} {Rect} \"{Text}\" {Color}";
         }
 
@@ -46,19 +45,18 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static GUISkin skin { get; private set; } = new GUISkin();
 
-        public static void Box(Rect position, string text) => Record("Box", position, text, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text, style);
-        public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
-        public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, image ? image.name : "", null);
+        public static void Box(Rect position, string text) => Record("Box", position, text);
+        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", position, text);
+        public static void Label(Rect position, string text) => Record("Label", position, text);
+        public static void DrawTexture(Rect position, Texture image) => Record("Texture", position, image ? image.name : "");
         public static bool Button(Rect position, string text)
         {
-            Record("Button", position, text, skin.button);
+            Record("Button", position, text);
             if (frameClick is Vector2 p && position.Contains(p)) { frameClick = null; return true; }
             return false;
         }
 
-        static void Record(string kind, Rect rect, string text, GUIStyle style) =>
-            current.Add(new Drawn { Kind = kind, Rect = rect, Text = text, Color = color, Style = style });
+        static void Record(string kind, Rect rect, string text) => current.Add(new Drawn { Kind = kind, Rect = rect, Text = text, Color = color });
 
         internal static void BeginFrame()
         {

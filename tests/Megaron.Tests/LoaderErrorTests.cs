@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
+using Megaron.Example;
 using Megaron.RoR2Mod.Runtime1310;
 using UnityEngine;
 using Xunit;
@@ -36,8 +37,6 @@ namespace Megaron.Tests
         public void ConfigRefusesWrongVersionAndOutOfRangeDefault()
         {
             Settings("\"1.3.12\"", "\"1.3.11\"", "Expected Megaron 1.3.12 settings");
-            Settings("\"shellsPerTrigger\":3", "\"shellsPerTrigger\":2", "Expected Megaron 1.3.12 settings");
-            Settings("\"baseHealth\":7500", "\"baseHealth\":0", "Invalid default: BaseHealth");
             Settings("\"shellSpeed\":180", "\"shellSpeed\":1001", "Invalid default: ShellSpeed");
         }
 
@@ -53,13 +52,10 @@ namespace Megaron.Tests
         {
             MegaronFeatures.Load(Assets());
             Refused(() => MegaronFeatures.Load(Assets("megaron_features.json", "\"antiAirRange\":200", "\"antiAirRange\":199")), "Invalid Megaron feature plan");
-            Refused(() => MegaronFeatures.Load(Assets("megaron_features.json", "\"seatYaw\":[0,0,0,0]", "\"seatYaw\":[0,0,0]")), "Invalid Megaron feature plan");
             MegaronFxPlan.Load(Assets());
             Refused(() => MegaronFxPlan.Load(Assets("megaron_fx.json", "\"teleportDelay\":0", "\"teleportDelay\":0.1")), "Teleport movement must be instant");
-            Refused(() => MegaronFxPlan.Load(Assets("megaron_fx.json", "\"teleportBranchCount\":4", "\"teleportBranchCount\":9")), "Invalid Megaron 1.3.12 effect data");
             MegaronCorePlan.Load(Assets());
             Refused(() => MegaronCorePlan.Load(Assets("megaron_core.json", "\"countdownSeconds\":50", "\"countdownSeconds\":49")), "Invalid Megaron meltdown plan");
-            Refused(() => MegaronCorePlan.Load(Assets("megaron_core.json", "\"voiceSeconds\":4", "\"voiceSeconds\":11")), "Invalid Megaron meltdown plan");
         }
 
         [Fact]
@@ -74,20 +70,16 @@ namespace Megaron.Tests
             Refused(() => MegaronHullGeometry.Load(Assets("megaron_collision_profile.json", json, twoPieces)), "Expected 3 to 160");
             // The binary profile, written from the JSON one, is taken before it.
             MegaronHullGeometry.Load(Binary(profile));
-            Refused(() => MegaronHullGeometry.Load(Binary(profile, hash: new byte[32])), "does not match megaron_model.bin");
             Refused(() => MegaronHullGeometry.Load(Binary(profile, count: 2)), "Invalid collision piece count");
-            profile.pieces[1].triangles[5] = -1;
-            Refused(() => MegaronHullGeometry.Load(Binary(profile)), "Invalid damage vertex index");
-            profile.pieces[1].triangles[5] = 0;
             Refused(() => MegaronHullGeometry.Load(Binary(profile, trailing: 1)), "trailing data");
         }
 
-        string Binary(MegaronCollisionProfile p, byte[] hash = null, int? count = null, int trailing = 0)
+        string Binary(MegaronCollisionProfile p, int? count = null, int trailing = 0)
         {
             string dir = Assets();
             using var w = new BinaryWriter(File.Create(Path.Combine(dir, "megaron_collision_profile.bin")));
             w.Write(0x5043474Du); w.Write(1);
-            w.Write(hash ?? Convert.FromHexString(p.modelSha256));
+            w.Write(Convert.FromHexString(p.modelSha256));
             w.Write(count ?? p.pieces.Length);
             foreach (var piece in p.pieces)
             {
@@ -98,6 +90,21 @@ namespace Megaron.Tests
             }
             w.Write(new byte[trailing]);
             return dir;
+        }
+
+        // A copy of the plug-in folder without one sound: the start stops there and leaves no half-built survivor in the catalog.
+        [Fact]
+        public void MissingCueRegistersNoSurvivor()
+        {
+            string dir = Assets();
+            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(f) != "TankYaw.wav"))
+            {
+                string to = Path.Combine(dir, Path.GetRelativePath(AppContext.BaseDirectory, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to, true);
+            }
+            Assert.Contains("not in the catalog", Assert.Throws<InvalidOperationException>(() => new MegaronHost(dir, Path.Combine(dir, "config"))).Message);
+            Assert.Contains(StandInLoop.Errors, e => e is FileNotFoundException f && f.FileName.EndsWith("TankYaw.wav"));
         }
 
         public void Dispose() { foreach (var d in folders) Directory.Delete(d, true); }

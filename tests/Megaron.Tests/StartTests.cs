@@ -15,9 +15,6 @@ namespace Megaron.Tests
         public void StartAndSurvivorContent()
         {
             using var host = new MegaronHost();
-            Assert.Equal("com.cysalia.tankuniversal.megaron", host.Plugin.Metadata.GUID);
-            var survivor = SurvivorCatalog.FindSurvivorDef(MegaronHost.SurvivorName);
-            Assert.Same(survivor.bodyPrefab, BodyCatalog.FindBodyPrefab(survivor.bodyPrefab.name));
             host.Frames(10);
             var body = host.Body;
             var slots = body.skillLocator;

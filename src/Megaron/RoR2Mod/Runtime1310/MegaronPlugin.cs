@@ -32,7 +32,6 @@ namespace Megaron.RoR2Mod.Runtime1310
             NetworkingAPI.RegisterMessageType<MegaronSkillReply>();
             NetworkingAPI.RegisterMessageType<MegaronPassengerMessage>();
             MegaronOptions.Register();
-            new MegaronContent().Register();
             MegaronAudio.Initialize(root);
             MegaronMegaBombFx.Initialize(root);
             // The plug-in's object lives as long as the game, so these global runtimes do too.
@@ -42,6 +41,8 @@ namespace Megaron.RoR2Mod.Runtime1310
             gameObject.AddComponent<MegaronRadarHud>();
             gameObject.AddComponent<MegaronVoidPursuit>();
             Run.onRunDestroyGlobal += OnRunDestroyed;
+            // Last, so that a step above that throws leaves no half-built survivor registered.
+            new MegaronContent().Register();
         }
 
         /// <summary>

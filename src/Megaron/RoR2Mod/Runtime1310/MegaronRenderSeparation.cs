@@ -17,13 +17,13 @@ namespace Megaron.RoR2Mod.Runtime1310
         /// </summary>
         internal static Vector3[] Vertices(Vector3[] vertices, Vector3[] normals, float scale)
         {
-            float distance = Offset / Mathf.Max(scale, .0001f);
+            float distance = Offset / scale;
             Vector3[] result = new Vector3[vertices.Length];
             for (int i = 0; i < vertices.Length; i++)
             {
                 Vector3 normal = normals != null && i < normals.Length ? normals[i] : Vector3.zero;
                 float length = normal.magnitude;
-                result[i] = length > 1e-6f && MegaronRules.Finite(length) ? vertices[i] + normal * (distance / length) : vertices[i];
+                result[i] = length > 1e-6f ? vertices[i] + normal * (distance / length) : vertices[i];
             }
             return result;
         }

@@ -14,7 +14,6 @@ namespace Megaron.RoR2Mod.Runtime1310
             var body = GetComponent<CharacterBody>();
             MegaronApi.ConfigureCapsule(body);
             var motor = body.characterMotor.Motor;
-            if (motor.CharacterController is MegaronMotorCollisionFilter) return;
             // before, drive and after are the passenger carrier's deck step, the driver's tank
             // steering and its hull pose update.
             var carrier = GetComponent<MegaronPassengerCarrier>();

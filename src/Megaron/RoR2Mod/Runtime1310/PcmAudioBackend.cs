@@ -98,8 +98,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             {
                 if (bits == 16) return BinaryPrimitives.ReadInt16LittleEndian(data.AsSpan(at)) / 32768f;
                 if (bits == 24) return (data[at] | data[at + 1] << 8 | (sbyte)data[at + 2] << 16) / 8388608f;
-                float value = BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at)));
-                return float.IsNaN(value) || float.IsInfinity(value) ? 0f : value;
+                return BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at)));
             }
 
             /// <summary>
@@ -108,8 +107,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             /// </summary>
             private static float[] Resample(float[] source, int frames, int rate)
             {
-                long count = Math.Max(1L, (long)Math.Round(frames * (double)Rate / rate));
-                if (count > int.MaxValue / 2) throw new InvalidDataException("WAV too long to resample.");
+                int count = (int)Math.Round(frames * (double)Rate / rate);
                 float[] result = new float[count * 2];
                 double step = rate / (double)Rate;
                 for (int i = 0; i < count; i++)
