@@ -215,7 +215,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         private void OnDestroy()
         {
             if (whistle) whistle.Release();
-            if (message != null) MegaronFx.EndFlying(message.Id);
+            if (message != null && !ended) MegaronFx.EndFlying(message.Id);
         }
     }
 }

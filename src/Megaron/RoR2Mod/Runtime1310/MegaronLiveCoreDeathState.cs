@@ -50,8 +50,8 @@ public sealed class MegaronLiveCoreDeathState : BaseSkillState
         }
         try
         {
-            // Only the server starts the countdown. If that throws, the authority falls back to
-            // the generic death so the body still dies.
+            // Only the server starts the countdown. If that throws, the server falls back to the
+            // generic death, which removes the body, so it still dies when a client controls it.
             if (NetworkServer.active)
             {
                 MegaronCoreManager.BeginDeath(characterBody);
@@ -60,10 +60,7 @@ public sealed class MegaronLiveCoreDeathState : BaseSkillState
         catch (System.Exception ex)
         {
             MegaronPlugin.Log.LogError($"Megaron death countdown failed to start: {ex}");
-            if (isAuthority)
-            {
-                outer.SetNextState(new GenericCharacterDeath());
-            }
+            outer.SetNextState(new GenericCharacterDeath());
             return;
         }
         driver = characterBody.GetComponent<MegaronBodyDriver>();
