@@ -32,16 +32,16 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
         height = message.Scale * 19.664848f;
         transform.position = message.Position + Vector3.up * height * 0.65f;
         // No alarm once 50 s have passed, because Update would release it straight away.
-        if (Age < 50f)
+        if (Age < MegaronCoreRules.Countdown)
         {
             alarm = MegaronAudio.Play("CoreAlarm", transform.position, true, transform, 1f, true, 1f, 0f);
         }
         // Engine effects are isolated so a failure there leaves the rest of the countdown running.
         try
         {
-            GameObject euler = new("Rear engine core meltdown");
-            euler.transform.SetParent(transform, false);
-            euler.AddComponent<MegaronCoreEngineFx>().Begin(message, this);
+            GameObject engine = new("Rear engine core meltdown");
+            engine.transform.SetParent(transform, false);
+            engine.AddComponent<MegaronCoreEngineFx>().Begin(message, this);
         }
         catch (System.Exception ex)
         {
@@ -78,7 +78,7 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
     {
         // Max keeps the clock from running backwards when an older, smaller age arrives.
         Age = Mathf.Max(Age, age);
-        if (Age >= 50f &&
+        if (Age >= MegaronCoreRules.Countdown &&
             alarm)
         {
             alarm.Release();
@@ -112,10 +112,10 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
         Quaternion rotation = Quaternion.Euler(snapshot.HullAngles);
         // A tilted hull is lifted so it doesn't sink into the ground. Tilt is floored at 0.55
         // upright.
-        float supportedBy = Mathf.Max(0.55f, (rotation * Vector3.up).y);
+        float upright = Mathf.Max(0.55f, (rotation * Vector3.up).y);
         // Example at scale 1: the cap is min(6.89, 4.92) = 4.92. Fully upright gives no lift. At
         // the 0.55 floor the lift is 4.92 * 0.818, about 4.0.
-        float hover = Mathf.Min(34.456997f * snapshot.Scale * 0.2f, height * 0.25f) * (1f / supportedBy - 1f);
+        float hover = Mathf.Min(34.456997f * snapshot.Scale * 0.2f, height * 0.25f) * (1f / upright - 1f);
         wreck.SetPositionAndRotation(snapshot.Position - Vector3.up * (height * 0.5f + hover), rotation);
         wreck.localScale = Vector3.one * snapshot.Scale;
         Transform yaw = MegaronVisualRig.Find(wreck, "TurretYaw");
@@ -137,7 +137,7 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
     {
         Age += Time.deltaTime;
         EnsureWreck();
-        if (Age >= 50f)
+        if (Age >= MegaronCoreRules.Countdown)
         {
             if (alarm)
             {
@@ -151,7 +151,7 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
         }
         // Urgency runs from 0 to 1 over 50 s. At 25 s the pulse speed is 10 rad/s and the light
         // swings between 1 and 5.
-        float urgency = Mathf.Clamp01(Age / 50f);
+        float urgency = Mathf.Clamp01(Age / MegaronCoreRules.Countdown);
         float pulse = 0.5f + 0.5f * Mathf.Sin(Age * (4f + urgency * 12f));
         if (coreLight)
         {
@@ -192,7 +192,7 @@ public sealed class MegaronCoreCountdownFx : MonoBehaviour
                 arcs[outer].startColor = new Color(1f, 0.1f + urgency * 0.6f, 0.25f + urgency * 0.65f, 0.4f + urgency * 0.6f);
             }
         }
-        if (Age > 50f + MegaronCorePlan.Data.voiceSeconds + 6f)
+        if (Age > MegaronCoreRules.Countdown + MegaronCorePlan.Data.voiceSeconds + 6f)
         {
             Destroy(gameObject);
         }

@@ -16,7 +16,7 @@ public sealed class MegaronCoreDangerZone : MonoBehaviour
     private readonly List<LineRenderer> exits = new();
     internal Vector3 Center { get; private set; }
     internal float Age { get; private set; }
-    internal float BlastAt => 50f + MegaronCorePlan.Data.voiceSeconds;
+    internal float BlastAt => MegaronCoreRules.Countdown + MegaronCorePlan.Data.voiceSeconds;
 
     internal void Begin(MegaronCoreMessage message)
     {
@@ -42,7 +42,7 @@ public sealed class MegaronCoreDangerZone : MonoBehaviour
                 boundary[outer] = ring;
                 // Rings 0 and 1 are vertical great circles. Rings 2 to 8 are horizontal slices,
                 // for example ring 2 at -200 m and ring 8 at +200 m.
-                float planarLevel = outer < 2 ? 0f : (new[] { -0.8f, -0.5f, -0.25f, 0f, .25f, .5f, .8f })[outer - 2] * 250f;
+                float planarLevel = outer < 2 ? 0f : (new[] { -0.8f, -0.5f, -0.25f, 0f, .25f, .5f, .8f })[outer - 2] * MegaronCoreRules.Radius;
                 float planar = MegaronCoreRules.HorizontalRadius(planarLevel);
                 // Point 128 reaches angle 2π and repeats point 0, which closes the ring.
                 for (int point = 0; point <= 128; point++)
@@ -50,8 +50,8 @@ public sealed class MegaronCoreDangerZone : MonoBehaviour
                     float angle = point * Mathf.PI / 64f;
                     Vector3 local = outer switch
                     {
-                        0 => new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * 250f,
-                        1 => new Vector3(0f, Mathf.Sin(angle), Mathf.Cos(angle)) * 250f,
+                        0 => new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * MegaronCoreRules.Radius,
+                        1 => new Vector3(0f, Mathf.Sin(angle), Mathf.Cos(angle)) * MegaronCoreRules.Radius,
                         _ => new Vector3(Mathf.Cos(angle) * planar, planarLevel, Mathf.Sin(angle) * planar),
                     };
                     // The renderers use world space, so Center is added here.
@@ -72,8 +72,8 @@ public sealed class MegaronCoreDangerZone : MonoBehaviour
 
     internal float EscapeDistance(Vector3 point)
     {
-        Vector3 ellipsoid = point - Center;
-        return MegaronCoreRules.DistanceToSafety(ellipsoid.x, ellipsoid.y, ellipsoid.z);
+        Vector3 offset = point - Center;
+        return MegaronCoreRules.DistanceToSafety(offset.x, offset.y, offset.z);
     }
 
     internal Vector3 ExitPoint(Vector3 point)

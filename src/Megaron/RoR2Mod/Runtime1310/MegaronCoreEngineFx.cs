@@ -52,8 +52,8 @@ public sealed class MegaronCoreEngineFx : MonoBehaviour
         sparks = MegaronCoreParticles.Smoke(transform, MegaronFxSprites.Core, 0.2f);
         var noEmission = sparks.emission;
         noEmission.enabled = false;
-        var main2 = sparks.main;
-        main2.maxParticles = 768;
+        var sparkMain = sparks.main;
+        sparkMain.maxParticles = 768;
         var size = sparks.sizeOverLifetime;
         size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0f));
         arcs = new LineRenderer[12];
@@ -78,10 +78,10 @@ public sealed class MegaronCoreEngineFx : MonoBehaviour
     private void ResolveSocket()
     {
         hullRotation = Quaternion.Euler(snapshot.HullAngles);
-        float supportedBy = Mathf.Max(0.55f, (hullRotation * Vector3.up).y);
+        float upright = Mathf.Max(0.55f, (hullRotation * Vector3.up).y);
         float hover = Mathf.Min(34.456997f * snapshot.Scale * 0.2f, height * 0.25f);
         // The origin matches where the countdown places the wreck, so the socket lines up with it.
-        modelOrigin = snapshot.Position - Vector3.up * (height * 0.5f + hover * (1f / supportedBy - 1f));
+        modelOrigin = snapshot.Position - Vector3.up * (height * 0.5f + hover * (1f / upright - 1f));
         transform.SetPositionAndRotation(SourcePoint(MegaronFeatures.Data.engineSocket), hullRotation);
         CharacterBody owner = MegaronCoreFx.Body(snapshot.Owner);
         // The snapshot socket is used unless the owner exists and is dead. In that case the live
@@ -156,7 +156,7 @@ public sealed class MegaronCoreEngineFx : MonoBehaviour
         // The socket is re-resolved every frame so the sphere follows a moving model.
         ResolveSocket();
         float age = countdown.Age;
-        float urgency = Mathf.Clamp01(age / 50f);
+        float urgency = Mathf.Clamp01(age / MegaronCoreRules.Countdown);
         float pulse = 0.5f + 0.5f * Mathf.Sin(age * (4f + urgency * 18f));
         // Squaring delays growth: at half time this is only 0.25.
         float accelerated = urgency * urgency;

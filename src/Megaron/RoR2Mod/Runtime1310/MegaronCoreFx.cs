@@ -145,8 +145,8 @@ namespace Megaron.RoR2Mod.Runtime1310
 
             // Any core message for an owner that is dead or not found ends that owner's health
             // smoke.
-            CharacterBody bodyState=Body(message.Owner);
-            if(!bodyState || !bodyState.healthComponent || !bodyState.healthComponent.alive)
+            CharacterBody ownerBody=Body(message.Owner);
+            if(!ownerBody || !ownerBody.healthComponent || !ownerBody.healthComponent.alive)
                 StopWarning(message.Owner);
 
             if(message.Kind==MegaronCoreKind.Explosion)
@@ -190,18 +190,18 @@ namespace Megaron.RoR2Mod.Runtime1310
             fx.Synchronize(message.Age);
             // From age 50 onward the countdown heartbeat also tries the voice. This covers a
             // client that missed the Voice message; PlayVoice keeps it to one play.
-            if(message.Age>=50f) PlayVoice(message);
+            if(message.Age>=MegaronCoreRules.Countdown) PlayVoice(message);
         }
 
         internal static void PlayVoice(MegaronCoreMessage message)
         {
             // Once the clip would already have finished, nothing plays. The voiced set allows only
             // one play per core.
-            if(message.Age>=50f+MegaronCorePlan.Data.voiceSeconds
+            if(message.Age>=MegaronCoreRules.Countdown+MegaronCorePlan.Data.voiceSeconds
                 || !voiced.Add(message.Core)) return;
             // A late start seeks into the clip. For example, age 52 starts 2 s in.
             Sound("CoreDetonate",message.Position,1f,
-                Mathf.Max(0f,message.Age-50f));
+                Mathf.Max(0f,message.Age-MegaronCoreRules.Countdown));
         }
 
         private static void Sound(string cue,Vector3 position,float gain,float offset=0f)
@@ -242,7 +242,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         internal static void DrawCountdowns()
         {
             int count=0;
-            int players=0;
+            int zonesDrawn=0;
             float width=Mathf.Min(800f,Screen.width-32f);
             float x=(Screen.width-width)*0.5f;
             float y=Screen.height*0.12f;
@@ -256,8 +256,8 @@ namespace Megaron.RoR2Mod.Runtime1310
                 if(!zone) continue;
                 GUI.color=new Color(1f,.3f,.17f,1f);
                 // Rounds up, so 0.2 s left reads "1 s" rather than "0 s".
-                string timing=zone.Age<50f
-                    ? Mathf.CeilToInt(50f-zone.Age).ToString()+" s"
+                string timing=zone.Age<MegaronCoreRules.Countdown
+                    ? Mathf.CeilToInt(MegaronCoreRules.Countdown-zone.Age).ToString()+" s"
                     : "DETONATE";
                 GUI.Box(new Rect(x,y+count++*42f,width,40f),
                     "CORE MELTDOWN — "+timing+"  |  250 m BLAST  |  FRIENDLY FIRE",
@@ -275,16 +275,16 @@ namespace Megaron.RoR2Mod.Runtime1310
                     bool safe=meters<=0f;
                     GUI.color=safe ? new Color(.3f,1f,.55f,1f)
                         : new Color(1f,.75f,.15f,1f);
-                    string own=LocalUserManager.readOnlyLocalUsersList.Count>1
+                    string playerLabel=LocalUserManager.readOnlyLocalUsersList.Count>1
                         ? "PLAYER "+player+" — " : "";
                     GUI.Box(new Rect(x,y+count++*42f,width,40f),
-                        own+(safe
+                        playerLabel+(safe
                             ? "SAFE — OUTSIDE THE BLAST"
                             : "EVACUATE — "+Mathf.CeilToInt(meters)+" m TO SAFETY  |  FOLLOW GREEN BEAM"),
                         badge);
                 }
                 // The counter advances once per zone, so at most four zones are drawn.
-                if(++players>=4) break;
+                if(++zonesDrawn>=4) break;
             }
             GUI.color=Color.white;
         }

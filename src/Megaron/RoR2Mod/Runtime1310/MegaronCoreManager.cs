@@ -36,7 +36,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             internal CharacterBody Body;
             internal CharacterMaster Master;
             internal Run Run;
-            internal int Scene;
+            internal int SceneHandle;
             internal string SceneName;
             internal Vector3 Position,Angles;
             internal float Scale,Damage,Yaw,Pitch,Heartbeat;
@@ -106,7 +106,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                 Body=body,
                 Master=body.master,
                 Run=Run.instance,
-                Scene=SceneManager.GetActiveScene().handle,
+                SceneHandle=SceneManager.GetActiveScene().handle,
                 SceneName=SceneManager.GetActiveScene().name,
                 Position=body.transform.position,
                 Scale=MegaronConfig.EffectiveScale,
@@ -194,7 +194,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                 if(!entries.ContainsKey(entry.Id)) continue;
                 // A core that outlives its run or scene is cancelled so clients drop its effects.
                 if(!entry.Run || entry.Run!=Run.instance ||
-                    entry.Scene!=SceneManager.GetActiveScene().handle)
+                    entry.SceneHandle!=SceneManager.GetActiveScene().handle)
                 {
                     Remove(entry,true); continue;
                 }
@@ -244,7 +244,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         private void ApplyDamage(Entry entry)
         {
             if(!NetworkServer.active || entry.Run!=Run.instance ||
-                entry.Scene!=SceneManager.GetActiveScene().handle) return;
+                entry.SceneHandle!=SceneManager.GetActiveScene().handle) return;
 
             hitOnce.Clear();
             // Credits the dead body, or else the master's current body, or nobody.

@@ -43,7 +43,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             // Drops messages from another scene and those with out-of-range kind, warning or scale
             // (allowed range is above 0 up to 8). Also drops non-finite numbers, before any effect
             // is touched.
-            if (Scene != SceneManager.GetActiveScene().name || (byte) Kind > 4 || Sequence == 0U || Warning > 2 ||
+            if (Scene != SceneManager.GetActiveScene().name || Kind > MegaronCoreKind.Cancel || Sequence == 0U || Warning > (byte) MegaronCoreWarning.Critical ||
                 !Finite(Scale) || Scale <= 0F || Scale > 8F || !Finite(Age) || Age < 0F ||
                 !Finite(Position.x) || !Finite(Position.y) || !Finite(Position.z) ||
                 !Finite(HullAngles.x) || !Finite(HullAngles.y) || !Finite(HullAngles.z)) return;
@@ -79,14 +79,14 @@ namespace Megaron.RoR2Mod.Runtime1310
         MegaronCoreWarning warning;
         float heartbeat;
         internal uint DeathCore;
-        bool armed;
+        bool latched;
         void Awake() { body = GetComponent<CharacterBody>(); }
         /// <summary>
         /// One-shot guard: true only on the first call until Unlatch or a live FixedUpdate resets
         /// it.
         /// </summary>
-        internal bool Latch() { if (armed) return false; armed = true; return true; }
-        internal void Unlatch() { armed = false; }
+        internal bool Latch() { if (latched) return false; latched = true; return true; }
+        internal void Unlatch() { latched = false; }
         internal void ClearWarning()
         {
             warning = MegaronCoreWarning.Healthy;
@@ -102,7 +102,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             if (!NetworkServer.active || !Run.instance || !body || !body.healthComponent) return;
             if (!body.healthComponent.alive) { MegaronCoreManager.BeginDeath(body); return; }
             // While the body lives the latch is cleared every tick.
-            armed = false;
+            latched = false;
             MegaronCoreWarning next = MegaronCoreRules.Warning(warning, body.healthComponent.combinedHealthFraction);
             heartbeat += Time.fixedDeltaTime;
             // Sends on every tier change. While damaged it also re-sends every 0.75 s, because

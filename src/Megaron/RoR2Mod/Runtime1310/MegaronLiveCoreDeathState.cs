@@ -68,8 +68,8 @@ public sealed class MegaronLiveCoreDeathState : BaseSkillState
         motor = characterBody.characterMotor;
         kcc = characterBody.characterMotor ? characterBody.characterMotor.Motor : null;
         // The rig is reached through the driver, so it is null whenever the driver is missing.
-        MegaronBodyDriver resident = driver as MegaronBodyDriver;
-        rig = resident && resident.Rig ? resident.Rig : null;
+        MegaronBodyDriver bodyDriver = driver as MegaronBodyDriver;
+        rig = bodyDriver && bodyDriver.Rig ? bodyDriver.Rig : null;
         // Each freeze records the prior enabled flag so OnExit can restore it exactly. A missing
         // component records false.
         driverWas = Freeze(driver);
