@@ -133,7 +133,7 @@ public sealed class TU1MegaBombEffect : MonoBehaviour
             "Particles/Detached_Hot_Cloud", "Particles/Wave_Spray", "Particles/Ignition_Flare", "Particles/Fireball_Halo" };
         for (int i = 0; i < 8; i++)
         {
-            var go = Child(names[i]); _systems[i] = go != null ? go.GetComponent<ParticleSystem>() : null;
+            var child = Child(names[i]); _systems[i] = child != null ? child.GetComponent<ParticleSystem>() : null;
             // Sized to the full capacity whatever particleDensity is, so changing density during
             // playback can never write past the end.
             _buffers[i] = new ParticleSystem.Particle[TU1MegaBombPlan.Capacities[i]];
@@ -189,7 +189,7 @@ public sealed class TU1MegaBombEffect : MonoBehaviour
             _wallPlayed = true;
             if (_wallSound != null) { _wallSound.volume = effectsVolume; _wallSound.Play(); }
         }
-        if (_time >= 27.757235f)
+        if (_time >= TU1MegaBombPlan.End)
         {
             Stop();
             // When destroyWhenComplete is false, the object stays in the scene hidden and can be

@@ -62,7 +62,7 @@ public static class TU1MegaBombGeometry
         {
             for (int side = 0; side <= ColumnSides; side++)
             {
-                positions[row * (ColumnSides + 1) + side] = TU1MegaBombPlan.ColumnPoint(f, row / (float)ColumnRows, side * 3.1415927f * 2f / ColumnSides);
+                positions[row * (ColumnSides + 1) + side] = TU1MegaBombPlan.ColumnPoint(f, row / (float)ColumnRows, side * Mathf.PI * 2f / ColumnSides);
             }
         }
     }
@@ -77,7 +77,7 @@ public static class TU1MegaBombGeometry
             for (int side = 0; side <= ColumnSides; side++)
             {
                 float v = row / (float)ColumnRows;
-                float theta = side * 3.1415927f * 2f / ColumnSides;
+                float theta = side * Mathf.PI * 2f / ColumnSides;
                 // Quarter-circle profile: radius 1 at the base (v = 0) shrinking to 0 at the top
                 // (v = 1), giving a hemisphere.
                 float radius = (float)Math.Sqrt(Math.Max(0f, 1f - v * v));
@@ -103,7 +103,7 @@ public static class TU1MegaBombGeometry
         {
             for (int side = 0; side <= ColumnSides; side++)
             {
-                positions[row * (ColumnSides + 1) + side] = TU1MegaBombPlan.BodyPoint(f, row / (float)ColumnRows, side * 3.1415927f * 2f / ColumnSides, upper);
+                positions[row * (ColumnSides + 1) + side] = TU1MegaBombPlan.BodyPoint(f, row / (float)ColumnRows, side * Mathf.PI * 2f / ColumnSides, upper);
             }
         }
     }
@@ -147,7 +147,7 @@ public static class TU1MegaBombGeometry
         for (int ray = 0; ray < 4; ray++)
         {
             // RayAngle is in degrees; the four rays stay 90° apart as it turns.
-            float angle = (f.RayAngle + 90 * ray) * 3.1415927f / 180f;
+            float angle = (f.RayAngle + 90 * ray) * Mathf.PI / 180f;
             float cos = (float)Math.Cos(angle);
             float sin = (float)Math.Sin(angle);
             for (int row = 0; row <= 3; row++)
@@ -178,7 +178,7 @@ public static class TU1MegaBombGeometry
         int index = 0;
         for (int side = 0; side <= sides; side++)
         {
-            float theta = side * 3.1415927f * 2f / sides;
+            float theta = side * Mathf.PI * 2f / sides;
             float cos = (float)Math.Cos(theta);
             float sin = (float)Math.Sin(theta);
             vertices[side * 4] = new Vector3(cos, 0f, sin);
@@ -189,7 +189,7 @@ public static class TU1MegaBombGeometry
             {
                 // The texture repeats 12 times around the ring; v runs 0 to 1 across the four
                 // corners.
-                uvs[side * 4 + corner] = new Vector2((float)side / (float)sides * 12f, corner / 3f);
+                uvs[side * 4 + corner] = new Vector2(side / (float)sides * 12f, corner / 3f);
             }
             if (side != sides)
             {
@@ -233,8 +233,8 @@ public static class TU1MegaBombGeometry
             {
                 for (int side = 0; side <= sides; side++)
                 {
-                    float radius = (float)ring / (float)rings;
-                    float theta = side * 3.1415927f * 2f / sides;
+                    float radius = ring / (float)rings;
+                    float theta = side * Mathf.PI * 2f / sides;
                     float cos = (float)Math.Cos(theta);
                     float sin = (float)Math.Sin(theta);
                     int current = layer * layerVertices + ring * ringVertices + side;

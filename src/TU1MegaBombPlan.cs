@@ -15,7 +15,7 @@ using UnityEngine;
 /// </summary>
 public static class TU1MegaBombPlan
 {
-    private const float End = 27.757235f;
+    public const float End = 27.757235f;
 
     public struct Frame
     {

@@ -9,7 +9,7 @@ namespace Megaron.RoR2Mod.Runtime1310 {
 /// public or not.
 /// </summary>
 internal static class MegaronApi {
-    private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    private const BindingFlags InstanceMembers = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
     /// <summary>
     /// Tries a field first, then a property. Returns null for a null target, an unknown name or a
@@ -18,9 +18,9 @@ internal static class MegaronApi {
     internal static object Get(object target, string name) {
         if (target == null) return null;
         Type type = target.GetType();
-        FieldInfo field = type.GetField(name, Fields);
+        FieldInfo field = type.GetField(name, InstanceMembers);
         if (field != null) return field.GetValue(target);
-        PropertyInfo property = type.GetProperty(name, Fields);
+        PropertyInfo property = type.GetProperty(name, InstanceMembers);
         return property?.GetGetMethod(true)?.Invoke(target, null);
     }
 
@@ -39,12 +39,12 @@ internal static class MegaronApi {
     internal static bool TrySet(object target, string name, object value) {
         if (target == null) return false;
         Type type = target.GetType();
-        FieldInfo field = type.GetField(name, Fields);
+        FieldInfo field = type.GetField(name, InstanceMembers);
         if (field != null && !field.IsInitOnly) {
             field.SetValue(target, value);
             return true;
         }
-        PropertyInfo property = type.GetProperty(name, Fields);
+        PropertyInfo property = type.GetProperty(name, InstanceMembers);
         MethodInfo setter = property?.GetSetMethod(true);
         if (setter == null) return false;
         setter.Invoke(target, new[] { value });

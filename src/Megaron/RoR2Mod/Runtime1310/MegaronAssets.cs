@@ -27,22 +27,22 @@ internal static class MegaronAssets {
         if (Model) return;
         MegaronShellProfile.Load(Root);
         MegaronHullGeometry.Load(Root);
-        Texture2D superimposed = LoadTexture("hull1.png");
+        Texture2D hull = LoadTexture("hull1.png");
         Texture2D mask = LoadTexture("RED_MASK.PNG");
-        Color[] colors = superimposed.GetPixels();
+        Color[] colors = hull.GetPixels();
         Color[] m = mask.GetPixels();
-        Color tineo = new Color(50f / 255f, 170f / 255f, 175f / 255f);
+        Color tint = new Color(50f / 255f, 170f / 255f, 175f / 255f);
         // Each pixel becomes hull × tint + mask. A white hull pixel becomes about (0.20, 0.67,
         // 0.69) plus the mask. The mask needs at least as many pixels as the hull texture, or
         // indexing m[i] throws.
-        for (int i = 0; i < colors.Length; i++) colors[i] = colors[i] * tineo + m[i];
+        for (int i = 0; i < colors.Length; i++) colors[i] = colors[i] * tint + m[i];
         // Regenerates mipmaps and keeps the texture readable.
-        superimposed.SetPixels(colors); superimposed.Apply(true, false);
+        hull.SetPixels(colors); hull.Apply(true, false);
         // Both materials are copies of the given material. Each Set* call skips properties the
         // shader lacks, so several names are set for the same slot.
         BodyMaterial = new Material(originalMaterial) { name = "Megaron Original Hull" };
         Owned.Add(BodyMaterial);
-        SetTexture(BodyMaterial, "_MainTex", superimposed);
+        SetTexture(BodyMaterial, "_MainTex", hull);
         SetTexture(BodyMaterial, "_EmTex", mask);
         SetTexture(BodyMaterial, "_EmissionMap", mask);
         SetColor(BodyMaterial, "_Color", Color.white);

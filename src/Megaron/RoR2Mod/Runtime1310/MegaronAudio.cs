@@ -39,7 +39,7 @@ internal static class MegaronAudio {
             if (!native) {
                 // Samples are taken as interleaved stereo at 48 kHz: 96,000 samples give 48,000
                 // frames, or 1 s.
-                AudioClip unityClip = AudioClip.Create("Megaron_" + c, clip.Samples.Length / 2, 2, 48000, false);
+                AudioClip unityClip = AudioClip.Create("Megaron_" + c, clip.Samples.Length / 2, 2, PcmAudioBackend.Rate, false);
                 unityClip.SetData(clip.Samples, 0);
                 Clips[c] = unityClip;
             }

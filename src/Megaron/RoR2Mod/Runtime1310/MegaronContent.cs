@@ -66,49 +66,49 @@ if(Enum.TryParse<CharacterBody.BodyFlags>("IgnoreKnockback",out var ignoreKnockb
 // his starting/run-transition pod.
 b.preferredPodPrefab=null;
 var locator=body.GetComponent<ModelLocator>();
-var motor=locator.modelTransform;
+var model=locator.modelTransform;
 var pivot=locator.modelBaseTransform;
 // The model must stay parented and keep its own transform, because the pivot offset below
 // positions it.
 MegaronApi.Set(locator,"dontDetatchFromParent",true);
 MegaronApi.Set(locator,"autoUpdateModelTransform",false);
 MegaronApi.Set(locator,"normalizeToFloor",false);
-motor.SetParent(pivot,false);
+model.SetParent(pivot,false);
 // Lower the visual pivot by half capsule height.  The tank then sits on the
 // ground while the motor stays at the capsule centre.
-pivot.localPosition=Vector3.down*(MegaronConfig.Height*.5f);motor.localPosition=Vector3.zero;motor.localRotation=Quaternion.identity;motor.localScale=Vector3.one;
+pivot.localPosition=Vector3.down*(MegaronConfig.Height*.5f);model.localPosition=Vector3.zero;model.localRotation=Quaternion.identity;model.localScale=Vector3.one;
 // Hide the donor meshes; Megaron's own model is attached below.
-foreach(var rendered in motor.GetComponentsInChildren<Renderer>(true)){rendered.enabled=false;rendered.forceRenderingOff=true;}
+foreach(var rendered in model.GetComponentsInChildren<Renderer>(true)){rendered.enabled=false;rendered.forceRenderingOff=true;}
 // Do not use donor hurtboxes: remove them and their group before fitting Megaron's own.
-MegaronDonorHitboxes.Remove(motor);
-var observedDonorGroup=motor.GetComponent<HurtBoxGroup>();
-// Destroyed immediately so the HurtBoxGroup added below is the only one on the motor.
+MegaronDonorHitboxes.Remove(model);
+var observedDonorGroup=model.GetComponent<HurtBoxGroup>();
+// Destroyed immediately so the HurtBoxGroup added below is the only one on the model.
 if(observedDonorGroup)UnityEngine.Object.DestroyImmediate(observedDonorGroup);
 // Disable any donor component whose type name contains "Footstep", matched case-insensitively.
-foreach(var component in motor.GetComponentsInChildren<MonoBehaviour>(true))if(component&&component.GetType().Name.IndexOf("Footstep",StringComparison.OrdinalIgnoreCase)>=0)component.enabled=false;
-var processed=UnityEngine.Object.Instantiate(MegaronAssets.Model,motor,false);
-processed.name="MegaronModel";processed.SetActive(true);
-processed.AddComponent<MegaronVisualRig>();
-var character=motor.GetComponent<CharacterModel>();
+foreach(var component in model.GetComponentsInChildren<MonoBehaviour>(true))if(component&&component.GetType().Name.IndexOf("Footstep",StringComparison.OrdinalIgnoreCase)>=0)component.enabled=false;
+var visual=UnityEngine.Object.Instantiate(MegaronAssets.Model,model,false);
+visual.name="MegaronModel";visual.SetActive(true);
+visual.AddComponent<MegaronVisualRig>();
+var character=model.GetComponent<CharacterModel>();
 character.body=b;
 character.itemDisplayRuleSet=ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
 character.itemDisplayRuleSet.keyAssetRuleGroups=Array.Empty<ItemDisplayRuleSet.KeyAssetRuleGroup>();
 // Only renderers accepted by NativeSurface take part in character-model rendering and overlays.
-character.baseRendererInfos=processed.GetComponentsInChildren<Renderer>(true).Where(MegaronSurfaceAppearance.NativeSurface).Select(MegaronSurfaceAppearance.RendererInfo).ToArray();
-var aimCore=MegaronVisualRig.Find(processed.transform,"BodyCenter");
+character.baseRendererInfos=visual.GetComponentsInChildren<Renderer>(true).Where(MegaronSurfaceAppearance.NativeSurface).Select(MegaronSurfaceAppearance.RendererInfo).ToArray();
+var aimCore=MegaronVisualRig.Find(visual.transform,"BodyCenter");
 MegaronApi.Set(b,"overrideCoreTransform",aimCore);
 // Vanilla aim origin supports ordinary turret/weapon aim.
-b.aimOriginTransform=MegaronVisualRig.Find(processed.transform,"AimOrigin");
+b.aimOriginTransform=MegaronVisualRig.Find(visual.transform,"AimOrigin");
 MegaronApi.TrySet(character,"coreTransform",aimCore);
-var hurtbox=motor.gameObject.AddComponent<HurtBoxGroup>();
+var hurtBoxGroup=model.gameObject.AddComponent<HurtBoxGroup>();
 // Fewer than three fitted hurtboxes aborts registration.
-if(MegaronHullGeometry.Hurtboxes(body,processed.transform,hurtbox).Length<3)throw new InvalidOperationException("Expected fitted hull/turret damage surfaces.");
-var hurtboxTransform=hurtbox.mainHurtBox.transform;
-var locationLocator=motor.GetComponent<ChildLocator>();
-if(!locationLocator)locationLocator=motor.gameObject.AddComponent<ChildLocator>();
+if(MegaronHullGeometry.Hurtboxes(body,visual.transform,hurtBoxGroup).Length<3)throw new InvalidOperationException("Expected fitted hull/turret damage surfaces.");
+var hurtboxTransform=hurtBoxGroup.mainHurtBox.transform;
+var childLocator=model.GetComponent<ChildLocator>();
+if(!childLocator)childLocator=model.gameObject.AddComponent<ChildLocator>();
 // These names are what other systems look up. Core and Chest both resolve to the body centre.
-MegaronApi.Set(locationLocator,"transformPairs",new[]{Pair("MainHurtbox",hurtboxTransform),Pair("Core",aimCore),Pair("Chest",aimCore),Pair("Head",MegaronVisualRig.Find(processed.transform,"Head")),Pair("Muzzle",MegaronVisualRig.Find(processed.transform,"muzzle")),Pair("Base",processed.transform)});
-DefaultSkin(motor.gameObject,character,"MegaronDefaultSkin");
+MegaronApi.Set(childLocator,"transformPairs",new[]{Pair("MainHurtbox",hurtboxTransform),Pair("Core",aimCore),Pair("Chest",aimCore),Pair("Head",MegaronVisualRig.Find(visual.transform,"Head")),Pair("Muzzle",MegaronVisualRig.Find(visual.transform,"muzzle")),Pair("Base",visual.transform)});
+DefaultSkin(model.gameObject,character,"MegaronDefaultSkin");
 // The motor is matched by type name. A zero Y offset keeps the capsule centred on the body, which
 // matches the pivot lowered by half its height.
 foreach(var comp in body.GetComponents<Component>())if(comp&&comp.GetType().Name=="KinematicCharacterMotor"){MegaronApi.Set(comp,"CapsuleRadius",MegaronConfig.MotorRadius);MegaronApi.Set(comp,"CapsuleHeight",MegaronConfig.Height);MegaronApi.Set(comp,"CapsuleYOffset",0f);}
@@ -160,7 +160,6 @@ pack.skillFamilies.Add(new[]{laserFamily});
 var laserSkill=body.AddComponent<GenericSkill>();laserSkill.skillName="MegaronMegaLaser";laserSkill.hideInCharacterSelect=false;MegaronApi.Set(laserSkill,"_skillFamily",laserFamily);
 // Lobby preview: one inert clone of the model at 12 % scale.
 var display=PrefabAPI.InstantiateClone(MegaronAssets.Model,"MegaronDisplay",false);
-// The lobby model is shown at 12 % of the in-game model's scale.
 display.transform.localScale=Vector3.one*.12f;var displayCharacter=display.AddComponent<CharacterModel>();
 // The preview shares the body's empty item display rules.
 displayCharacter.baseRendererInfos=display.GetComponentsInChildren<Renderer>(true).Where(MegaronSurfaceAppearance.NativeSurface).Select(MegaronSurfaceAppearance.RendererInfo).ToArray();displayCharacter.itemDisplayRuleSet=character.itemDisplayRuleSet;
@@ -219,11 +218,11 @@ static void DefaultSkin(GameObject model,CharacterModel character,string name){
 var skin=ScriptableObject.CreateInstance<SkinDef>();skin.name=name;skin.nameToken="MEGARON_SKIN";skin.rootObject=model;skin.baseSkins=Array.Empty<SkinDef>();skin.icon=MegaronAssets.Icon;
 // When the game assembly defines RoR2.SkinDefParams, the renderer and replacement arrays go on
 // that object. Otherwise they are set on the SkinDef itself.
-var pieces=(object)skin;var pieceType=typeof(SkinDef).Assembly.GetType("RoR2.SkinDefParams");
-if(pieceType!=null){pieces=ScriptableObject.CreateInstance(pieceType);MegaronApi.Set(skin,"skinDefParams",pieces);}
-MegaronApi.Set(pieces,"rendererInfos",character.baseRendererInfos);
+var skinParams=(object)skin;var skinParamsType=typeof(SkinDef).Assembly.GetType("RoR2.SkinDefParams");
+if(skinParamsType!=null){skinParams=ScriptableObject.CreateInstance(skinParamsType);MegaronApi.Set(skin,"skinDefParams",skinParams);}
+MegaronApi.Set(skinParams,"rendererInfos",character.baseRendererInfos);
 // Fill every listed array member that exists with an empty array of its own element type instead
 // of leaving it null. Names the type lacks are skipped.
-foreach(var field in new[]{"gameObjectActivations","meshReplacements","projectileGhostReplacements","minionSkinReplacements"}){var f=pieces.GetType().GetField(field,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);var p=pieces.GetType().GetProperty(field,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);var type=f?.FieldType??p?.PropertyType;if(type!=null&&type.IsArray)MegaronApi.Set(pieces,field,Array.CreateInstance(type.GetElementType(),0));}
+foreach(var field in new[]{"gameObjectActivations","meshReplacements","projectileGhostReplacements","minionSkinReplacements"}){var f=skinParams.GetType().GetField(field,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);var p=skinParams.GetType().GetProperty(field,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);var type=f?.FieldType??p?.PropertyType;if(type!=null&&type.IsArray)MegaronApi.Set(skinParams,field,Array.CreateInstance(type.GetElementType(),0));}
 var controller=model.GetComponent<ModelSkinController>();if(!controller)controller=model.AddComponent<ModelSkinController>();controller.skins=new[]{skin};}}
 }

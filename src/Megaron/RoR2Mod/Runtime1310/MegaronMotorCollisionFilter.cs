@@ -4,13 +4,13 @@ namespace Megaron.RoR2Mod.Runtime1310 {
 /// Wraps a character controller and forwards every callback to it. It also rejects the tank's own
 /// colliders and runs optional hooks after the original.
 /// </summary>
-sealed class MegaronMotorCollisionFilter : ICharacterController { internal readonly ICharacterController Original; readonly Func<Collider, bool> ownedCollider; readonly Action<float> before; readonly MegaronMotorVelocity drive; readonly Action<float> after;
-    internal MegaronMotorCollisionFilter(ICharacterController original, Func<Collider, bool> owns, Action<float> before = null, MegaronMotorVelocity drive = null, Action<float> after = null) { Original = original; ownedCollider = owns; this.before = before; this.drive = drive; this.after = after; }
+sealed class MegaronMotorCollisionFilter : ICharacterController { internal readonly ICharacterController Original; readonly Func<Collider, bool> owns; readonly Action<float> before; readonly MegaronMotorVelocity drive; readonly Action<float> after;
+    internal MegaronMotorCollisionFilter(ICharacterController original, Func<Collider, bool> owns, Action<float> before = null, MegaronMotorVelocity drive = null, Action<float> after = null) { Original = original; this.owns = owns; this.before = before; this.drive = drive; this.after = after; }
     /// <summary>
     /// An owned collider never blocks the motor. Any other collider still needs the original's
     /// approval.
     /// </summary>
-    public bool IsColliderValidForCollisions(Collider collider) { return !ownedCollider(collider) && Original.IsColliderValidForCollisions(collider); }
+    public bool IsColliderValidForCollisions(Collider collider) { return !owns(collider) && Original.IsColliderValidForCollisions(collider); }
     public void SetupCharacterMotor(KinematicCharacterMotor motor) { Original.SetupCharacterMotor(motor); }
     public void UpdateRotation(ref Quaternion rotation, float dt) { Original.UpdateRotation(ref rotation, dt); }
     /// <summary>

@@ -8,10 +8,8 @@ internal static class MegaronOptions {
     /// <summary>
     /// This is the RiskOfOptions plugin id, not the id of this mod used below.
     /// </summary>
-    internal const string PluginGuid = "com.rune580.riskofoptions";
+    internal const string RiskOfOptionsGuid = "com.rune580.riskofoptions";
     internal static void Register() {
-        // Radar, sound and camera settings take effect locally, while void settings follow the
-        // host.
         ModSettingsManager.SetModDescription("Radar, sound and camera zoom settings apply locally. Void pursuit settings are controlled by the host.", "com.cysalia.tankuniversal.megaron", "Tank Universal Megaron");
         ModSettingsManager.AddOption(new CheckBoxOption(MegaronConfig.RecordedMegaBomb), "com.cysalia.tankuniversal.megaron", "Tank Universal Megaron");
         ModSettingsManager.AddOption(new CheckBoxOption(MegaronConfig.TankSteering), "com.cysalia.tankuniversal.megaron", "Tank Universal Megaron");

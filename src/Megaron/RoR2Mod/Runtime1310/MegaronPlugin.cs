@@ -11,7 +11,7 @@ namespace Megaron.RoR2Mod.Runtime1310
     /// defaults, and content building reads the config, the plans and the message types.
     /// </summary>
     [BepInPlugin("com.cysalia.tankuniversal.megaron", "Tank Universal Megaron", "1.3.12")]
-    [BepInDependency(MegaronOptions.PluginGuid)]
+    [BepInDependency(MegaronOptions.RiskOfOptionsGuid)]
     public sealed class MegaronPlugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;

@@ -14,7 +14,7 @@ namespace Megaron.RoR2Mod.Runtime1310
     /// </summary>
     internal static class PcmAudioBackend
     {
-        private const int Rate = 48000;
+        internal const int Rate = 48000;
         private static IWavePlayer output;
         private static Mixer mixer;
 
