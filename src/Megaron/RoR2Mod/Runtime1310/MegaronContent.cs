@@ -171,7 +171,7 @@ survivor.displayNameToken="MEGARON_NAME";survivor.descriptionToken="MEGARON_DESC
 // Fast, highly visible primary colour for menus and HUD identity.
 survivor.primaryColor=b.bodyColor;survivor.desiredSortPosition=105f;
 // Both buffs returned by MegaronEliteGrowth are registered here with the pack.
-pack.bodyPrefabs.Add(new[]{body});pack.survivorDefs.Add(new[]{survivor});pack.buffDefs.Add(new[]{MegaronEliteGrowth.CreateBuff(),MegaronEliteGrowth.CreatePowerBuff()});
+pack.bodyPrefabs.Add(new[]{body});pack.survivorDefs.Add(new[]{survivor});pack.buffDefs.Add(new[]{MegaronEliteGrowth.CreateGrowthBuff(),MegaronEliteGrowth.CreatePowerBuff()});
 // Every activation state must be in the pack so the entity state catalog can resolve it.
 pack.entityStateTypes.Add(new[]{typeof(MegaronLiveSingleCannonState),
 typeof(MegaronLiveTripleCannonState),

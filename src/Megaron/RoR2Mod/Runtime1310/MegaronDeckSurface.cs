@@ -15,7 +15,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         /// updated after each step, or riders move twice.
         /// </summary>
         internal Vector3 Carry(Vector3 position)
-        { Matrix4x4 next = Current; return next.MultiplyPoint3x4(Previous.inverse.MultiplyPoint3x4(position)); }
+        { return Current.MultiplyPoint3x4(Previous.inverse.MultiplyPoint3x4(position)); }
         internal void Follow()
         {
             if (Source && Platform) { Platform.MovePosition(Source.position); Platform.MoveRotation(Source.rotation); }

@@ -22,7 +22,7 @@ namespace Megaron.RoR2Mod.Runtime1310
         private readonly Dictionary<CharacterMaster, Progress> progress = new Dictionary<CharacterMaster, Progress>();
         private Run activeRun;
 
-        internal static BuffDef CreateBuff()
+        internal static BuffDef CreateGrowthBuff()
         {
             var buff = ScriptableObject.CreateInstance<BuffDef>();
             buff.name = "MegaronGorgonsEliteGrowth";
@@ -90,8 +90,8 @@ namespace Megaron.RoR2Mod.Runtime1310
             // a body exists.
             if (playerBody)
             {
-                var body = playerBody.GetComponent<MegaronEliteBody>();
-                if (body) body.ServerApply(data);
+                var elite = playerBody.GetComponent<MegaronEliteBody>();
+                if (elite) elite.ServerApply(data);
             }
         }
         /// <summary>

@@ -50,11 +50,11 @@ namespace Megaron.RoR2Mod.Runtime1310
                 traces[i] = MegaronFx.Line(transform, p.shellTraceWidth * coreScale * (i == 0 ? 1f : .55f),
                     new Color(2f, .1f, .08f, .85f), new Color(1f, 0f, .03f, 0f));
                 traces[i].positionCount = TracePoints;
-                var trace = new Gradient();
-                trace.SetKeys(new[] { new GradientColorKey(new Color(1f, .7f, .75f), 0f),
+                var gradient = new Gradient();
+                gradient.SetKeys(new[] { new GradientColorKey(new Color(1f, .7f, .75f), 0f),
                     new GradientColorKey(new Color(1f, .03f, .02f), .16f), new GradientColorKey(new Color(.7f, 0f, .02f), 1f) },
                     new[] { new GradientAlphaKey(.85f, 0f), new GradientAlphaKey(.55f, .35f), new GradientAlphaKey(0f, 1f) });
-                traces[i].colorGradient = trace;
+                traces[i].colorGradient = gradient;
                 // All points start at the launch tail, so the first frame draws no line from the
                 // origin.
                 for (int j = 0; j < TracePoints; j++) traces[i].SetPosition(j, TraceAt(0f));

@@ -238,21 +238,21 @@ namespace Megaron.RoR2Mod.Runtime1310
                 // skipped, but the sound and recoil above have already played.
                 if (Flying.Count >= 64) return;
                 MegaronBodyDriver driver = owner ? owner.GetComponent<MegaronBodyDriver>() : null;
-                Vector3 muzzle = driver && driver.Rig && driver.Rig.muzzle ? driver.Rig.muzzle.up : Vector3.up;
+                Vector3 muzzleUp = driver && driver.Rig && driver.Rig.muzzle ? driver.Rig.muzzle.up : Vector3.up;
                 MegaronFlyingFx flying = New("Megaron Shell Visual").AddComponent<MegaronFlyingFx>();
-                flying.Begin(m, muzzle);
+                flying.Begin(m, muzzleUp);
                 Flying[m.Id] = flying;
                 Transform face = driver && driver.Rig
                     ? MegaronVisualRig.Find(driver.Rig.transform, "BarrelFace") : null;
                 // For ShellFire, End holds a direction, not a point. The flash and smoke start
                 // half a shell length behind Position. With a Length of 2, that is 1 unit back.
                 Vector3 direction = m.End.normalized;
-                Vector3 gate = m.Position - direction *
+                Vector3 tail = m.Position - direction *
                     (MegaronShellProfile.Length * 0.5f);
                 New("Megaron Muzzle Flash").AddComponent<MegaronShellImpactFx>()
-                    .Begin(gate, direction, MegaronShellProfile.Width * 1.6f, false, m.Id, true);
+                    .Begin(tail, direction, MegaronShellProfile.Width * 1.6f, false, m.Id, true);
                 New("Megaron muzzle smoke").AddComponent<MegaronMuzzleSmokeFx>()
-                    .Begin(gate, direction, MegaronShellProfile.Width, face);
+                    .Begin(tail, direction, MegaronShellProfile.Width, face);
                 return;
             }
             if (m.Kind == MegaronFxKind.Impact || m.Kind == MegaronFxKind.Expire)

@@ -85,7 +85,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             MegaronFxMessage message = new MegaronFxMessage
             { Scope = MegaronCastScope.Current, Kind = kind,
                 Id = id != 0 ? id : ++nextId,
-                Owner = identity ? (uint)identity.netId.Value : 0,
+                Owner = identity ? identity.netId.Value : 0,
                 Position = from,
                 End = to, Life = life, Size = size, Target = target, Emitter = emitter };
             // If this same message also reaches this process over the network, the Received set

@@ -13,7 +13,7 @@ struct MegaronCastScope {
     internal ulong Seed; internal uint Run, Stage; internal string Scene;
     internal static MegaronCastScope Current { get {
         var run=RoR2.Run.instance; var id=run?run.GetComponent<NetworkIdentity>():null;
-        return new MegaronCastScope(){Seed=(ulong)(run?run.seed:0),Run=(uint)(id?id.netId.Value:0),Stage=(uint)(run?run.stageClearCount:0),
+        return new MegaronCastScope(){Seed=run?run.seed:0,Run=id?id.netId.Value:0,Stage=(uint)(run?run.stageClearCount:0),
             Scene=SceneInfo.instance&&SceneInfo.instance.sceneDef?SceneInfo.instance.sceneDef.cachedName:""};
     } }
     internal bool Matches(MegaronCastScope other){return Seed==other.Seed&&Run==other.Run&&Stage==other.Stage&&Scene==other.Scene;}
@@ -65,16 +65,16 @@ public sealed class MegaronSkillRuntime : MonoBehaviour {
         // the newest sequence per kind is awaited, so replies to older requests of that kind are
         // dropped.
         uint seq=++r.sequence;if(seq==0)seq=++r.sequence;r.submitted[(byte)kind]=seq;
-        var raw=new MegaronSkillRequest{Owner=id.netId.Value,Sequence=seq,Token=r.token,Scope=MegaronCastScope.Current,Kind=kind,Timing=timing,Aim=aim,
+        var request=new MegaronSkillRequest{Owner=id.netId.Value,Sequence=seq,Token=r.token,Scope=MegaronCastScope.Current,Kind=kind,Timing=timing,Aim=aim,
             HasDestination=hasDestination,Destination=destination};
-        try{ if(NetworkServer.active)r.Receive(raw,true); else raw.Send(NetworkDestination.Server); }
-        catch(Exception e){MegaronPlugin.Log.LogError("Megaron cast request failed: "+e);r.QueueFailure(raw);}
+        try{ if(NetworkServer.active)r.Receive(request,true); else request.Send(NetworkDestination.Server); }
+        catch(Exception e){MegaronPlugin.Log.LogError("Megaron cast request failed: "+e);r.QueueFailure(request);}
         return seq;
     }
     internal static void Cancel(CharacterBody actor,uint seq){
         var r=actor?actor.GetComponent<MegaronSkillRuntime>():null;if(!r||!r.Local||seq==0)return;var id=actor.GetComponent<NetworkIdentity>();if(!id)return;
-        var raw=new MegaronSkillRequest{Owner=id.netId.Value,Sequence=seq,Token=r.token,Scope=MegaronCastScope.Current,Cancel=true};
-        try{ if(NetworkServer.active)r.Receive(raw,true); else raw.Send(NetworkDestination.Server); }
+        var request=new MegaronSkillRequest{Owner=id.netId.Value,Sequence=seq,Token=r.token,Scope=MegaronCastScope.Current,Cancel=true};
+        try{ if(NetworkServer.active)r.Receive(request,true); else request.Send(NetworkDestination.Server); }
         catch(Exception e){MegaronPlugin.Log.LogWarning("Megaron cast cancel failed: "+e.Message);}
     }
     void BindOwner(){
@@ -111,21 +111,21 @@ public sealed class MegaronSkillRuntime : MonoBehaviour {
         // Sequences must strictly rise, so duplicates and reordered older requests are dropped
         // without a reply. The value is stored before the checks below, so a refused request still
         // uses up its number.
-        if(request.Sequence==0||request.Sequence<=lastServerSequence||(byte)request.Kind>4)return;
+        if(request.Sequence==0||request.Sequence<=lastServerSequence||request.Kind>MegaronCastKind.MegaLaser)return;
         lastServerSequence=request.Sequence;var skill=Slot(request.Kind);
         if(!skill||(!(skill.skillDef is MegaronCombatSkillDef)&&!(skill.skillDef is MegaronTeleportSkillDef))||!Finite(request.Aim)||!MegaronRules.Finite(request.Timing))return;
         // While a triple shot, storm or laser runs, cannon requests are refused and refunded.
         // During a single shot a new cannon request replaces it.
         if(casting&&(request.Kind==MegaronCastKind.Primary||request.Kind==MegaronCastKind.Secondary)&&activeKind!=MegaronCastKind.Primary){Respond(request,false,MegaronPlacementCode.InvalidPoint,Vector3.zero,local);return;}
         if(request.Kind==MegaronCastKind.Teleport){
-            var safe=request.HasDestination&&Finite(request.Destination)?MegaronTeleportPlacement.Evaluate(body,request.Destination):
+            var placement=request.HasDestination&&Finite(request.Destination)?MegaronTeleportPlacement.Evaluate(body,request.Destination):
                 new MegaronPlacement{Code=MegaronPlacementCode.InvalidPoint};
-            if(!safe.Fits){Respond(request,false,safe.Code,Vector3.zero,local);return;}
+            if(!placement.Fits){Respond(request,false,placement.Code,Vector3.zero,local);return;}
             StopCast();var from=body.transform.position;
             // Brief immunity covers the move.
-            body.AddTimedBuff(RoR2.RoR2Content.Buffs.Immune,0.15f);MegaronApi.Teleport(body,safe.Position);
-            MegaronFxMessage.Broadcast(MegaronFxKind.Teleport,body,from,safe.Position,MegaronFxPlan.LightningLife,MegaronConfig.Width*0.5f,0,0,0);
-            Respond(request,true,MegaronPlacementCode.Fits,safe.Position,local);return;
+            body.AddTimedBuff(RoR2.RoR2Content.Buffs.Immune,0.15f);MegaronApi.Teleport(body,placement.Position);
+            MegaronFxMessage.Broadcast(MegaronFxKind.Teleport,body,from,placement.Position,MegaronFxPlan.LightningLife,MegaronConfig.Width*0.5f,0,0,0);
+            Respond(request,true,MegaronPlacementCode.Fits,placement.Position,local);return;
         }
         // Limits are 12 s for storm, 10 s for laser and 1 s spacing for cannons. Anything outside
         // them, or an aim shorter than 0.1, is dropped with no reply and no refund.
@@ -150,7 +150,7 @@ public sealed class MegaronSkillRuntime : MonoBehaviour {
     /// </summary>
     void QueueFailure(MegaronSkillRequest request){deferred.Enqueue(new MegaronSkillReply{Sequence=request.Sequence,Kind=request.Kind,Accepted=false,Reason=MegaronPlacementCode.InvalidPoint,Scope=request.Scope});}
     internal void Reply(MegaronSkillReply reply){
-        if(!Local||(byte)reply.Kind>4||submitted[(byte)reply.Kind]!=reply.Sequence||!reply.Scope.Matches(MegaronCastScope.Current))return;
+        if(!Local||reply.Kind>MegaronCastKind.MegaLaser||submitted[(byte)reply.Kind]!=reply.Sequence||!reply.Scope.Matches(MegaronCastScope.Current))return;
         if(!NetworkServer.active&&reply.Token!=token)return;
         deferred.Enqueue(reply);
     }
