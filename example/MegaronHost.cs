@@ -29,8 +29,9 @@ namespace Megaron.Example
         public CharacterMaster Rider { get; private set; }
         public CharacterBody Body => Player ? Player.GetBody() : null;
 
-        // Start as design §4 says. pluginFolder holds Megaron.dll and its data files; configFolder holds the .cfg
-        // files (a fresh temporary folder, removed on Dispose, when not given).
+        // Loads the plug-in, builds content, starts a run on a flat stage and spawns the survivor. pluginFolder
+        // holds Megaron.dll and its data files; configFolder holds the .cfg files (a fresh temporary folder,
+        // removed on Dispose, when not given).
         public MegaronHost(string pluginFolder = null, string configFolder = null)
         {
             pluginFolder ??= AppContext.BaseDirectory;
@@ -137,7 +138,7 @@ namespace Megaron.Example
         public string Set(string sectionAndKey, string value)
         {
             int slash = sectionAndKey.IndexOf('/');
-            var entry = slash < 0 ? null : ((BaseUnityPlugin)Plugin.Instance).Config[sectionAndKey.Substring(0, slash), sectionAndKey.Substring(slash + 1)];
+            var entry = slash < 0 ? null : Plugin.Instance.Config[sectionAndKey.Substring(0, slash), sectionAndKey.Substring(slash + 1)];
             if (entry == null) throw new ArgumentException("No setting " + sectionAndKey);
             entry.SetSerializedValue(value);
             return $"{sectionAndKey} = {entry.GetSerializedValue()}";

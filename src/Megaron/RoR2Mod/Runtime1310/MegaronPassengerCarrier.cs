@@ -78,10 +78,10 @@ namespace Megaron.RoR2Mod.Runtime1310
             Transform hull = body && body.modelLocator && body.modelLocator.modelBaseTransform ? body.modelLocator.modelBaseTransform : transform;
             Vector3 right = hull.right; right.y = 0f; right = right.normalized;
             float side = Vector3.Dot(rider.transform.position - transform.position, right) < 0f ? -1f : 1f;
-            return transform.position + Vector3.down * (MegaronConfig.Height * .5f) + right * (side * (MegaronConfig.Width * .5f + 3f)) + Vector3.up * (Half(rider) + .5f);
+            return transform.position + Vector3.down * (MegaronConfig.Height * .5f) + right * (side * (MegaronConfig.Width * .5f + 3f)) + Vector3.up * (HalfHeight(rider) + .5f);
         }
 
-        private static float Half(CharacterBody rider)
+        private static float HalfHeight(CharacterBody rider)
         {
             var motor = rider.characterMotor ? rider.characterMotor.Motor : null;
             return motor ? motor.CapsuleHeight * .5f : 1f;
@@ -160,7 +160,7 @@ namespace Megaron.RoR2Mod.Runtime1310
             for (int i = 0; i < riders.Length; i++)
             {
                 if (!riders[i]) { riders[i] = null; continue; }
-                if (seats[i]) Move(riders[i], seats[i].position + seats[i].up * Half(riders[i]));
+                if (seats[i]) Move(riders[i], seats[i].position + seats[i].up * HalfHeight(riders[i]));
             }
         }
 

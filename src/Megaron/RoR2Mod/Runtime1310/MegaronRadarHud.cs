@@ -16,7 +16,7 @@ namespace Megaron.RoR2Mod.Runtime1310
 
         private void Update()
         {
-            active = MegaronConfig.RadarEnabled.Value && Run.instance && LivingMegaron();
+            active = MegaronConfig.RadarEnabled.Value && Run.instance && AnyLivingMegaron();
             // Off, the next activation refreshes at once instead of showing old contacts.
             if (!active) { nextRefresh = 0f; return; }
             if (Time.time < nextRefresh) return;
@@ -24,14 +24,14 @@ namespace Megaron.RoR2Mod.Runtime1310
             MegaronChestRadar.Refresh();
         }
 
-        private static bool LivingMegaron()
+        private static bool AnyLivingMegaron()
         {
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
-                if (Megaron(body)) return true;
+                if (IsLivingMegaron(body)) return true;
             return false;
         }
 
-        private static bool Megaron(CharacterBody body) =>
+        private static bool IsLivingMegaron(CharacterBody body) =>
             body && body.GetComponent<MegaronCoreMonitor>() && body.healthComponent && body.healthComponent.alive;
 
         private void OnGUI()
@@ -49,7 +49,7 @@ namespace Megaron.RoR2Mod.Runtime1310
                 if (contact.Chest) Dot(frame, center.transform.position, contact.Chest.transform.position, range, ChestDot,
                     contact.Legendary ? LegendaryColor : ChestColor);
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
-                if (Megaron(body)) Dot(frame, center.transform.position, body.transform.position, range,
+                if (IsLivingMegaron(body)) Dot(frame, center.transform.position, body.transform.position, range,
                     MegaronConfig.RadarTankMarker.Value, body.bodyColor);
             GUI.color = previous;
         }
