@@ -25,11 +25,11 @@ namespace Megaron.RoR2Mod.Runtime1310
         internal static void Load(string root)
         {
             Data = JsonUtility.FromJson<MegaronCoreData>(File.ReadAllText(Path.Combine(root, "megaron_core.json")));
-            if (Data == null || Data.version != "1.3.12" || Data.countdownSeconds != 50F ||
-                Data.damageCoefficient != 500F || Data.blastRadius != 250F ||
+            if (Data == null || Data.version != "1.3.12" || Data.countdownSeconds != MegaronCoreRules.Countdown ||
+                Data.damageCoefficient != MegaronCoreRules.DamageCoefficient || Data.blastRadius != MegaronCoreRules.Radius ||
                 Data.lowHealthFraction != .2F || Data.lowClearFraction != .2F ||
                 Data.criticalHealthFraction != .1F || Data.criticalClearFraction != .1F ||
-                Data.aftermathSeconds != 3F || Data.voiceSeconds <= 0F || Data.voiceSeconds > 10F ||
+                Data.aftermathSeconds != MegaronCoreRules.Aftermath || Data.voiceSeconds <= 0F || Data.voiceSeconds > 10F ||
                 Data.bombVertexCount != 1126 || Data.bombSurfaceCount != 8)
                 throw new InvalidDataException("Invalid Megaron meltdown plan.");
         }
